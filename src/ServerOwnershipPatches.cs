@@ -1,0 +1,191 @@
+using System;
+using HarmonyLib;
+using UnityEngine;
+
+namespace BelriRio
+{
+    // Runs after vanilla's ReleaseNearbyZDOS pass on the dedicated server.
+    // Persistent character ZDOs that are still server-owned get handed back to the
+    // peer the pass ran for. This only happens when all of the following hold:
+    // - not tamed
+    // - not marked "obberio_server_keeps"
+    // - not simulated by the server
+    // - inside that peer's active area
+    [HarmonyPatch]
+    internal static class VanillaPassNoInstanceHandBack
+    {
+        private static int s_handedBack;
+        private static float s_nextLog;
+
+        [HarmonyPatch(typeof(ZDOMan), nameof(ZDOMan.ReleaseNearbyZDOS))]
+        [HarmonyPostfix]
+        private static void Postfix(ZDOMan __instance, Vector3 refPosition, long uid, bool __runOriginal)
+        {
+            // __runOriginal is false when a prefix skipped the original method, so
+            // m_tempNearObjects was not refreshed for this peer and could hold another pass's
+            // objects.
+            if (!__runOriginal) {
+                return;
+            }
+            if (ZNet.instance == null || !ZNet.instance.IsDedicated() || ZNetScene.instance == null) {
+                return;
+            }
+            var session = ZDOMan.GetSessionID();
+            // A pass run for the server's own session would hand ZDOs to the owner they already
+            // have, and uid 0 would mean no owner at all.
+            if (uid == session || uid == 0L) {
+                return;
+            }
+            try {
+                // The active area is measured from the zone around the ref position.
+                var refZone = ZoneSystem.GetZone(refPosition);
+                // This reads the list the original call just left in m_tempNearObjects. It is not
+                // re-queried.
+                foreach (var zDO in __instance.m_tempNearObjects) {
+                    if (zDO == null || !zDO.Persistent || zDO.GetOwner() != session) {
+                        continue;
+                    }
+                    if (!ServerOwnershipPatches.IsCharacterPrefab(zDO.GetPrefab())) {
+                        continue;
+                    }
+                    if (zDO.GetBool(ZDOVars.s_tamed, false)) {
+                        continue;
+                    }
+                    if (zDO.GetBool("obberio_server_keeps", false)) {
+                        continue;
+                    }
+                    if (ServerOwnershipPatches.ServerSimulates(zDO)) {
+                        continue;
+                    }
+                    // Only ZDOs inside the player's active area are handed back.
+                    if (!ZNetScene.InActiveArea(zDO.GetPosition(), refZone)) {
+                        continue;
+                    }
+                    zDO.SetOwner(uid);
+                    // The count builds up across every pass until the next 10 s log window resets
+                    // it.
+                    s_handedBack++;
+                }
+            } catch (Exception ex) {
+                // An exception abandons the rest of the list. ZDOs handed back before it keep
+                // their new owner and stay counted.
+                LoggerOptions.LogDebug("[ServerOwnership] vanilla-pass hand-back skipped: "
+                    + ex.GetType().Name + ": " + ex.Message);
+            }
+            var now = Time.realtimeSinceStartup;
+            if (now >= s_nextLog) {
+                s_nextLog = now + 10f;
+                if (s_handedBack > 0 && LoggerOptions.DebugEnabled) {
+                    LoggerOptions.LogDebug($"[ServerOwnership] Last 10s (vanilla pass): {s_handedBack} handed back: no instance (server-owned, not built, in a player's active area).");
+                }
+                // The count is reset even when nothing is logged, so each message covers one
+                // window only. Because s_nextLog starts at 0, the first pass opens a window at
+                // once.
+                s_handedBack = 0;
+            }
+        }
+    }
+
+    // Debug-only probe, at most once every 10 s.
+    // Around each peer, it counts persistent character ZDOs that match all of:
+    // - still server-owned
+    // - not marked "obberio_server_keeps"
+    // - inside that peer's active area
+    // - not simulated by the server
+    // - already seen in the previous scan
+    // Those ZDOs are reported as frozen.
+    [HarmonyPatch]
+    internal static class FrozenMobProbe
+    {
+        /// <summary>
+        /// Starting far in the past makes the first scan see a gap over 15 s, so it can never
+        /// report anything as frozen.
+        /// </summary>
+        private static float s_lastScanDone = -100f;
+        private static float s_nextScan;
+        private static readonly System.Collections.Generic.List<ZDO> s_scan = new System.Collections.Generic.List<ZDO>();
+        private static System.Collections.Generic.HashSet<ZDOID> s_seen = new System.Collections.Generic.HashSet<ZDOID>();
+        private static System.Collections.Generic.HashSet<ZDOID> s_prev = new System.Collections.Generic.HashSet<ZDOID>();
+
+        [HarmonyPatch(typeof(ZDOMan), nameof(ZDOMan.ReleaseNearbyZDOS))]
+        [HarmonyPostfix]
+        private static void Postfix()
+        {
+            if (!LoggerOptions.DebugEnabled) {
+                return;
+            }
+            var now = Time.realtimeSinceStartup;
+            if (now < s_nextScan) {
+                return;
+            }
+            // The next scan is scheduled before the null checks, so a server that is not ready is
+            // retried only after 10 s.
+            s_nextScan = now + 10f;
+            if (ZNet.instance == null || !ZNet.instance.IsDedicated() || ZNetScene.instance == null || ZDOMan.instance == null) {
+                return;
+            }
+            try {
+                var session = ZDOMan.GetSessionID();
+                var frozen = 0;
+                ZDO example = null;
+                // A ZDO counts as frozen only if it was also found by the previous
+                // scan; after a gap of more than 15 s the previous scan is forgotten.
+                if (now - s_lastScanDone > 15f) {
+                    s_prev.Clear();
+                }
+                s_seen.Clear();
+                foreach (var peer in ZNet.instance.GetPeers()) {
+                    if (peer == null || peer.m_uid == 0L) {
+                        continue;
+                    }
+                    var peerZone = ZoneSystem.GetZone(peer.m_refPos);
+                    s_scan.Clear();
+                    ZDOMan.instance.FindSectorObjects(peerZone, new SimulationDistance(2, 0, false), s_scan, null);
+                    foreach (var zDO in s_scan) {
+                        if (zDO == null || !zDO.Persistent || zDO.GetOwner() != session) {
+                            continue;
+                        }
+                        if (!ServerOwnershipPatches.IsCharacterPrefab(zDO.GetPrefab())) {
+                            continue;
+                        }
+                        if (zDO.GetBool("obberio_server_keeps", false)) {
+                            continue;
+                        }
+                        if (!ZNetScene.InActiveArea(zDO.GetPosition(), peerZone)) {
+                            continue;
+                        }
+                        if (ServerOwnershipPatches.ServerSimulates(zDO)) {
+                            continue;
+                        }
+                        // HashSet.Add doubles as "is new?": a ZDO found by two
+                        // overlapping peer scans is counted once.
+                        if (!s_seen.Add(zDO.m_uid)) {
+                            continue;
+                        }
+                        // A first sighting is only recorded. It is counted only if the next scan
+                        // finds it again.
+                        if (!s_prev.Contains(zDO.m_uid)) {
+                            continue;
+                        }
+                        frozen++;
+                        example = zDO;
+                    }
+                }
+                // Swapping the sets reuses both without allocating. The old set is cleared at the
+                // start of the next scan.
+                var swap = s_prev;
+                s_prev = s_seen;
+                s_seen = swap;
+                s_lastScanDone = now;
+                if (frozen > 0) {
+                    // example is always set when frozen > 0.
+                    var exPrefab = ZNetScene.instance.GetPrefab(example.GetPrefab());
+                    LoggerOptions.LogDebug($"[ServerOwnership] FROZEN: {frozen} creature(s) server-owned, not built, in a player's active area for 10 s or more (last {(exPrefab != null ? exPrefab.name : example.GetPrefab().ToString())} at {example.GetPosition():F0}).");
+                }
+            } catch (Exception ex) {
+                LoggerOptions.LogDebug("[ServerOwnership] frozen-mob probe skipped: "
+                    + ex.GetType().Name + ": " + ex.Message);
+            }
+        }
+    }
+}
