@@ -380,9 +380,9 @@ internal static class PatchTimer
 
     static void Remove()
     {
-        // UnpatchSelf removes only patches owned by MarkerId, which means every marker on every
-        // method.
-        if (s_harmony != null) try { s_harmony.UnpatchSelf(); } catch (Exception e) { LoggerOptions.LogWarning("[PatchTimer] unpatch: " + e.Message); }
+        // UnpatchAll with this instance's Id removes only patches owned by MarkerId, which means
+        // every marker on every method.
+        if (s_harmony != null) try { s_harmony.UnpatchAll(s_harmony.Id); } catch (Exception e) { LoggerOptions.LogWarning("[PatchTimer] unpatch: " + e.Message); }
         s_targets.Clear();
         s_installed = false;
     }

@@ -1,0 +1,39 @@
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+
+namespace Host
+{
+    // BepInEx's part and no more: the plug-in is created as the chainloader would create it, with
+    // its config in its own BepInEx/config folder, and the stand-in world is started in a mode.
+    public static class Boot
+    {
+        public static BelriRio.BelriRio LoadPlugin(string root)
+        {
+            Paths.ConfigPath = Path.Combine(root, "BepInEx", "config");
+            GameObject manager = new GameObject("BepInEx_Manager");
+            Object.DontDestroyOnLoad(manager);
+            // AddComponent runs the plug-in's Awake, as the engine does.
+            BelriRio.BelriRio plugin = manager.AddComponent<BelriRio.BelriRio>();
+            Chainloader.PluginInfos[plugin.Info.Metadata.GUID] = plugin.Info;
+            return plugin;
+        }
+
+        // "dedicated", "host" or "client" (a client joined to a dedicated server in this process);
+        // returns the world whose console takes the typed commands.
+        public static World StartWorld(string mode)
+        {
+            switch (mode)
+            {
+                case "host":
+                    return World.StartHost();
+                case "client":
+                    World server = World.StartDedicated();
+                    return World.StartClient(server);
+                default:
+                    return World.StartDedicated();
+            }
+        }
+    }
+}

@@ -1,0 +1,52 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx.Logging;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BelriRio.Tests
+{
+    // The plug-in is loaded once per test run, as example/Host loads it (Harmony patches are
+    // process-wide); each test starts its own worlds and ends them.
+    public abstract class PluginTest : IDisposable
+    {
+        private static readonly object s_lock = new object();
+        private static BelriRio s_plugin;
+        protected static readonly List<string> Log = new List<string>();
+        // What the plug-in logged while it started.
+        protected static readonly List<string> StartLog = new List<string>();
+
+        protected PluginTest()
+        {
+            lock (s_lock)
+            {
+                if (s_plugin == null)
+                {
+                    string root = Path.Combine(Path.GetTempPath(), "obberio-tests-" + Environment.ProcessId);
+                    Directory.CreateDirectory(root);
+                    Logger.ConsoleEnabled = false;
+                    UnityEngine.Application.LogToConsole = false;
+                    Logger.LineLogged += e => { lock (Log) Log.Add(e.Level + ": " + e.Data); };
+                    s_plugin = Host.Boot.LoadPlugin(root);
+                    lock (Log) StartLog.AddRange(Log);
+                }
+            }
+            lock (Log) Log.Clear();
+        }
+
+        protected static BelriRio Plugin => s_plugin;
+
+        protected static List<string> LogLines(string contains)
+        {
+            List<string> found = new List<string>();
+            lock (Log)
+                foreach (string l in Log)
+                    if (l.Contains(contains)) found.Add(l);
+            return found;
+        }
+
+        public void Dispose() => World.ShutdownAll();
+    }
+}
