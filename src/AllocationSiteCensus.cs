@@ -67,14 +67,15 @@ namespace BelriRio
         {
             float now = Time.realtimeSinceStartup;
             if (now < s_next) return;
-            // The first call only opens a window, and nothing is logged until 30 s later.
+            // The first call only opens a window, and nothing is logged until 30 s later; it still
+            // records the collection count, so the first line counts from the window's start.
+            int gc = System.GC.CollectionCount(0);
             if (s_next > 0f)
             {
-                int gc = System.GC.CollectionCount(0);
                 // Integer division gives whole MB, for example 157286400 bytes shows as 150 MB.
                 LoggerOptions.LogDebug($"[AllocSites] last 30 s: ZDO.Deserialize {s_deserialize}, SendZDOs {s_send}, routed RPC {s_routed}; GC gen0 +{gc - s_lastGc}, Mono used {System.GC.GetTotalMemory(false) / (1024 * 1024)} MB");
-                s_lastGc = gc;
             }
+            s_lastGc = gc;
             s_deserialize = s_send = s_routed = 0;
             s_next = now + 30f;
         }

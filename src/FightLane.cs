@@ -84,7 +84,7 @@ namespace BelriRio
             if (BitConverter.ToInt32(a, o + 4) != size - 8) return KindOther;                 // package-level length prefix; anything else is not a routed packet this build understands
             if (!s_fightMethods.Contains(BitConverter.ToInt32(a, o + 44))) return KindOther;  // only damage hits and staggers ride this lane - everything else keeps the game's order
             FightNet.LaneFight++;
-            FightNet.MarkFight(new ZDOID(BitConverter.ToInt64(a, o + 28), BitConverter.ToUInt32(a, o + 36)), true); // a hit aimed at a creature marks that creature as fighting
+            FightNet.MarkFight(new ZDOID(BitConverter.ToInt64(a, o + 32), BitConverter.ToUInt32(a, o + 40)), true); // a hit aimed at a creature marks that creature as fighting
             return KindFight;
         }
 

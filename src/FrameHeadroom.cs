@@ -110,6 +110,8 @@ namespace BelriRio
         // The busy span: started by BusyHost at the frame's first FixedUpdate / Update
         // and ended at the end of the frame (on a server, at the last LateUpdate).
         static long s_busyStart = 0;
+        // The previous frame's start: Roll measures the previous frame after this frame's Stamp.
+        static long s_busyPrevStart = 0;
         static long s_busyEnd = 0;
         static int s_busyFrame = -1;
         static int s_busyDoneFrame = -1;
@@ -203,9 +205,9 @@ namespace BelriRio
                     s_host = host.AddComponent<BusyHost>();
                     if (s_server) host.AddComponent<BusyEndHost>();
                 }
-                if (s_busyDoneFrame == frame - 1 && s_busyEnd > s_busyStart)
+                if (s_busyDoneFrame == frame - 1 && s_busyEnd > s_busyPrevStart)
                 {
-                    m = (float)((s_busyEnd - s_busyStart) * 1000.0 / Stopwatch.Frequency);
+                    m = (float)((s_busyEnd - s_busyPrevStart) * 1000.0 / Stopwatch.Frequency);
                     if (!s_saidBusy)
                     {
                         s_saidBusy = true;
@@ -302,6 +304,7 @@ namespace BelriRio
                 int frame = Time.frameCount;
                 if (frame == s_busyFrame) return;
                 s_busyFrame = frame;
+                s_busyPrevStart = s_busyStart;
                 s_busyStart = Stopwatch.GetTimestamp();
             }
 

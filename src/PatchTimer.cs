@@ -15,6 +15,7 @@ namespace BelriRio;
 // Puts marker patches between the other mods' prefixes and postfixes on the configured methods,
 // so the time between two markers is the cost of one patch, and once per interval logs how the
 // method's time broke down.
+[HarmonyPatch]
 internal static class PatchTimer
 {
     internal static ConfigEntry<bool> ConfigEnabled;

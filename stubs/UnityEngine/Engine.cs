@@ -84,7 +84,9 @@ namespace UnityEngine
             FlushDestroys();
         }
 
-        // One frame of the given game time.
+        // One frame of the given game time. Each phase runs over every scene before the next
+        // phase starts, behaviours ordered by DefaultExecutionOrder; a world scene is entered before
+        // its behaviours run, persistent ones run in the world entered last.
         public static void Frame(float deltaTime)
         {
             Time.Advance(deltaTime);
@@ -96,45 +98,54 @@ namespace UnityEngine
                 fixedSteps++;
             }
             StandInScene was = s_current;
-            Step(Persistent, fixedSteps, false);
-            foreach (StandInScene s in new List<StandInScene>(s_scenes)) Step(s, fixedSteps, true);
-            if (was != null && s_scenes.Contains(was)) was.Enter();
-        }
-
-        private static void Step(StandInScene scene, int fixedSteps, bool enter)
-        {
-            if (enter) scene.Enter();
-            RunStarts(scene);
+            Run("Start");
             for (int i = 0; i < fixedSteps; i++)
             {
                 Time.InFixed = true;
-                Broadcast(scene, "FixedUpdate");
+                Run("FixedUpdate");
                 Time.InFixed = false;
-                StepCoroutines(scene, Coroutine.Phase.Fixed);
+                Coroutines(Coroutine.Phase.Fixed);
             }
-            Broadcast(scene, "Update");
-            StepCoroutines(scene, Coroutine.Phase.Update);
-            Broadcast(scene, "LateUpdate");
-            StepCoroutines(scene, Coroutine.Phase.EndOfFrame);
+            Run("Update");
+            Coroutines(Coroutine.Phase.Update);
+            Run("LateUpdate");
+            Coroutines(Coroutine.Phase.EndOfFrame);
             FlushDestroys();
+            if (was != null && s_scenes.Contains(was)) was.Enter();
         }
 
-        private static void RunStarts(StandInScene scene)
+        private static void Run(string message)
         {
-            foreach (Behaviour b in Behaviours(scene))
-                if (!s_started.Contains(b) && b.isActiveAndEnabled)
+            List<(StandInScene, Behaviour, int)> all = new List<(StandInScene, Behaviour, int)>();
+            foreach (Behaviour b in Behaviours(Persistent)) all.Add((null, b, Order(b)));
+            foreach (StandInScene s in new List<StandInScene>(s_scenes))
+                foreach (Behaviour b in Behaviours(s)) all.Add((s, b, Order(b)));
+            // A stable sort keeps scene and creation order within one execution order.
+            List<(StandInScene, Behaviour, int)> sorted = new List<(StandInScene, Behaviour, int)>();
+            foreach (var item in all)
+            {
+                int at = sorted.Count;
+                while (at > 0 && sorted[at - 1].Item3 > item.Item3) at--;
+                sorted.Insert(at, item);
+            }
+            foreach ((StandInScene scene, Behaviour b, int _) in sorted)
+            {
+                if (scene != null && s_current != scene)
                 {
-                    s_started.Add(b);
-                    Send(b, "Start");
+                    if (!s_scenes.Contains(scene)) continue;
+                    scene.Enter();
                 }
+                if (!b.isActiveAndEnabled) continue;
+                if (message == "Start")
+                {
+                    if (s_started.Add(b)) Send(b, "Start");
+                }
+                else if (s_started.Contains(b)) Send(b, message);
+            }
         }
 
-        private static void Broadcast(StandInScene scene, string message)
-        {
-            foreach (Behaviour b in Behaviours(scene))
-                if (b.isActiveAndEnabled && s_started.Contains(b))
-                    Send(b, message);
-        }
+        private static int Order(Behaviour b) =>
+            b.GetType().GetCustomAttribute<DefaultExecutionOrderAttribute>()?.order ?? 0;
 
         private static List<Behaviour> Behaviours(StandInScene scene)
         {
@@ -151,6 +162,16 @@ namespace UnityEngine
                 if (c is MonoBehaviour b && !c.m_destroyed) into.Add(b);
             foreach (Transform t in new List<Transform>(go.transform.m_children))
                 Gather(t.gameObject, into);
+        }
+
+        private static void Coroutines(Coroutine.Phase phase)
+        {
+            StepCoroutines(Persistent, phase);
+            foreach (StandInScene s in new List<StandInScene>(s_scenes))
+            {
+                s.Enter();
+                StepCoroutines(s, phase);
+            }
         }
 
         private static void StepCoroutines(StandInScene scene, Coroutine.Phase phase)

@@ -1,0 +1,67 @@
+using HarmonyLib;
+
+namespace BelriRio
+{
+    // The plug-in's session hooks: one patch per game method, each calling the entry methods of
+    // every class that needs that moment.
+    internal static class SessionHooks
+    {
+        // The world or the connection ends: each class drops its per-session state.
+        [HarmonyPatch(typeof(ZNet), "Shutdown")]
+        internal static class NetShutdown
+        {
+            private static void Postfix()
+            {
+                FightNet.OnShutdown();
+                PeerStalls.OnShutdown();
+                TerrainRebuildSpread.Clear();
+                OwnerSafeRevisions.Clear();
+                PendingServerKeys.Clear();
+            }
+        }
+
+        // Every frame while a world runs.
+        [HarmonyPatch(typeof(ZNet), "Update")]
+        internal static class NetUpdate
+        {
+            private static void Postfix()
+            {
+                ObberioPerf.Tick();
+            }
+        }
+
+        [HarmonyPatch(typeof(ZDO), "Deserialize")]
+        internal static class ZdoDeserialize
+        {
+            private static void Postfix(ZDO __instance)
+            {
+                FightNet.OnDeserialize(__instance);
+            }
+        }
+
+        // False skips the game's damage handler: FightHandoff forwarded or held the hit.
+        [HarmonyPatch(typeof(Character), "RPC_Damage")]
+        internal static class CharacterDamage
+        {
+            private static bool Prefix(Character __instance, long sender, HitData hit)
+            {
+                return FightHandoff.OnDamage(__instance, sender, hit);
+            }
+        }
+
+        // The fight lane classifies the packet before Send serialises it and places it after.
+        [HarmonyPatch(typeof(ZSteamSocket), "Send")]
+        internal static class SteamSend
+        {
+            private static void Prefix(ZPackage pkg)
+            {
+                FightLane.BeforeSend(pkg);
+            }
+
+            private static void Postfix(ZSteamSocket __instance)
+            {
+                FightLane.AfterSend(__instance);
+            }
+        }
+    }
+}
