@@ -27,6 +27,7 @@ namespace BelriRio
             private static void Postfix()
             {
                 ObberioPerf.Tick();
+                CompanionKeepAlive.Tick();
             }
         }
 

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
@@ -12,6 +13,9 @@ namespace Host
         public static BelriRio.BelriRio LoadPlugin(string root)
         {
             Paths.ConfigPath = Path.Combine(root, "BepInEx", "config");
+            // The other mods' assemblies are loaded before the plug-in starts, as the chainloader
+            // loads every plug-in folder: here the stand-in of the API FarIdleHandoff looks up.
+            RuntimeHelpers.RunClassConstructor(typeof(FiresFixes.Api.FixesApi).TypeHandle);
             GameObject manager = new GameObject("BepInEx_Manager");
             Object.DontDestroyOnLoad(manager);
             // AddComponent runs the plug-in's Awake, as the engine does.
