@@ -58,6 +58,7 @@ namespace BelriRio
             RpcTypedInvoke.InitConfig(Config);
             SelfCost.InitConfig(Config);
             SendZdoPackagePool.InitConfig(Config);
+            ServerAuthorityPatches.InitConfig(Config);
             ServerSimCeiling.InitConfig(Config);
             StaleOwnerGuard.InitConfig(Config);
             TerrainRebuildSpread.InitConfig(Config);

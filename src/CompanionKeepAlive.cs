@@ -62,7 +62,8 @@ namespace BelriRio
         internal static int Registered => s_areas.Count;
         internal static int Cap => s_max;
         internal static string Guard => s_guard;
-        internal static bool HomesteadsAvailable => s_homeOn && s_homeMax > 0;
+        // Homesteads are kept where the server runs its own simulation.
+        internal static bool HomesteadsAvailable => s_homeOn && s_homeMax > 0 && ServerAuthorityPatches.SimulationActive;
 
         internal static void ApplySettings(bool companionOn, int maxAreas, int idleMinutes, float holdMs, float settleMs, float memHoldPercent, float memHoldMinGB, float memSettlePercent, bool homeOn, int homeMax, int homesPerOwner)
         {

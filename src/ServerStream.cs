@@ -171,6 +171,23 @@ namespace BelriRio
             }
         }
 
+        // The session ends: the queue, its parked objects, its area and the removal cycle go, so
+        // the next session seeds afresh; a queue that broke gets the next session. Keeps stay.
+        internal static void OnShutdown()
+        {
+            ClearAll();
+            s_lastSources.Clear();
+            s_snapshot.Clear();
+            s_cycle.Clear();
+            s_cycleAt = 0;
+            s_seeded = false;
+            s_active = false;
+            s_broken = false;
+            s_foreign = -1;
+            s_removeDirty = true;
+            s_simAreaDirty = true;
+        }
+
         private static void PassInner(ZNetScene scene)
         {
             s_active = true;

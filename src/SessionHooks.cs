@@ -17,6 +17,17 @@ namespace BelriRio
                 TerrainRebuildSpread.Clear();
                 OwnerSafeRevisions.Clear();
                 PendingServerKeys.Clear();
+                ServerStream.OnShutdown();
+            }
+        }
+
+        // A world's scene wakes with its prefabs.
+        [HarmonyPatch(typeof(ZNetScene), "Awake")]
+        internal static class SceneAwake
+        {
+            private static void Postfix(ZNetScene __instance)
+            {
+                ServerOwnershipPatchesV3.Build(__instance);
             }
         }
 

@@ -124,6 +124,7 @@ public class ZNetScene : MonoBehaviour
     }
 
     // Around the local player only; a dedicated server creates nothing by itself.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void CreateDestroyObjects()
     {
         ZNet net = ZNet.instance;
@@ -137,6 +138,7 @@ public class ZNetScene : MonoBehaviour
         RemoveObjects(m_tempCurrentObjects, m_tempCurrentDistantObjects);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void CreateObjects(List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects)
     {
         foreach (ZDO zdo in currentNearObjects)

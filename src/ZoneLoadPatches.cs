@@ -1,0 +1,50 @@
+using System.Collections.Generic;
+using System.Diagnostics;
+using BepInEx.Bootstrap;
+using UnityEngine;
+
+namespace BelriRio
+{
+    // The server create queue's create step: each create is timed, and an object is created only
+    // while its prefab's usual cost still fits the pass's budget.
+    internal static class ZoneLoadPatches
+    {
+        // Per prefab: the recent cost of one create, in Stopwatch ticks.
+        private static readonly Dictionary<int, long> s_cost = new Dictionary<int, long>();
+
+        internal static bool ServerHelpersReady()
+        {
+            return ZNet.instance != null && ZDOMan.instance != null && ZoneSystem.instance != null && ZNetScene.instance != null;
+        }
+
+        // A pass always makes progress: its first create fits whatever time has gone.
+        internal static bool ServerFits(ZDO zdo, int created, long elapsedTicks, long budgetTicks)
+        {
+            if (created == 0)
+                return true;
+            s_cost.TryGetValue(zdo.m_prefab, out long cost);
+            return elapsedTicks + cost <= budgetTicks;
+        }
+
+        internal static GameObject ServerTimedCreate(ZNetScene scene, ZDO zdo, Stopwatch sw)
+        {
+            int prefab = zdo.m_prefab;
+            long start = sw.ElapsedTicks;
+            GameObject go = scene.CreateObject(zdo);
+            long took = sw.ElapsedTicks - start;
+            // A running average: one slow create does not hold its prefab back for good.
+            s_cost[prefab] = s_cost.TryGetValue(prefab, out long had) ? (had * 3 + took) / 4 : took;
+            return go;
+        }
+    }
+
+    // Another mod that schedules object creation itself, known by its plugin GUID in the
+    // chainloader's table: while it is loaded the server create queue stands down. Nothing in this
+    // program names that GUID, so PluginGuid is a neutral placeholder for it.
+    internal static class ValheimCommunityPatchCompat
+    {
+        internal const string PluginGuid = "placeholder.object-creation-scheduler";
+
+        internal static bool SchedulesObjectCreation => Chainloader.PluginInfos.ContainsKey(PluginGuid);
+    }
+}
