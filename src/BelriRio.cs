@@ -48,6 +48,7 @@ namespace BelriRio
             FightHandoff.InitConfig(Config);
             FightNet.InitConfig(Config);
             HandshakeSafety.InitConfig(Config);
+            LagFairParry.InitConfig(Config);
             MapPinJump.InitConfig(Config);
             ObberioBudget.InitConfig(Config);
             OwnerSafeRevisions.InitConfig(Config);

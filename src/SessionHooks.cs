@@ -20,6 +20,16 @@ namespace BelriRio
             }
         }
 
+        // A world starts: every plug-in is loaded by then, and ZNet tells a dedicated server apart.
+        [HarmonyPatch(typeof(ZNet), "Start")]
+        internal static class NetStart
+        {
+            private static void Postfix()
+            {
+                DistantPrefabs.ForwardAll();
+            }
+        }
+
         // Every frame while a world runs.
         [HarmonyPatch(typeof(ZNet), "Update")]
         internal static class NetUpdate

@@ -9,8 +9,13 @@ namespace Host
     // its config in its own BepInEx/config folder, and the stand-in world is started in a mode.
     public static class Boot
     {
+        // The other mods' plug-ins, loaded before any plug-in starts, as the chainloader does.
+        private static readonly System.Type[] s_otherMods = { typeof(Ebm.EbmApi), typeof(VerdantsAscent.FatApi) };
+
         public static BelriRio.BelriRio LoadPlugin(string root)
         {
+            foreach (System.Type api in s_otherMods)
+                System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(api.TypeHandle);
             Paths.ConfigPath = Path.Combine(root, "BepInEx", "config");
             GameObject manager = new GameObject("BepInEx_Manager");
             Object.DontDestroyOnLoad(manager);

@@ -39,6 +39,7 @@ namespace UnityEngine
         private static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
         private static readonly Dictionary<(Type, string), MethodInfo> s_messages = new Dictionary<(Type, string), MethodInfo>();
         private static double s_fixedDebt;
+        private static StandInScene s_frameScene;
 
         public static bool Headless { get; set; }
         public static IReadOnlyList<StandInScene> Scenes => s_scenes;
@@ -86,7 +87,8 @@ namespace UnityEngine
 
         // One frame of the given game time. Each phase runs over every scene before the next
         // phase starts, behaviours ordered by DefaultExecutionOrder; a world scene is entered before
-        // its behaviours run, persistent ones run in the world entered last.
+        // its behaviours run, persistent ones run in the world current when the frame began (the
+        // one last entered or activated), as each world stands for a game process of its own.
         public static void Frame(float deltaTime)
         {
             Time.Advance(deltaTime);
@@ -98,6 +100,7 @@ namespace UnityEngine
                 fixedSteps++;
             }
             StandInScene was = s_current;
+            s_frameScene = was;
             Run("Start");
             for (int i = 0; i < fixedSteps; i++)
             {
@@ -117,7 +120,7 @@ namespace UnityEngine
         private static void Run(string message)
         {
             List<(StandInScene, Behaviour, int)> all = new List<(StandInScene, Behaviour, int)>();
-            foreach (Behaviour b in Behaviours(Persistent)) all.Add((null, b, Order(b)));
+            foreach (Behaviour b in Behaviours(Persistent)) all.Add((FrameWorld(), b, Order(b)));
             foreach (StandInScene s in new List<StandInScene>(s_scenes))
                 foreach (Behaviour b in Behaviours(s)) all.Add((s, b, Order(b)));
             // A stable sort keeps scene and creation order within one execution order.
@@ -164,8 +167,11 @@ namespace UnityEngine
                 Gather(t.gameObject, into);
         }
 
+        private static StandInScene FrameWorld() => s_frameScene != null && s_scenes.Contains(s_frameScene) ? s_frameScene : null;
+
         private static void Coroutines(Coroutine.Phase phase)
         {
+            FrameWorld()?.Enter();
             StepCoroutines(Persistent, phase);
             foreach (StandInScene s in new List<StandInScene>(s_scenes))
             {
