@@ -1,7 +1,9 @@
 // Stand-in world driver (no counterpart in the host): runs several game worlds in one process, each
 // in its own StandInEngine scene with its own ZNet/ZDOMan/ZRoutedRpc/ZoneSystem/scene objects/local
-// player, and swaps the game's static singletons to the world whose scene is being stepped.
+// player, and swaps the game's static singletons and object registries (static lists such as all
+// characters) to the world whose scene is being stepped.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
@@ -10,6 +12,7 @@ public class World
 {
     private static readonly List<World> s_all = new List<World>();
     private static List<FieldInfo> s_singletons;
+    private static List<FieldInfo> s_registries;
 
     public static World Active { get; private set; }
     public static IReadOnlyList<World> All => s_all;
@@ -19,6 +22,7 @@ public class World
     public ZNet Net { get; private set; }
     private Player m_localPlayer;
     private readonly Dictionary<FieldInfo, object> m_saved = new Dictionary<FieldInfo, object>();
+    private readonly Dictionary<FieldInfo, List<object>> m_savedLists = new Dictionary<FieldInfo, List<object>>();
     private bool m_alive;
 
     private World(string name)
@@ -88,11 +92,14 @@ public class World
 
     // ---- the world's singletons
 
+    // Static fields named instance/m_localPlayer of their own type (the singletons), and static
+    // List<T> fields of engine objects (the registries), across the game assembly.
     private static List<FieldInfo> Singletons()
     {
         if (s_singletons != null)
             return s_singletons;
         s_singletons = new List<FieldInfo>();
+        s_registries = new List<FieldInfo>();
         foreach (Type t in typeof(World).Assembly.GetTypes())
         {
             if (t.ContainsGenericParameters)
@@ -100,25 +107,54 @@ public class World
             foreach (FieldInfo f in t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
             {
                 string n = f.Name;
+                Type ft = f.FieldType;
                 bool named = n == "instance" || n == "m_instance" || n == "m_localPlayer" || n == "<instance>k__BackingField";
-                if (named && !f.IsInitOnly && !f.IsLiteral && f.FieldType.IsAssignableFrom(t))
+                if (named && !f.IsInitOnly && !f.IsLiteral && ft.IsAssignableFrom(t))
                     s_singletons.Add(f);
+                else if (ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>) && typeof(UnityEngine.Object).IsAssignableFrom(ft.GetGenericArguments()[0]))
+                    s_registries.Add(f);
             }
         }
         return s_singletons;
+    }
+
+    private static List<FieldInfo> Registries()
+    {
+        Singletons();
+        return s_registries;
     }
 
     private void Capture()
     {
         foreach (FieldInfo f in Singletons())
             m_saved[f] = f.GetValue(null);
+        foreach (FieldInfo f in Registries())
+        {
+            if (!(f.GetValue(null) is IList list))
+                continue;
+            if (!m_savedLists.TryGetValue(f, out List<object> copy))
+                m_savedLists[f] = copy = new List<object>();
+            copy.Clear();
+            foreach (object o in list)
+                copy.Add(o);
+        }
         m_localPlayer = Player.m_localPlayer;
     }
 
+    // The registries keep their list objects; only their contents change world.
     private void Restore()
     {
         foreach (FieldInfo f in Singletons())
             f.SetValue(null, m_saved.TryGetValue(f, out object v) ? v : null);
+        foreach (FieldInfo f in Registries())
+        {
+            if (!(f.GetValue(null) is IList list))
+                continue;
+            list.Clear();
+            if (m_savedLists.TryGetValue(f, out List<object> copy))
+                foreach (object o in copy)
+                    list.Add(o);
+        }
         ZDOExtraData.s_current = ZDOMan.instance != null ? ZDOMan.instance.m_extraData : null;
     }
 
@@ -151,6 +187,7 @@ public class World
         if (Active == this)
         {
             m_saved.Clear();
+            m_savedLists.Clear();
             Restore();
             Active = null;
             if (s_all.Count > 0)
@@ -166,6 +203,8 @@ public class World
         Active = null;
         foreach (FieldInfo f in Singletons())
             f.SetValue(null, null);
+        foreach (FieldInfo f in Registries())
+            (f.GetValue(null) as IList)?.Clear();
         ZDOExtraData.s_current = null;
     }
 

@@ -122,7 +122,6 @@ public class ZDO
     // ---- prefab, flags
 
     public int GetPrefab() => m_prefab;
-    public void SetPrefab(int prefab) => m_prefab = prefab;
     public void SetDistant(bool distant) => m_distant = distant;
 
     // ---- position and sector

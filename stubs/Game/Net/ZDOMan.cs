@@ -50,7 +50,7 @@ public class ZDOMan
     public long m_sessionID;
     public Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
     public List<ZDO>[] m_objectsBySector = new List<ZDO>[ZoneSystem.c_SectorWidth * ZoneSystem.c_SectorWidth];
-    public Dictionary<Vector2s, List<ZDO>> m_objectsByOutsideSector = new Dictionary<Vector2s, List<ZDO>>();
+    private Dictionary<Vector2s, List<ZDO>> m_objectsByOutsideSector = new Dictionary<Vector2s, List<ZDO>>();
     public List<ZDO> m_tempNearObjects = new List<ZDO>();
     private List<ZDOPeer> m_peers = new List<ZDOPeer>();
     internal readonly ZDOExtraData.Store m_extraData = new ZDOExtraData.Store();
@@ -513,9 +513,9 @@ public class ZDOMan
             long owner = pkg.ReadLong();
             Vector3 position = pkg.ReadVector3();
             ZPackage data = pkg.ReadPackage();
-            peer.m_zdos[id] = new ZDOPeer.PeerZDOInfo(dataRevision, ownerRevision, time);
             if (m_deadZDOs.ContainsKey(id))
                 continue;
+            peer.m_zdos[id] = new ZDOPeer.PeerZDOInfo(dataRevision, ownerRevision, time);
             ZDO zdo = GetZDO(id);
             bool isNew = zdo == null;
             if (isNew)

@@ -45,6 +45,7 @@ public class ZNet : MonoBehaviour
     public Vector3 m_referencePosition = Vector3.zero;
     public bool m_publicReferencePosition;
     private ConnectionStatus m_connectionStatus = ConnectionStatus.None;
+    private bool m_isShutDown;
     private float m_periodicTimer;
     private float m_playerListTimer;
     private float m_saveTimer;
@@ -83,7 +84,8 @@ public class ZNet : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDestroy()
     {
-        Shutdown();
+        if (!m_isShutDown)
+            Shutdown();
         if (instance == this)
             instance = null;
     }
@@ -91,6 +93,7 @@ public class ZNet : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Shutdown()
     {
+        m_isShutDown = true;
         foreach (ZNetPeer peer in new List<ZNetPeer>(m_peers))
             Disconnect(peer);
         m_zdoMan?.ShutDown();
@@ -243,7 +246,7 @@ public class ZNet : MonoBehaviour
 
     public SimulationDistance GetSimulationDistance() => m_simulationDistance;
 
-    public void SetSimulationDistance(SimulationDistance sd)
+    private void SetSimulationDistance(SimulationDistance sd)
     {
         m_simulationDistance = sd;
         ZoneSystem zones = ZoneSystem.instance;

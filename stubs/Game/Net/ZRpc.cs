@@ -63,8 +63,6 @@ public class ZRpc : IDisposable
         m_socket = null;
     }
 
-    public ISocket GetSocket() => m_socket;
-
     public bool IsConnected() => m_socket != null && m_socket.IsConnected();
 
     public void Register(string name, Action<ZRpc> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);

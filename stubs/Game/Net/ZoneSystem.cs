@@ -210,7 +210,7 @@ public class ZoneSystem : MonoBehaviour
         return new Vector2s(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
     }
 
-    public static Vector3 GetZonePos(Vector2s id) => new Vector3(id.x * c_ZoneSize, s_groundHeight, id.y * c_ZoneSize);
+    private static Vector3 GetZonePos(Vector2s id) => new Vector3(id.x * c_ZoneSize, s_groundHeight, id.y * c_ZoneSize);
 
     public static SectorIndex SectorToIndex(int x, int y)
     {
