@@ -139,7 +139,7 @@ internal static class FeastRedraw
         void Report(string s) { LoggerOptions.LogDebug($"[FeastEatTest] {s}"); t?.AddString("[FeastEatTest] " + s); }
 
         float start = Time.realtimeSinceStartup;
-        int pass = 0, fail = 0;
+        int pass = 0, fail = 0, skip = 0;
         Report("BEGIN");
         Player p = Player.m_localPlayer;
         Feast best = null;
@@ -157,8 +157,8 @@ internal static class FeastRedraw
         for (int i = 1; i <= bites; i++)
         {
             int before = best.GetStack();
-            // An empty feast ends the run, and the remaining bites are not counted.
-            if (before <= 0) { Report($"{i}/{bites} bite SKIP - the feast is empty"); break; }
+            // An empty feast ends the run: that bite counts as a skip, the remaining ones are not counted.
+            if (before <= 0) { skip++; Report($"{i}/{bites} bite SKIP - the feast is empty"); break; }
             p.ClearFood(); // full food slots would block the bite
             bool started = best.Interact(p, false, false);
             yield return new WaitForSeconds(3f); // let the eat and the stack update arrive
@@ -170,7 +170,7 @@ internal static class FeastRedraw
         }
         // A run passes only if at least one bite passed, so a feast empty from the start reports
         // FAIL.
-        Report($"END {(fail == 0 && pass > 0 ? "PASS" : "FAIL")}: {pass} pass, {fail} fail, 0 skip in {Time.realtimeSinceStartup - start:0} s");
+        Report($"END {(fail == 0 && pass > 0 ? "PASS" : "FAIL")}: {pass} pass, {fail} fail, {skip} skip in {Time.realtimeSinceStartup - start:0} s");
     }
 
     private struct Watch { public uint Rev; public int Drawn; public float Until; }

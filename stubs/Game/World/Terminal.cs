@@ -1,5 +1,5 @@
 // Stand-in for the game's Terminal and Console: only what src/ calls. A command table that typed
-// lines run against, with the built-in commands help and spawn.
+// lines run against, with the built-in commands help, spawn and tame.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -68,6 +68,25 @@ public class Terminal : MonoBehaviour
                 args.Context.AddString(commands[n].Description);
         });
         new ConsoleCommand("spawn", "spawn <prefab> [count] - places objects 2 m in front of you", Spawn, true);
+        new ConsoleCommand("tame", "tame - tames the creatures within 20 m of you", Tame, true);
+    }
+
+    private static void Tame(ConsoleEventArgs args)
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null)
+        {
+            args.Context.AddString("tame needs a local player");
+            return;
+        }
+        int n = 0;
+        foreach (Character c in Character.GetAllCharacters())
+            if (!c.IsPlayer() && !c.IsTamed() && c.m_nview != null && c.m_nview.IsValid() && Vector3.Distance(c.transform.position, player.transform.position) <= 20f)
+            {
+                c.m_nview.GetZDO().Set(ZDOVars.s_tamed, true);
+                n++;
+            }
+        args.Context.AddString("Tamed " + n + " creature(s)");
     }
 
     private static void Spawn(ConsoleEventArgs args)
