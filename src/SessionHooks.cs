@@ -37,6 +37,7 @@ namespace BelriRio
             private static void Postfix()
             {
                 ObberioPerf.Tick();
+                CompanionKeepAlive.Tick();
             }
         }
 
