@@ -10,12 +10,15 @@ namespace Host
     // its config in its own BepInEx/config folder, and the stand-in world is started in a mode.
     public static class Boot
     {
+        // The other mods' plug-ins (stand-ins of the APIs the plug-in reaches by reflection), loaded
+        // before any plug-in starts, as the chainloader loads every plug-in folder.
+        private static readonly System.Type[] s_otherMods = { typeof(Ebm.EbmApi), typeof(VerdantsAscent.FatApi), typeof(FiresFixes.Api.FixesApi) };
+
         public static BelriRio.BelriRio LoadPlugin(string root)
         {
+            foreach (System.Type api in s_otherMods)
+                RuntimeHelpers.RunClassConstructor(api.TypeHandle);
             Paths.ConfigPath = Path.Combine(root, "BepInEx", "config");
-            // The other mods' assemblies are loaded before the plug-in starts, as the chainloader
-            // loads every plug-in folder: here the stand-in of the API FarIdleHandoff looks up.
-            RuntimeHelpers.RunClassConstructor(typeof(FiresFixes.Api.FixesApi).TypeHandle);
             GameObject manager = new GameObject("BepInEx_Manager");
             Object.DontDestroyOnLoad(manager);
             // AddComponent runs the plug-in's Awake, as the engine does.
