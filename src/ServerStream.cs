@@ -143,7 +143,7 @@ namespace BelriRio
             && BelriRio.ConfigServerEventQueue.Value
             && (BelriRio.ConfigServerInstantiationBudgetMs != null
                 ? BelriRio.ConfigServerInstantiationBudgetMs.Value : 0) > 0
-            && !ValheimCommunityPatchCompat.SchedulesObjectCreation;
+            && !CommunityPatchCompat.SchedulesObjectCreation;
 
         internal static bool Pass(ZNetScene scene)
         {

@@ -40,8 +40,9 @@ namespace BelriRio
 
     // Another mod that schedules object creation itself, known by its plugin GUID in the
     // chainloader's table: while it is loaded the server create queue stands down. Nothing in this
-    // program names that GUID, so PluginGuid is a neutral placeholder for it.
-    internal static class ValheimCommunityPatchCompat
+    // program names that GUID, so PluginGuid is a neutral placeholder for it. (ServerStream named
+    // this class after the game; it carries a neutral name here.)
+    internal static class CommunityPatchCompat
     {
         internal const string PluginGuid = "placeholder.object-creation-scheduler";
 
