@@ -61,6 +61,7 @@ namespace BelriRio
             SendZdoPackagePool.InitConfig(Config);
             ServerAuthorityPatches.InitConfig(Config);
             ServerSimCeiling.InitConfig(Config);
+            ServerSweep.InitConfig(Config);
             StaleOwnerGuard.InitConfig(Config);
             TerrainRebuildSpread.InitConfig(Config);
             TerrainRebuildSpread.MigrateDefault(Config);
@@ -72,6 +73,8 @@ namespace BelriRio
 
             PatchClasses();
             FightHandoff.MarkAttached();
+            if (ServerSweep.ShouldAttach())
+                ServerSweep.NoteAttached();
             PatchSafety.Summary();
         }
 
@@ -120,6 +123,8 @@ namespace BelriRio
         {
             if (type == typeof(FightNet))
                 return FightNet.AnyKeyOn;
+            if (type == typeof(ServerSweep))
+                return ServerSweep.ShouldAttach();
             return true;
         }
     }

@@ -1,9 +1,109 @@
 using System;
+using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
 
 namespace BelriRio
 {
+    // "Server Ownership" on a dedicated server: the 2-second ownership pass around each peer is
+    // run here instead of the game's. A possessed object goes to its possessor, one the server
+    // simulates stays with (or goes to) the server, anything else follows the game's rule for that
+    // peer. With "Spread Server Ownership Sweep" the pass is queued and run over the next frames.
+    [HarmonyPatch]
+    internal static class ServerOwnershipPatches
+    {
+        // Written by the server's keep decision below: set while the server keeps the object,
+        // cleared once it no longer does. The vanilla-pass hand-back and the frozen-mob probe read it.
+        private static readonly int s_keeps = "obberio_server_keeps".GetStableHashCode();
+        private static readonly Dictionary<int, bool> s_character = new Dictionary<int, bool>();
+        private static readonly List<ZDO> s_near = new List<ZDO>();
+
+        internal static bool Active =>
+            BelriRio.ConfigEnableServerOwnership != null && BelriRio.ConfigEnableServerOwnership.Value
+            && ZNet.instance != null && ZNet.instance.IsDedicated();
+
+        private static bool Selective =>
+            BelriRio.ConfigEnableServerOwnershipSelective != null && BelriRio.ConfigEnableServerOwnershipSelective.Value;
+
+        // Characters and creatures (anything with a Character), looked up once per prefab.
+        internal static bool IsCharacterPrefab(int prefabHash)
+        {
+            if (s_character.TryGetValue(prefabHash, out bool yes))
+                return yes;
+            GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefabHash) : null;
+            if (prefab == null)
+                return false;
+            yes = prefab.GetComponent<Character>() != null;
+            s_character[prefabHash] = yes;
+            return yes;
+        }
+
+        // The server simulates this object now: a prefab it simulates that it has built (its
+        // instance runs here) or, while server-side simulation runs, any such prefab (the server
+        // pass builds it); with Selective Ownership only those it has built.
+        internal static bool ServerSimulates(ZDO zdo)
+        {
+            if (zdo == null || !ServerOwnershipPatchesV3.IsSimulatedPrefab(zdo.GetPrefab()))
+                return false;
+            if (ServerAuthorityPatches.SimulationActive && !Selective)
+                return true;
+            return ZNetScene.instance != null && ZNetScene.instance.HaveInstance(zdo);
+        }
+
+        // One object of a peer's pass, with the peer, the server and the peer's zone as they were
+        // when the pass was captured.
+        internal static void ProcessOne(ZDOMan man, ZDO zdo, long uid, long serverUid, Vector2s zone)
+        {
+            if (ValcastPossession.Handle(zdo))
+                return;
+            bool keep = ServerSimulates(zdo);
+            if (zdo.GetBool(s_keeps) != keep)
+                zdo.Set(s_keeps, keep);
+            long owner = zdo.GetOwner();
+            if (keep)
+            {
+                if (owner != serverUid)
+                    zdo.SetOwner(serverUid);
+                return;
+            }
+            // The game's rule: an object in the peer's active area whose owner is gone becomes the
+            // peer's; one the peer owns outside that area is let go.
+            if (ZNetScene.InActiveArea(zdo.GetPosition(), zone))
+            {
+                if (owner == 0L || !man.IsPeerConnected(owner))
+                    zdo.SetOwner(uid);
+            }
+            else if (owner == uid)
+            {
+                zdo.SetOwner(0L);
+            }
+        }
+
+        // The pass covers the peer's active area and one zone beyond it, so objects the peer owns
+        // just outside its area are let go. False skips the game's pass (and so the hand-back).
+        [HarmonyPatch(typeof(ZDOMan), nameof(ZDOMan.ReleaseNearbyZDOS))]
+        [HarmonyPrefix]
+        private static bool ReleaseNearbyZDOS_Prefix(ZDOMan __instance, Vector3 refPosition, long uid)
+        {
+            if (!Active)
+                return true;
+            long start = ObberioPerf.Begin();
+            long server = ZDOMan.GetSessionID();
+            Vector2s zone = ZoneSystem.GetZone(refPosition);
+            int area = ZoneSystem.instance != null ? ZoneSystem.instance.m_activeArea : 2;
+            s_near.Clear();
+            __instance.FindSectorObjects(zone, new SimulationDistance(area + 1), s_near);
+            if (ServerSweep.SpreadActive)
+                ServerSweep.Enqueue(s_near, uid, server, zone);
+            else
+                foreach (ZDO zdo in s_near)
+                    ProcessOne(__instance, zdo, uid, server, zone);
+            s_near.Clear();
+            ObberioPerf.End(ObberioPerf.Point.ReleaseNearby, start);
+            return false;
+        }
+    }
+
     // Runs after vanilla's ReleaseNearbyZDOS pass on the dedicated server.
     // Persistent character ZDOs that are still server-owned get handed back to the
     // peer the pass ran for. This only happens when all of the following hold:

@@ -20,6 +20,8 @@ namespace Host
                 if (a == "--host" || a == "--client" || a == "--dedicated")
                     mode = a.Substring(2);
 
+            // A dedicated server runs without graphics from the start, as in batch mode.
+            UnityEngine.StandInEngine.Headless = mode == "dedicated";
             Boot.LoadPlugin(Directory.GetCurrentDirectory());
             World world = Boot.StartWorld(mode);
             System.Console.WriteLine("[Host] " + mode + " world started; type a console command (help lists them), quit to stop.");

@@ -25,7 +25,12 @@ namespace BelriRio.Tests
                 if (s_plugin == null)
                 {
                     string root = Path.Combine(Path.GetTempPath(), "obberio-tests-" + Environment.ProcessId);
-                    Directory.CreateDirectory(root);
+                    // The tests' process is a headless server's, and its config file turns on the
+                    // settings read at start (that attach their class) before the plug-in loads.
+                    string config = Path.Combine(root, "BepInEx", "config");
+                    Directory.CreateDirectory(config);
+                    File.WriteAllText(Path.Combine(config, BelriRio.PluginGuid + ".cfg"), "[14 - Diagnostics]\nServer Sweep Census = true\n");
+                    UnityEngine.StandInEngine.Headless = true;
                     Logger.ConsoleEnabled = false;
                     UnityEngine.Application.LogToConsole = false;
                     Logger.LineLogged += e => { lock (Log) Log.Add(e.Level + ": " + e.Data); };

@@ -17,6 +17,8 @@ public class ZSteamSocket : ISocket
     private readonly int m_id;
     // Round trip reported by GetConnectionQuality, in ms; tests may set it per socket.
     public int m_ping;
+    // While set, queued packages stay queued (a link that has stopped draining); tests may set it.
+    public bool m_stalled;
     private int m_sentThisSecond, m_recvThisSecond;
     private float m_sendRate, m_recvRate;
     private int m_rateSecond = -1;
@@ -92,7 +94,7 @@ public class ZSteamSocket : ISocket
 
     private void Flush()
     {
-        while (m_sendQueue.Count > 0)
+        while (m_sendQueue.Count > 0 && !m_stalled)
         {
             byte[] data = m_sendQueue.Dequeue();
             if (m_partner == null || !m_partner.m_open)
