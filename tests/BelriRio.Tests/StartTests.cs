@@ -11,8 +11,8 @@ namespace BelriRio.Tests
         public void EveryPatchClassAttachesAtStart()
         {
             string summary = StartLog.Single(l => l.Contains("[PatchSafety]"));
-            // FightNet's keys are read at start and are off by default, so it is not attached.
-            int classes = typeof(BelriRio).Assembly.GetTypes().Count(t => t.IsDefined(typeof(HarmonyPatch), false) && t != typeof(FightNet));
+            // The test run turns FightNet's start-time keys on, so every class attaches.
+            int classes = typeof(BelriRio).Assembly.GetTypes().Count(t => t.IsDefined(typeof(HarmonyPatch), false));
             Assert.Contains(classes + " OBBERIO patch class(es) attached", summary);
             Assert.Contains("none failed", summary);
         }

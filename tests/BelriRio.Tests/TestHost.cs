@@ -25,7 +25,13 @@ namespace BelriRio.Tests
                 if (s_plugin == null)
                 {
                     string root = Path.Combine(Path.GetTempPath(), "obberio-tests-" + Environment.ProcessId);
-                    Directory.CreateDirectory(root);
+                    // Settings read at start (FightNet's keys, Log Allocation Sites) are on before the
+                    // plug-in loads, and the diagnostics lines need the Debug log level.
+                    string config = Path.Combine(root, "BepInEx", "config");
+                    Directory.CreateDirectory(config);
+                    File.WriteAllText(Path.Combine(config, BelriRio.PluginGuid + ".cfg"),
+                        "[04 - Networking]\nFight Traffic First = true\n[14 - Diagnostics]\nFight Census Hit Latency = true\n" +
+                        "Fight Census Stagger And Knockback = true\nLog Allocation Sites = true\nOBBERIO Log Level = Debug\n");
                     Logger.ConsoleEnabled = false;
                     UnityEngine.Application.LogToConsole = false;
                     Logger.LineLogged += e => { lock (Log) Log.Add(e.Level + ": " + e.Data); };
