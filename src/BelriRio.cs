@@ -48,6 +48,7 @@ namespace BelriRio
             FightHandoff.InitConfig(Config);
             FightNet.InitConfig(Config);
             HandshakeSafety.InitConfig(Config);
+            LagFairParry.InitConfig(Config);
             MapPinJump.InitConfig(Config);
             ObberioBudget.InitConfig(Config);
             OwnerSafeRevisions.InitConfig(Config);
@@ -58,6 +59,7 @@ namespace BelriRio
             RpcTypedInvoke.InitConfig(Config);
             SelfCost.InitConfig(Config);
             SendZdoPackagePool.InitConfig(Config);
+            ServerAuthorityPatches.InitConfig(Config);
             ServerSimCeiling.InitConfig(Config);
             StaleOwnerGuard.InitConfig(Config);
             TerrainRebuildSpread.InitConfig(Config);

@@ -143,7 +143,7 @@ namespace BelriRio
             && BelriRio.ConfigServerEventQueue.Value
             && (BelriRio.ConfigServerInstantiationBudgetMs != null
                 ? BelriRio.ConfigServerInstantiationBudgetMs.Value : 0) > 0
-            && !ValheimCommunityPatchCompat.SchedulesObjectCreation;
+            && !CommunityPatchCompat.SchedulesObjectCreation;
 
         internal static bool Pass(ZNetScene scene)
         {
@@ -169,6 +169,23 @@ namespace BelriRio
                     "[SSS] the server create queue threw and is off for this session; the full server pass takes over. " + ex);
                 return false;
             }
+        }
+
+        // The session ends: the queue, its parked objects, its area and the removal cycle go, so
+        // the next session seeds afresh; a queue that broke gets the next session. Keeps stay.
+        internal static void OnShutdown()
+        {
+            ClearAll();
+            s_lastSources.Clear();
+            s_snapshot.Clear();
+            s_cycle.Clear();
+            s_cycleAt = 0;
+            s_seeded = false;
+            s_active = false;
+            s_broken = false;
+            s_foreign = -1;
+            s_removeDirty = true;
+            s_simAreaDirty = true;
         }
 
         private static void PassInner(ZNetScene scene)

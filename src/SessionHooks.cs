@@ -17,6 +17,27 @@ namespace BelriRio
                 TerrainRebuildSpread.Clear();
                 OwnerSafeRevisions.Clear();
                 PendingServerKeys.Clear();
+                ServerStream.OnShutdown();
+            }
+        }
+
+        // A world's scene wakes with its prefabs.
+        [HarmonyPatch(typeof(ZNetScene), "Awake")]
+        internal static class SceneAwake
+        {
+            private static void Postfix(ZNetScene __instance)
+            {
+                ServerOwnershipPatchesV3.Build(__instance);
+            }
+        }
+
+        // A world starts: every plug-in is loaded by then, and ZNet tells a dedicated server apart.
+        [HarmonyPatch(typeof(ZNet), "Start")]
+        internal static class NetStart
+        {
+            private static void Postfix()
+            {
+                DistantPrefabs.ForwardAll();
             }
         }
 
@@ -27,6 +48,7 @@ namespace BelriRio
             private static void Postfix()
             {
                 ObberioPerf.Tick();
+                CompanionKeepAlive.Tick();
             }
         }
 

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
@@ -9,8 +10,14 @@ namespace Host
     // its config in its own BepInEx/config folder, and the stand-in world is started in a mode.
     public static class Boot
     {
+        // The other mods' plug-ins (stand-ins of the APIs the plug-in reaches by reflection), loaded
+        // before any plug-in starts, as the chainloader loads every plug-in folder.
+        private static readonly System.Type[] s_otherMods = { typeof(Ebm.EbmApi), typeof(VerdantsAscent.FatApi), typeof(FiresFixes.Api.FixesApi) };
+
         public static BelriRio.BelriRio LoadPlugin(string root)
         {
+            foreach (System.Type api in s_otherMods)
+                RuntimeHelpers.RunClassConstructor(api.TypeHandle);
             Paths.ConfigPath = Path.Combine(root, "BepInEx", "config");
             GameObject manager = new GameObject("BepInEx_Manager");
             Object.DontDestroyOnLoad(manager);
