@@ -61,6 +61,7 @@ namespace BelriRio.Tests
         public void VerifyLogsGrantedParryAndCensusLine()
         {
             LagFairParry.ConfigEnabled.Value = LagFairParry.ConfigVerify.Value = true;
+            LoggerOptions.Level level = LoggerOptions.ConfigLogLevel.Value;
             LoggerOptions.ConfigLogLevel.Value = LoggerOptions.Level.Debug;
             try
             {
@@ -74,7 +75,7 @@ namespace BelriRio.Tests
             finally
             {
                 LagFairParry.ConfigEnabled.Value = LagFairParry.ConfigVerify.Value = false;
-                LoggerOptions.ConfigLogLevel.Value = LoggerOptions.Level.Info;
+                LoggerOptions.ConfigLogLevel.Value = level;
             }
         }
 

@@ -223,6 +223,23 @@ namespace BelriRio.Tests
         }
 
         [Fact]
+        public void NetSplitAndRpcCensusLinesComeEveryFiveSeconds()
+        {
+            World h = World.StartHost();
+            World c = World.StartClient(h);
+            h.Activate();
+            ZRoutedRpc.instance.Register("Test_Ping", _ => { });
+            for (int i = 0; i < 60; i++)
+            {
+                c.Activate();
+                ZRoutedRpc.instance.InvokeRoutedRPC(h.Net.GetUID(), "Test_Ping");
+                World.Frame(0.2f);
+            }
+            Assert.NotEmpty(LogLines("[NetSplit] last 5 s: ZNet.Update"));
+            Assert.Contains(LogLines("[RpcCensus] last 5 s: "), l => !l.Contains(": 0 routed"));
+        }
+
+        [Fact]
         public void FastLeaveCleanupSwitchedOnLiveCleansUpAfterALeavingPlayer()
         {
             World s = World.StartDedicated();
