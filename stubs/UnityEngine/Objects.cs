@@ -355,7 +355,7 @@ namespace UnityEngine
                 foreach (object o in (IList)v) list.Add(Remap(o, map));
                 return list;
             }
-            if (t.IsSerializable && t.GetConstructor(Type.EmptyTypes) != null && t.Namespace == null)
+            if ((t.Attributes & TypeAttributes.Serializable) != 0 && t.GetConstructor(Type.EmptyTypes) != null && t.Namespace == null)
             {
                 object copy = Activator.CreateInstance(t);
                 map[v] = copy;
