@@ -48,8 +48,10 @@ namespace BelriRio
             FightHandoff.InitConfig(Config);
             FightNet.InitConfig(Config);
             HandshakeSafety.InitConfig(Config);
+            IdleCreatureDeadband.InitConfig(Config);
             LagFairParry.InitConfig(Config);
             MapPinJump.InitConfig(Config);
+            NetLegCensus.InitConfig(Config);
             ObberioBudget.InitConfig(Config);
             OwnerSafeRevisions.InitConfig(Config);
             PatchTimer.InitConfig(Config);
@@ -64,6 +66,8 @@ namespace BelriRio
             StaleOwnerGuard.InitConfig(Config);
             TerrainRebuildSpread.InitConfig(Config);
             TerrainRebuildSpread.MigrateDefault(Config);
+            TransformWriteRate.InitConfig(Config);
+            ZSyncHookGate.Init(TransformWriteRate.ConfigEnabled, TransformWriteRate.ConfigPrefabs, TransformWriteRate.ConfigWritesPerSecond, RemoteMotion.ConfigSendStamps);
 
             KinematicSweepOwner.Apply(Harmony);
             KinematicSweepOwner.Enabled.SettingChanged += (s, e) => KinematicSweepOwner.ApplyLive(KinematicSweepOwner.Enabled.Value);

@@ -48,6 +48,8 @@ namespace BelriRio
                 Cfg.Adv("With Server-Side Simulation: entries of the server's instance table whose object was already destroyed are dropped instead of failing each removal."));
         }
 
+        private static bool s_simWasActive;
+
         internal static bool SimulationActive =>
             BelriRio.ConfigEnableServerAuthority != null && BelriRio.ConfigEnableServerAuthority.Value
             && ZNet.instance != null && ZNet.instance.IsDedicated();
@@ -131,6 +133,13 @@ namespace BelriRio
         [HarmonyPrefix]
         private static bool CreateDestroyObjects(ZNetScene __instance)
         {
+            // The OwnerSync gate's "SSS rescue" role follows the simulation; only a dedicated
+            // server simulates, so only its pass tells the gate of a change.
+            if (ZNet.instance != null && ZNet.instance.IsDedicated() && SimulationActive != s_simWasActive)
+            {
+                s_simWasActive = !s_simWasActive;
+                ZSyncHookGate.Refresh("Server-Side Simulation " + (s_simWasActive ? "on" : "off"));
+            }
             if (!SimulationActive || !ZoneLoadPatches.ServerHelpersReady())
                 return true;
             if (ServerStream.Enabled && ServerStream.Pass(__instance))

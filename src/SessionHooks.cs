@@ -18,6 +18,7 @@ namespace BelriRio
                 OwnerSafeRevisions.Clear();
                 PendingServerKeys.Clear();
                 ServerStream.OnShutdown();
+                IdleCreatureDeadband.OnShutdown();
             }
         }
 
