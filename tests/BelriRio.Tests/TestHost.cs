@@ -25,13 +25,22 @@ namespace BelriRio.Tests
                 if (s_plugin == null)
                 {
                     string root = Path.Combine(Path.GetTempPath(), "obberio-tests-" + Environment.ProcessId);
-                    // Settings read at start (FightNet's keys, Log Allocation Sites) are on before the
-                    // plug-in loads, and the diagnostics lines need the Debug log level.
+                    // Settings read at start are on before the plug-in loads (FightNet's keys, Log
+                    // Allocation Sites, the Net Leg Census keys), and the diagnostics lines need the
+                    // Debug log level.
                     string config = Path.Combine(root, "BepInEx", "config");
                     Directory.CreateDirectory(config);
-                    File.WriteAllText(Path.Combine(config, BelriRio.PluginGuid + ".cfg"),
-                        "[04 - Networking]\nFight Traffic First = true\n[14 - Diagnostics]\nFight Census Hit Latency = true\n" +
-                        "Fight Census Stagger And Knockback = true\nLog Allocation Sites = true\nOBBERIO Log Level = Debug\n");
+                    File.WriteAllText(Path.Combine(config, BelriRio.PluginGuid + ".cfg"), string.Join("\n",
+                        "[04 - Networking]",
+                        "Fight Traffic First = true",
+                        "[14 - Diagnostics]",
+                        "Fight Census Hit Latency = true",
+                        "Fight Census Stagger And Knockback = true",
+                        "Log Allocation Sites = true",
+                        "Net Traffic Census = true",
+                        "Remote Motion Census = true",
+                        "OBBERIO Log Level = Debug",
+                        ""));
                     Logger.ConsoleEnabled = false;
                     UnityEngine.Application.LogToConsole = false;
                     Logger.LineLogged += e => { lock (Log) Log.Add(e.Level + ": " + e.Data); };
