@@ -19,6 +19,7 @@ namespace BelriRio
                 PendingServerKeys.Clear();
                 ServerStream.OnShutdown();
                 ServerSweep.OnShutdown();
+                IdleCreatureDeadband.OnShutdown();
             }
         }
 

@@ -25,11 +25,24 @@ namespace BelriRio.Tests
                 if (s_plugin == null)
                 {
                     string root = Path.Combine(Path.GetTempPath(), "obberio-tests-" + Environment.ProcessId);
-                    // The tests' process is a headless server's, and its config file turns on the
-                    // settings read at start (that attach their class) before the plug-in loads.
+                    // Settings read at start are on before the plug-in loads (FightNet's keys, Log
+                    // Allocation Sites, the Net Leg Census keys, the Server Sweep Census that attaches
+                    // ServerSweep), and the diagnostics lines need the Debug log level. The tests'
+                    // process is a headless server's, so ServerSweep may attach.
                     string config = Path.Combine(root, "BepInEx", "config");
                     Directory.CreateDirectory(config);
-                    File.WriteAllText(Path.Combine(config, BelriRio.PluginGuid + ".cfg"), "[14 - Diagnostics]\nServer Sweep Census = true\n");
+                    File.WriteAllText(Path.Combine(config, BelriRio.PluginGuid + ".cfg"), string.Join("\n",
+                        "[04 - Networking]",
+                        "Fight Traffic First = true",
+                        "[14 - Diagnostics]",
+                        "Fight Census Hit Latency = true",
+                        "Fight Census Stagger And Knockback = true",
+                        "Log Allocation Sites = true",
+                        "Net Traffic Census = true",
+                        "Remote Motion Census = true",
+                        "Server Sweep Census = true",
+                        "OBBERIO Log Level = Debug",
+                        ""));
                     UnityEngine.StandInEngine.Headless = true;
                     Logger.ConsoleEnabled = false;
                     UnityEngine.Application.LogToConsole = false;
