@@ -51,13 +51,16 @@ namespace BelriRio
             LagFairParry.InitConfig(Config);
             MapPinJump.InitConfig(Config);
             ObberioBudget.InitConfig(Config);
+            ObberioVersionGate.InitConfig(Config);
             OwnerSafeRevisions.InitConfig(Config);
             PatchTimer.InitConfig(Config);
             PeerStalls.InitConfig(Config);
             PickupClaimGuard.InitConfig(Config);
+            PortalAhead.InitConfig(Config);
             RpcArgumentList.InitConfig(Config);
             RpcTypedInvoke.InitConfig(Config);
             SelfCost.InitConfig(Config);
+            SendLater.InitConfig(Config);
             SendZdoPackagePool.InitConfig(Config);
             ServerAuthorityPatches.InitConfig(Config);
             ServerSimCeiling.InitConfig(Config);
@@ -69,6 +72,7 @@ namespace BelriRio
             KinematicSweepOwner.Enabled.SettingChanged += (s, e) => KinematicSweepOwner.ApplyLive(KinematicSweepOwner.Enabled.Value);
             SelfCost.ConfigEnabled.SettingChanged += (s, e) => SelfCost.ApplyLive(SelfCost.ConfigEnabled.Value);
             DisconnectSweep.ConfigEnabled.SettingChanged += (s, e) => DisconnectSweep.ApplyLive(DisconnectSweep.ConfigEnabled.Value);
+            SendLater.ConfigEnabled.SettingChanged += (s, e) => { if (!SendLater.ConfigEnabled.Value) SendLater.ClearLive(); };
 
             PatchClasses();
             FightHandoff.MarkAttached();
@@ -120,6 +124,8 @@ namespace BelriRio
         {
             if (type == typeof(FightNet))
                 return FightNet.AnyKeyOn;
+            if (type == typeof(SendLater))
+                return SendLater.KeyOnAtStart;
             return true;
         }
     }

@@ -1,6 +1,6 @@
 namespace BelriRio
 {
-    // This program compresses nothing: the counters stay 0 and there is nothing to switch on (issue 8).
+    // This program compresses nothing: the counters stay 0 and there is no per-peer state to switch on.
     internal static class CompressionGroup
     {
         internal const long SessionEncodeTicks = 0, SessionDecodeTicks = 0;

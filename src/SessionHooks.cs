@@ -18,6 +18,8 @@ namespace BelriRio
                 OwnerSafeRevisions.Clear();
                 PendingServerKeys.Clear();
                 ServerStream.OnShutdown();
+                ObberioVersionGate.OnShutdown();
+                PortalAhead.OnShutdown();
             }
         }
 
@@ -38,6 +40,29 @@ namespace BelriRio
             private static void Postfix()
             {
                 DistantPrefabs.ForwardAll();
+                // ZRoutedRpc exists from ZNet's Awake on.
+                ObberioVersionGate.OnZNetStart();
+            }
+        }
+
+        // A connection opens, before either side has sent anything.
+        [HarmonyPatch(typeof(ZNet), "OnNewConnection")]
+        internal static class NetNewConnection
+        {
+            private static void Postfix(ZNet __instance, ZNetPeer peer)
+            {
+                ConnectionEcho.OnNewConnection(__instance, peer);
+            }
+        }
+
+        // A peer is disconnected.
+        [HarmonyPatch(typeof(ZNet), "Disconnect")]
+        internal static class NetDisconnect
+        {
+            private static void Postfix(ZNetPeer peer)
+            {
+                ObberioVersionGate.OnDisconnect(peer);
+                ConnectionEcho.OnDisconnect(peer);
             }
         }
 
@@ -45,10 +70,12 @@ namespace BelriRio
         [HarmonyPatch(typeof(ZNet), "Update")]
         internal static class NetUpdate
         {
-            private static void Postfix()
+            private static void Postfix(ZNet __instance)
             {
                 ObberioPerf.Tick();
                 CompanionKeepAlive.Tick();
+                ObberioVersionGate.Tick(__instance);
+                ConnectionEcho.Tick(__instance);
             }
         }
 

@@ -25,7 +25,11 @@ namespace BelriRio.Tests
                 if (s_plugin == null)
                 {
                     string root = Path.Combine(Path.GetTempPath(), "obberio-tests-" + Environment.ProcessId);
-                    Directory.CreateDirectory(root);
+                    // Settings read at start are on before the plug-in loads.
+                    string config = Path.Combine(root, "BepInEx", "config");
+                    Directory.CreateDirectory(config);
+                    File.WriteAllText(Path.Combine(config, BelriRio.PluginGuid + ".cfg"),
+                        "[04 - Networking]\nSend Far Idle Changes Later = true\n");
                     Logger.ConsoleEnabled = false;
                     UnityEngine.Application.LogToConsole = false;
                     Logger.LineLogged += e => { lock (Log) Log.Add(e.Level + ": " + e.Data); };
