@@ -53,13 +53,16 @@ namespace BelriRio
             MapPinJump.InitConfig(Config);
             NetLegCensus.InitConfig(Config);
             ObberioBudget.InitConfig(Config);
+            ObberioVersionGate.InitConfig(Config);
             OwnerSafeRevisions.InitConfig(Config);
             PatchTimer.InitConfig(Config);
             PeerStalls.InitConfig(Config);
             PickupClaimGuard.InitConfig(Config);
+            PortalAhead.InitConfig(Config);
             RpcArgumentList.InitConfig(Config);
             RpcTypedInvoke.InitConfig(Config);
             SelfCost.InitConfig(Config);
+            SendLater.InitConfig(Config);
             SendZdoPackagePool.InitConfig(Config);
             ServerAuthorityPatches.InitConfig(Config);
             ServerSimCeiling.InitConfig(Config);
@@ -74,6 +77,7 @@ namespace BelriRio
             KinematicSweepOwner.Enabled.SettingChanged += (s, e) => KinematicSweepOwner.ApplyLive(KinematicSweepOwner.Enabled.Value);
             SelfCost.ConfigEnabled.SettingChanged += (s, e) => SelfCost.ApplyLive(SelfCost.ConfigEnabled.Value);
             DisconnectSweep.ConfigEnabled.SettingChanged += (s, e) => DisconnectSweep.ApplyLive(DisconnectSweep.ConfigEnabled.Value);
+            SendLater.ConfigEnabled.SettingChanged += (s, e) => { if (!SendLater.ConfigEnabled.Value) SendLater.ClearLive(); };
 
             PatchClasses();
             FightHandoff.MarkAttached();
@@ -129,6 +133,8 @@ namespace BelriRio
                 return FightNet.AnyKeyOn;
             if (type == typeof(ServerSweep))
                 return ServerSweep.ShouldAttach();
+            if (type == typeof(SendLater))
+                return SendLater.KeyOnAtStart;
             return true;
         }
     }

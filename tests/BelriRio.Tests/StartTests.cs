@@ -11,7 +11,7 @@ namespace BelriRio.Tests
         public void EveryPatchClassAttachesAtStart()
         {
             string summary = StartLog.Single(l => l.Contains("[PatchSafety]"));
-            // The test run turns FightNet's start-time keys on, so every class attaches.
+            // The test run turns FightNet's and SendLater's start-time keys on, so every class attaches.
             int classes = typeof(BelriRio).Assembly.GetTypes().Count(t => t.IsDefined(typeof(HarmonyPatch), false));
             Assert.Contains(classes + " OBBERIO patch class(es) attached", summary);
             Assert.Contains("none failed", summary);

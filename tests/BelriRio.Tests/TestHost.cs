@@ -26,14 +26,15 @@ namespace BelriRio.Tests
                 {
                     string root = Path.Combine(Path.GetTempPath(), "obberio-tests-" + Environment.ProcessId);
                     // Settings read at start are on before the plug-in loads (FightNet's keys, Log
-                    // Allocation Sites, the Net Leg Census keys, the Server Sweep Census that attaches
-                    // ServerSweep), and the diagnostics lines need the Debug log level. The tests'
-                    // process is a headless server's, so ServerSweep may attach.
+                    // Allocation Sites, the Net Leg Census keys, Send Far Idle Changes Later, the Server
+                    // Sweep Census that attaches ServerSweep), and the diagnostics lines need the Debug
+                    // log level. The tests' process is a headless server's, so ServerSweep may attach.
                     string config = Path.Combine(root, "BepInEx", "config");
                     Directory.CreateDirectory(config);
                     File.WriteAllText(Path.Combine(config, BelriRio.PluginGuid + ".cfg"), string.Join("\n",
                         "[04 - Networking]",
                         "Fight Traffic First = true",
+                        "Send Far Idle Changes Later = true",
                         "[14 - Diagnostics]",
                         "Fight Census Hit Latency = true",
                         "Fight Census Stagger And Knockback = true",
