@@ -42,11 +42,13 @@ namespace BelriRio
             BindConfig(Config);
             LoggerOptions.InitConfig(Config);
             AllocationSiteCensus.InitConfig(Config);
+            CreatureOwnership.InitConfig(Config);
             KinematicSweepOwner.InitConfig(Config);
             DisconnectSweep.InitConfig(Config);
             FeastRedraw.InitConfig(Config);
             FightHandoff.InitConfig(Config);
             FightNet.InitConfig(Config);
+            GhostOwner169.InitConfig(Config);
             HandshakeSafety.InitConfig(Config);
             IdleCreatureDeadband.InitConfig(Config);
             LagFairParry.InitConfig(Config);
@@ -55,10 +57,12 @@ namespace BelriRio
             ObberioBudget.InitConfig(Config);
             ObberioVersionGate.InitConfig(Config);
             OwnerSafeRevisions.InitConfig(Config);
+            OwnershipSteady.InitConfig(Config);
             PatchTimer.InitConfig(Config);
             PeerStalls.InitConfig(Config);
             PickupClaimGuard.InitConfig(Config);
             PortalAhead.InitConfig(Config);
+            ResourceOwnership.InitConfig(Config);
             RpcArgumentList.InitConfig(Config);
             RpcTypedInvoke.InitConfig(Config);
             SelfCost.InitConfig(Config);
@@ -72,6 +76,8 @@ namespace BelriRio
             TerrainRebuildSpread.MigrateDefault(Config);
             TransformWriteRate.InitConfig(Config);
             ZSyncHookGate.Init(TransformWriteRate.ConfigEnabled, TransformWriteRate.ConfigPrefabs, TransformWriteRate.ConfigWritesPerSecond, RemoteMotion.ConfigSendStamps);
+            // The entries as bound, before another plug-in can swap them.
+            TmlGuard.Capture();
 
             KinematicSweepOwner.Apply(Harmony);
             KinematicSweepOwner.Enabled.SettingChanged += (s, e) => KinematicSweepOwner.ApplyLive(KinematicSweepOwner.Enabled.Value);
@@ -84,6 +90,7 @@ namespace BelriRio
             if (ServerSweep.ShouldAttach())
                 ServerSweep.NoteAttached();
             PatchSafety.Summary();
+            StartCoroutine(TmlGuard.Run(this));
         }
 
         private static void BindConfig(ConfigFile config)

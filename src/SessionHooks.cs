@@ -22,6 +22,10 @@ namespace BelriRio
                 IdleCreatureDeadband.OnShutdown();
                 ObberioVersionGate.OnShutdown();
                 PortalAhead.OnShutdown();
+                CreatureOwnership.OnShutdown();
+                OwnershipSteady.OnShutdown();
+                GhostOwner169.OnShutdown();
+                ResourceOwnership.OnShutdown();
             }
         }
 
@@ -78,6 +82,13 @@ namespace BelriRio
                 CompanionKeepAlive.Tick();
                 ObberioVersionGate.Tick(__instance);
                 ConnectionEcho.Tick(__instance);
+                if (__instance.IsServer())
+                {
+                    CreatureOwnership.Tick();
+                    OwnershipSteady.Tick();
+                    GhostOwner169.HelmFallbackTick();
+                    ResourceOwnership.Tick(ZDOMan.instance);
+                }
             }
         }
 
@@ -87,6 +98,40 @@ namespace BelriRio
             private static void Postfix(ZDO __instance)
             {
                 FightNet.OnDeserialize(__instance);
+                CreatureOwnership.OnDeserialize(__instance);
+            }
+        }
+
+        // A routed call arrives at the server from a peer, before the server handles it or routes
+        // it on (after the sender guard has put the real sender in). The call is read from a copy
+        // of its header; the package is left where the handler reads from. Returning false would
+        // swallow the call.
+        [HarmonyPatch(typeof(ZRoutedRpc), "RPC_RoutedRPC")]
+        internal static class RoutedRpcArrives
+        {
+            [HarmonyPriority(Priority.Low)]
+            private static bool Prefix(ZPackage pkg, bool __runOriginal)
+            {
+                if (!__runOriginal || pkg == null || ZNet.instance == null || !ZNet.instance.IsServer())
+                    return true;
+                ZRoutedRpc.RoutedRPCData data = new ZRoutedRpc.RoutedRPCData();
+                int pos = pkg.GetPos();
+                try
+                {
+                    pkg.SetPos(0);
+                    data.Deserialize(pkg);
+                }
+                catch
+                {
+                    return true;
+                }
+                finally
+                {
+                    pkg.SetPos(pos);
+                }
+                GhostOwner169.ObserveRoutedRpc(data);
+                ResourceOwnership.Observe(data);
+                return true;
             }
         }
 

@@ -38,7 +38,7 @@ namespace BelriRio.Tests
 
         // A player whose game runs elsewhere: the server hears only its identity. Unlike a client
         // world, it runs no ZDOMan of its own in this process to drain the server's static queue.
-        private static long BarePeer(World server, long uid)
+        internal static long BarePeer(World server, long uid)
         {
             ZSteamSocket.CreatePair(out ZSteamSocket mine, out ZSteamSocket theirs);
             server.Accept(theirs);

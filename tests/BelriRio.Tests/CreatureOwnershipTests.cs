@@ -1,0 +1,217 @@
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using UnityEngine;
+using Xunit;
+
+namespace BelriRio.Tests
+{
+    public class CreatureOwnershipTests : PluginTest
+    {
+        private static readonly (ConfigEntryBase, object) Balance = (CreatureOwnership.ConfigEnabled, true);
+        private static readonly (ConfigEntryBase, object) Debug = (LoggerOptions.ConfigLogLevel, LoggerOptions.Level.Debug);
+
+        // Runs the body with the given settings, then puts them back.
+        private static void With(Action body, params (ConfigEntryBase Entry, object Value)[] set)
+        {
+            object[] was = set.Select(s => s.Entry.BoxedValue).ToArray();
+            for (int i = 0; i < set.Length; i++) set[i].Entry.BoxedValue = set[i].Value;
+            try { body(); }
+            finally { for (int i = 0; i < set.Length; i++) set[i].Entry.BoxedValue = was[i]; }
+        }
+
+        // A dedicated server and two clients at the given places, whose links report the given pings.
+        private static (World server, World a, World b) Two(int pingA, int pingB, Vector3 atA, Vector3 atB)
+        {
+            World server = World.StartDedicated();
+            World a = World.StartClient(server, "a"), b = World.StartClient(server, "b");
+            a.LocalPlayer.transform.position = atA;
+            b.LocalPlayer.transform.position = atB;
+            World.Run(1f);
+            Ping(server, a, pingA);
+            Ping(server, b, pingB);
+            return (server, a, b);
+        }
+
+        private static long Uid(World w)
+        {
+            w.Activate();
+            return ZDOMan.GetSessionID();
+        }
+
+        private static void Ping(World server, World client, int ms)
+        {
+            long uid = Uid(client);
+            server.Activate();
+            ((ZSteamSocket)ZNet.instance.GetPeer(uid).m_socket).m_ping = ms;
+        }
+
+        private static ZDO Spawn(World server, string prefab, float x, float z, long owner)
+        {
+            server.Activate();
+            ZDO zdo = ZDOMan.instance.CreateNewZDO(new Vector3(x, 0f, z), prefab.GetStableHashCode());
+            zdo.Persistent = true;
+            zdo.SetOwner(owner);
+            return zdo;
+        }
+
+        // The client's own character carries this player id.
+        private static void PlayerId(World client, long id)
+        {
+            client.Activate();
+            client.LocalPlayer.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_playerID, id);
+        }
+
+        [Fact]
+        public void IdleCreatureMovesToTheLowerPingPeer()
+        {
+            With(() =>
+            {
+                var (server, a, b) = Two(200, 20, Vector3.zero, Vector3.zero);
+                ZDO beast = Spawn(server, "Beast", 10f, 10f, Uid(a));
+                World.Run(3f);
+                Assert.Equal(Uid(b), beast.GetOwner());
+            }, Balance);
+        }
+
+        [Fact]
+        public void HysteresisWaitsTheConfirmWindowAndDoublesTheHoldOnARepeatMove()
+        {
+            With(() =>
+            {
+                var (server, a, b) = Two(200, 20, Vector3.zero, Vector3.zero);
+                long ua = Uid(a), ub = Uid(b);
+                ZDO beast = Spawn(server, "Beast", 10f, 10f, ua);
+                World.Run(3f);
+                Assert.Equal(ua, beast.GetOwner());
+                World.Run(3f);
+                Assert.Equal(ub, beast.GetOwner());
+                // Back to A after the 30 s hold and the confirm window.
+                Ping(server, a, 20);
+                Ping(server, b, 200);
+                World.Run(40f, 0.1f);
+                Assert.Equal(ua, beast.GetOwner());
+                // A repeat move within 2 min doubles the hold to 60 s.
+                Ping(server, a, 200);
+                Ping(server, b, 20);
+                World.Run(40f, 0.1f);
+                Assert.Equal(ua, beast.GetOwner());
+                World.Run(30f, 0.1f);
+                Assert.Equal(ub, beast.GetOwner());
+            }, Balance, (OwnershipSteady.ConfigHysteresis, true), (OwnershipSteady.ConfigConfirmSeconds, 4f));
+        }
+
+        [Fact]
+        public void IdleGateSkipsThePassWhenNoTwoPeersShareAnArea()
+        {
+            With(() =>
+            {
+                // Zones 0 and 4: both active areas cover zone 2, but the players are 4 zones apart.
+                var (server, a, b) = Two(200, 20, Vector3.zero, new Vector3(256f, 0f, 0f));
+                ZDO beast = Spawn(server, "Beast", 128f, 0f, Uid(a));
+                World.Run(21f, 0.1f);
+                Assert.Equal(Uid(a), beast.GetOwner());
+                Assert.Matches(@"passes skipped \(no shared area\) ([1-9]\d*) of \1;", LogLines("[OwnershipSteady] last 10 s").Last());
+            }, Balance, Debug, (OwnershipSteady.ConfigIdleGate, true));
+        }
+
+        [Fact]
+        public void CreatureGoesToThePlayerTouchingIt()
+        {
+            With(() =>
+            {
+                // The owner is a bare peer far from it; the client, which runs OBBERIO, stands next to it.
+                World server = World.StartDedicated();
+                long owner = ServerOwnershipTests.BarePeer(server, 4444L);
+                World b = World.StartClient(server, "b");
+                b.LocalPlayer.transform.position = new Vector3(30f, 0f, 0f);
+                World.Run(4f);
+                ZDO beast = Spawn(server, "Beast", 31f, 0f, owner);
+                World.Run(1.5f);
+                Assert.Equal(Uid(b), beast.GetOwner());
+            }, Balance, (GhostOwner169.ConfigTouchOwner, true));
+        }
+
+        [Fact]
+        public void StallingOwnerLosesItsCreatureAtOnce()
+        {
+            With(() =>
+            {
+                var (server, a, b) = Two(20, 100, Vector3.zero, Vector3.zero);
+                ZDO beast = Spawn(server, "Beast", 10f, 10f, Uid(a));
+                a.Activate();
+                ZSteamSocket link = (ZSteamSocket)ZNet.instance.GetServerPeer().m_socket;
+                // A steady stream of updates for the join grace, then seven half-second pauses.
+                for (int i = 0; i < 1240 + 140; i++)
+                {
+                    link.m_stalled = i >= 1240 && (i - 1240) % 20 < 10;
+                    a.LocalPlayer.transform.position = new Vector3(i % 2, 0f, 0f);
+                    World.Frame(0.05f);
+                    if (i == 1239) Assert.Equal(Uid(a), beast.GetOwner());
+                }
+                Assert.Single(LogLines("flagged as struggling"));
+                World.Run(1.5f);
+                server.Activate();
+                foreach (var p in ZNet.instance.GetPeers()) System.Console.Error.WriteLine("DBG " + p.m_uid + " matched " + ObberioVersionGate.IsMatched(p) + " char " + p.m_characterID + " " + ZDOMan.instance.GetZDO(p.m_characterID)?.GetPosition() + " beast " + beast.GetOwner());
+                lock (Log) foreach (var l in Log) if (l.Contains("Creature")) System.Console.Error.WriteLine("DBG " + l);
+                Assert.Equal(Uid(b), beast.GetOwner());
+            }, Balance, (PeerStalls.ConfigEnabled, true));
+        }
+
+        [Fact]
+        public void HelmFallbackHandsTheShipToTheRequesterAboard()
+        {
+            World server = World.StartDedicated();
+            long owner = ServerOwnershipTests.BarePeer(server, 4343L);
+            World b = World.StartClient(server, "b");
+            World.Run(1f);
+            PlayerId(b, 701L);
+            ZDO boat = Spawn(server, "Boat", 5f, 5f, owner);
+            World.Run(1f);
+            b.Activate();
+            ZRoutedRpc.instance.InvokeRoutedRPC(owner, boat.m_uid, "RequestControl");
+            server.Activate();
+            boat.Set(ZDOVars.s_user, 701L);
+            World.Run(1f);
+            Assert.Equal(Uid(b), boat.GetOwner());
+        }
+
+        [Fact]
+        public void ResourceGoesToThePlayerHittingIt()
+        {
+            With(() =>
+            {
+                var (server, a, b) = Two(0, 0, Vector3.zero, Vector3.zero);
+                ZDO tree = Spawn(server, "Tree", 5f, 5f, Uid(a));
+                World.Run(1f);
+                b.Activate();
+                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, tree.m_uid, "RPC_Damage");
+                World.Run(1f);
+                Assert.Equal(Uid(b), tree.GetOwner());
+            }, (ResourceOwnership.ConfigEnabled, true));
+        }
+
+        [Fact]
+        public void TooManyLagsWarningListsTheEntriesItReplaced()
+        {
+            ConfigEntry<bool> ours = CreatureOwnership.ConfigEnabled;
+            Chainloader.PluginInfos[TmlGuard.TmlGuid] = new PluginInfo();
+            CreatureOwnership.ConfigEnabled = new ConfigFile(Path.Combine(Path.GetTempPath(), "tml-" + Environment.ProcessId + ".cfg"), false).Bind("TML", "Creatures", true);
+            try
+            {
+                TmlGuard.Warned = false;
+                Plugin.StartCoroutine(TmlGuard.Run(Plugin));
+                World.Run(0.1f);
+                Assert.Contains("Overridden now: Creature ownership (your setting False, active True)", LogLines("TooManyLags OBBERIO Addon").Single());
+            }
+            finally
+            {
+                CreatureOwnership.ConfigEnabled = ours;
+                Chainloader.PluginInfos.Remove(TmlGuard.TmlGuid);
+            }
+        }
+    }
+}
