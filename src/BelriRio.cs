@@ -54,6 +54,7 @@ namespace BelriRio
             LagFairParry.InitConfig(Config);
             MapPinJump.InitConfig(Config);
             NetLegCensus.InitConfig(Config);
+            Api.ObberioApi.InitConfig(Config);
             ObberioBudget.InitConfig(Config);
             ObberioVersionGate.InitConfig(Config);
             OwnerSafeRevisions.InitConfig(Config);

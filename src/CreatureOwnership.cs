@@ -81,10 +81,10 @@ namespace BelriRio
             return null;
         }
 
-        // The one place an API hand-off's result goes out. Issue 11 (ObberioApi in the build) makes
-        // this call ObberioApi.NotifyResult(id, accepted, reason).
+        // The one place an API hand-off's result goes out.
         private static void Report(ZDOID id, bool accepted, string reason)
         {
+            Api.ObberioApi.NotifyResult(id, accepted, reason);
         }
 
         // Data for an object arrived at the server: a hand-off lands once it carries the new owner.

@@ -102,17 +102,17 @@ namespace BelriRio
             }
         }
 
-        // A routed call arrives at the server from a peer, before the server handles it or routes
-        // it on (after the sender guard has put the real sender in). The call is read from a copy
-        // of its header; the package is left where the handler reads from. Returning false would
-        // swallow the call.
+        // A routed call arrives from a peer, before it is handled or routed on (on the server after
+        // the sender guard has put the real sender in). The call is read from a copy of its header;
+        // the package is left where the handler reads from. A mod's filter returning true swallows
+        // the call: it is neither handled nor routed on.
         [HarmonyPatch(typeof(ZRoutedRpc), "RPC_RoutedRPC")]
         internal static class RoutedRpcArrives
         {
             [HarmonyPriority(Priority.Low)]
             private static bool Prefix(ZPackage pkg, bool __runOriginal)
             {
-                if (!__runOriginal || pkg == null || ZNet.instance == null || !ZNet.instance.IsServer())
+                if (!__runOriginal || pkg == null || ZNet.instance == null)
                     return true;
                 ZRoutedRpc.RoutedRPCData data = new ZRoutedRpc.RoutedRPCData();
                 int pos = pkg.GetPos();
@@ -129,8 +129,13 @@ namespace BelriRio
                 {
                     pkg.SetPos(pos);
                 }
-                GhostOwner169.ObserveRoutedRpc(data);
-                ResourceOwnership.Observe(data);
+                if (Api.ObberioApi.RunFilters(data))
+                    return false;
+                if (ZNet.instance.IsServer())
+                {
+                    GhostOwner169.ObserveRoutedRpc(data);
+                    ResourceOwnership.Observe(data);
+                }
                 return true;
             }
         }

@@ -87,8 +87,6 @@ namespace BelriRio
 		}
 	}
 
-#if OBBERIO_API
-	// Reads ObberioApi, which is not in the build yet (issue 11): this class joins it with it.
 	// Networking (OBBERIO) section of the in-game stats panel, refreshed once a second.
 	internal static class ObberioStatsSection
 	{
@@ -150,6 +148,5 @@ namespace BelriRio
 			return Rows;
 		}
 	}
-#endif
 
 }
