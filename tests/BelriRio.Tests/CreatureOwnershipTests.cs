@@ -14,14 +14,6 @@ namespace BelriRio.Tests
         private static readonly (ConfigEntryBase, object) Balance = (CreatureOwnership.ConfigEnabled, true);
         private static readonly (ConfigEntryBase, object) Debug = (LoggerOptions.ConfigLogLevel, LoggerOptions.Level.Debug);
 
-        // Runs the body with the given settings, then puts them back.
-        private static void With(Action body, params (ConfigEntryBase Entry, object Value)[] set)
-        {
-            object[] was = set.Select(s => s.Entry.BoxedValue).ToArray();
-            for (int i = 0; i < set.Length; i++) set[i].Entry.BoxedValue = set[i].Value;
-            try { body(); }
-            finally { for (int i = 0; i < set.Length; i++) set[i].Entry.BoxedValue = was[i]; }
-        }
 
         // A dedicated server and two clients at the given places, whose links report the given pings.
         private static (World server, World a, World b) Two(int pingA, int pingB, Vector3 atA, Vector3 atB)

@@ -8,14 +8,6 @@ namespace BelriRio.Tests
 {
     public class OwnerSyncTests : PluginTest
     {
-        // Runs the body with the given settings, then puts them back.
-        private static void With(Action body, params (ConfigEntryBase Entry, object Value)[] set)
-        {
-            object[] was = set.Select(s => s.Entry.BoxedValue).ToArray();
-            for (int i = 0; i < set.Length; i++) set[i].Entry.BoxedValue = set[i].Value;
-            try { body(); }
-            finally { for (int i = 0; i < set.Length; i++) set[i].Entry.BoxedValue = was[i]; }
-        }
 
         // A creature the host spawns and so runs.
         private static Transform Spawn(string prefab, float x) =>

@@ -56,14 +56,6 @@ namespace BelriRio.Tests
             }
         }
 
-        // Runs the body with the given settings, then puts them back.
-        private static void With(Action body, params (ConfigEntryBase Entry, object Value)[] set)
-        {
-            object[] was = set.Select(s => s.Entry.BoxedValue).ToArray();
-            for (int i = 0; i < set.Length; i++) set[i].Entry.BoxedValue = set[i].Value;
-            try { body(); }
-            finally { for (int i = 0; i < set.Length; i++) set[i].Entry.BoxedValue = was[i]; }
-        }
 
         private static ZNetPeer OnlyPeer(World w)
         {

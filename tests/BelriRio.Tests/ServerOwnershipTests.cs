@@ -13,28 +13,7 @@ namespace BelriRio.Tests
         private static readonly (ConfigEntryBase, object) Owns = (BelriRio.ConfigEnableServerOwnership, true);
         private static readonly (ConfigEntryBase, object) Debug = (LoggerOptions.ConfigLogLevel, LoggerOptions.Level.Debug);
 
-        // Runs the body with the given settings, then puts them back.
-        private static void With(Action body, params (ConfigEntryBase Entry, object Value)[] set)
-        {
-            object[] was = set.Select(s => s.Entry.BoxedValue).ToArray();
-            for (int i = 0; i < set.Length; i++) set[i].Entry.BoxedValue = set[i].Value;
-            try { body(); }
-            finally { for (int i = 0; i < set.Length; i++) set[i].Entry.BoxedValue = was[i]; }
-        }
 
-        // A dedicated server (first) and one connected client per player position.
-        private static World[] Start(params Vector3[] players)
-        {
-            List<World> worlds = new List<World> { World.StartDedicated() };
-            foreach (Vector3 p in players)
-            {
-                World client = World.StartClient(worlds[0]);
-                client.LocalPlayer.transform.position = p;
-                worlds.Add(client);
-            }
-            World.Run(1f);
-            return worlds.ToArray();
-        }
 
         // A player whose game runs elsewhere: the server hears only its identity. Unlike a client
         // world, it runs no ZDOMan of its own in this process to drain the server's static queue.

@@ -12,26 +12,9 @@ namespace BelriRio.Tests
         // Runs the body with Server-Side Simulation on and the given settings, then puts them back.
         private static void Sim(Action body, params (ConfigEntryBase Entry, object Value)[] set)
         {
-            set = set.Prepend((BelriRio.ConfigEnableServerAuthority, (object)true)).ToArray();
-            object[] was = set.Select(s => s.Entry.BoxedValue).ToArray();
-            for (int i = 0; i < set.Length; i++) set[i].Entry.BoxedValue = set[i].Value;
-            try { body(); }
-            finally { for (int i = 0; i < set.Length; i++) set[i].Entry.BoxedValue = was[i]; }
+            With(body, set.Prepend((BelriRio.ConfigEnableServerAuthority, (object)true)).ToArray());
         }
 
-        // A dedicated server (first) and one connected client per player position.
-        private static World[] Start(params Vector3[] players)
-        {
-            List<World> worlds = new List<World> { World.StartDedicated() };
-            foreach (Vector3 p in players)
-            {
-                World client = World.StartClient(worlds[0]);
-                client.LocalPlayer.transform.position = p;
-                worlds.Add(client);
-            }
-            World.Run(1f);
-            return worlds.ToArray();
-        }
 
         private static ZDO Spawn(World server, string prefab, float x, float z)
         {

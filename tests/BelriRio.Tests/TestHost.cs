@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using BepInEx.Configuration;
 using BepInEx.Logging;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -64,6 +67,29 @@ namespace BelriRio.Tests
                 foreach (string l in Log)
                     if (l.Contains(contains)) found.Add(l);
             return found;
+        }
+
+        // Runs the body with the given settings, then puts them back.
+        protected static void With(Action body, params (ConfigEntryBase Entry, object Value)[] set)
+        {
+            object[] was = set.Select(s => s.Entry.BoxedValue).ToArray();
+            for (int i = 0; i < set.Length; i++) set[i].Entry.BoxedValue = set[i].Value;
+            try { body(); }
+            finally { for (int i = 0; i < set.Length; i++) set[i].Entry.BoxedValue = was[i]; }
+        }
+
+        // A dedicated server (first) and one connected client per player position.
+        protected static World[] Start(params Vector3[] players)
+        {
+            List<World> worlds = new List<World> { World.StartDedicated() };
+            foreach (Vector3 p in players)
+            {
+                World client = World.StartClient(worlds[0]);
+                client.LocalPlayer.transform.position = p;
+                worlds.Add(client);
+            }
+            World.Run(1f);
+            return worlds.ToArray();
         }
 
         public void Dispose() => World.ShutdownAll();
