@@ -29,23 +29,7 @@ namespace BelriRio.Tests
             ((ZSteamSocket)ZNet.instance.GetPeer(uid).m_socket).m_ping = ms;
         }
 
-        // A dedicated server and the given number of clients, joined.
-        private static World[] Join(int clients)
-        {
-            List<World> w = new List<World> { World.StartDedicated() };
-            for (int i = 0; i < clients; i++)
-                w.Add(World.StartClient(w[0], "c" + i));
-            World.Run(1f);
-            return w.ToArray();
-        }
-
-        private static void WithSim(Action body)
-        {
-            bool was = BelriRio.ConfigEnableServerAuthority.Value;
-            BelriRio.ConfigEnableServerAuthority.Value = true;
-            try { body(); }
-            finally { BelriRio.ConfigEnableServerAuthority.Value = was; }
-        }
+        private static void WithSim(Action body) => With(body, (BelriRio.ConfigEnableServerAuthority, true));
 
         [Fact]
         public void OverrideBeforeTheWorldIsSeenByEveryReaderAndReleasedToTheUsersEntry()
@@ -60,7 +44,7 @@ namespace BelriRio.Tests
                 Assert.True(ObberioApi.IsOverridden("server.simulation", out string by, out string why));
                 Assert.Equal((Mod, "needs it"), (by, why));
                 Assert.True(ObberioApi.GetSetting("server.simulation"));
-                Join(0);
+                Start();
                 Assert.True(ServerAuthorityPatches.SimulationActive);
                 Assert.False(user.Value);
             }
@@ -92,7 +76,7 @@ namespace BelriRio.Tests
                 policy.Value = "none";
                 Refused(ObberioApi.RequestOverride("creatures.ownership", true, Mod, null), "Allow Overrides refuses it");
                 policy.Value = "all";
-                Join(0);
+                Start();
                 Refused(ObberioApi.RequestOverride("server.ownership", true, Mod, null), "after the world started");
             }
             finally
@@ -105,7 +89,7 @@ namespace BelriRio.Tests
         [Fact]
         public void HandOffOnTheServerIsReportedOnceWithItsOutcome()
         {
-            World[] w = Join(2);
+            World[] w = Start(Vector3.zero, Vector3.zero);
             long ua = Uid(w[1]), ub = Uid(w[2]);
             w[0].Activate();
             ZDO beast = ZDOMan.instance.CreateNewZDO(new Vector3(5f, 0f, 5f), "Beast".GetStableHashCode());
@@ -136,12 +120,13 @@ namespace BelriRio.Tests
         [Fact]
         public void FiltersRunByPriorityWhereverARoutedCallArrives()
         {
-            World[] w = Join(2);
+            World[] w = Start(Vector3.zero, Vector3.zero);
             var handled = new List<string>();
-            foreach (World x in w)
+            for (int i = 0; i < w.Length; i++)
             {
-                x.Activate();
-                ZRoutedRpc.instance.Register<int>("ApiTest", (sender, v) => handled.Add(x.Name + " " + v));
+                int at = i;
+                w[i].Activate();
+                ZRoutedRpc.instance.Register<int>("ApiTest", (sender, v) => handled.Add(at + " " + v));
             }
             int hash = "ApiTest".GetStableHashCode();
             var ran = new List<string>();
@@ -155,7 +140,7 @@ namespace BelriRio.Tests
                 ZRoutedRpc.instance.InvokeRoutedRPC("ApiTest", 7);
                 World.Run(0.5f);
                 Assert.Equal(new[] { "high 7", "low 7", "high 7", "low 7" }, ran);
-                Assert.Equal(new[] { "c0 7", "server 7", "c1 7" }, handled);
+                Assert.Equal(new[] { "1 7", "0 7", "2 7" }, handled);
                 Assert.Single(LogLines("bad's routed-RPC filter threw InvalidOperationException: x; it is removed"));
 
                 // A swallowing filter stops the call where it arrives: on the server it is neither
@@ -168,7 +153,7 @@ namespace BelriRio.Tests
                 ZRoutedRpc.instance.InvokeRoutedRPC("ApiTest", 9);
                 World.Run(0.5f);
                 Assert.Empty(ran);
-                Assert.Equal(new[] { "c0 8", "server 9" }, handled);
+                Assert.Equal(new[] { "1 8", "0 9" }, handled);
             }
             finally
             {
@@ -186,7 +171,7 @@ namespace BelriRio.Tests
             WithSim(() =>
             {
                 World host = World.StartHost();
-                World[] w = Join(2);
+                World[] w = Start(Vector3.zero, Vector3.zero);
                 host.Activate();
                 Assert.Equal("host", ObberioApi.GetRole());
                 w[1].Activate();
@@ -213,7 +198,7 @@ namespace BelriRio.Tests
             Assert.Single(LogLines(Mod + " left 1 prefab(s) out of server simulation"));
             WithSim(() =>
             {
-                World[] w = Join(1);
+                World[] w = Start(Vector3.zero);
                 w[0].Activate();
                 Vector3 home = new Vector3(130f, 0f, 0f);
                 Assert.True(ObberioApi.AddKeepAlive("pet", () => new Vector3(10f, 0f, 10f), true));
@@ -281,7 +266,7 @@ namespace BelriRio.Tests
         {
             WithSim(() =>
             {
-                World[] w = Join(1);
+                World[] w = Start(Vector3.zero);
                 long client = Uid(w[1]);
                 Ping(w[0], w[1], 120);
                 // Past the 2 s the zone rows are cached.
@@ -295,7 +280,7 @@ namespace BelriRio.Tests
                 var zones = JsonDocument.Parse(ObberioApi.GetZoneOwners(0, 0, 1)).RootElement.EnumerateArray()
                     .ToDictionary(z => (z.GetProperty("x").GetInt32(), z.GetProperty("z").GetInt32()));
                 Assert.Equal(9, zones.Count);
-                Assert.Equal((client, "c0", 2), (zones[(0, 0)].GetProperty("simulatedBy").GetInt64(), zones[(0, 0)].GetProperty("ownerName").GetString(),
+                Assert.Equal((client, "client", 2), (zones[(0, 0)].GetProperty("simulatedBy").GetInt64(), zones[(0, 0)].GetProperty("ownerName").GetString(),
                     zones[(0, 0)].GetProperty("zdoCountByPeer").GetProperty(client.ToString()).GetInt32()));
                 Assert.Equal("server", zones[(1, 0)].GetProperty("simulatedBy").GetString());
                 JsonElement sim = JsonDocument.Parse(ObberioApi.GetSimulationState()).RootElement;
@@ -307,7 +292,7 @@ namespace BelriRio.Tests
         [Fact]
         public void NetViewTestCommandPassesInTheWorldsConsole()
         {
-            World[] w = Join(1);
+            World[] w = Start(Vector3.zero);
             w[1].Activate();
             Console con = Console.instance;
             int from = con.m_lines.Count;
