@@ -18,6 +18,8 @@ namespace BelriRio
                 OwnerSafeRevisions.Clear();
                 PendingServerKeys.Clear();
                 ServerStream.OnShutdown();
+                if (ServerClientUtils.ZNetIsDedicated())
+                    LoggerOptions.LogDebug("[SSS] quiet pass: " + SssQuietPass.TakeSummary());
                 ServerSweep.OnShutdown();
                 IdleCreatureDeadband.OnShutdown();
                 ObberioVersionGate.OnShutdown();

@@ -44,7 +44,10 @@ namespace BelriRio.Tests
                 World.Run(1f);
                 Assert.True(Has(w[0], nearA));
                 Assert.False(Has(w[0], nearB));
-            });
+                // The dry-run tally of the passes is the server's shutdown summary.
+                w[0].Shutdown();
+                Assert.Matches(@"\[SSS\] quiet pass: \d+ of \d+ passes", LogLines("[SSS] quiet pass").Single());
+            }, (LoggerOptions.ConfigLogLevel, LoggerOptions.Level.Debug));
         }
 
         [Fact]
