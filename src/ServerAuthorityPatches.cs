@@ -50,6 +50,16 @@ namespace BelriRio
 
         private static bool s_simWasActive;
 
+        // The OwnerSync gate's "SSS rescue" role follows the simulation: it is told when the
+        // simulation starts or stops, here or when the server's session ends.
+        internal static void FollowSimulation(string why)
+        {
+            if (SimulationActive == s_simWasActive)
+                return;
+            s_simWasActive = !s_simWasActive;
+            ZSyncHookGate.Refresh(why + " " + (s_simWasActive ? "on" : "off"));
+        }
+
         internal static bool SimulationActive =>
             BelriRio.ConfigEnableServerAuthority != null && BelriRio.ConfigEnableServerAuthority.Value
             && ZNet.instance != null && ZNet.instance.IsDedicated();
@@ -133,13 +143,9 @@ namespace BelriRio
         [HarmonyPrefix]
         private static bool CreateDestroyObjects(ZNetScene __instance)
         {
-            // The OwnerSync gate's "SSS rescue" role follows the simulation; only a dedicated
-            // server simulates, so only its pass tells the gate of a change.
-            if (ZNet.instance != null && ZNet.instance.IsDedicated() && SimulationActive != s_simWasActive)
-            {
-                s_simWasActive = !s_simWasActive;
-                ZSyncHookGate.Refresh("Server-Side Simulation " + (s_simWasActive ? "on" : "off"));
-            }
+            // Only a dedicated server simulates, so only its pass tells the gate of a change.
+            if (ZNet.instance != null && ZNet.instance.IsDedicated())
+                FollowSimulation("Server-Side Simulation");
             if (!SimulationActive || !ZoneLoadPatches.ServerHelpersReady())
                 return true;
             if (ServerStream.Enabled && ServerStream.Pass(__instance))

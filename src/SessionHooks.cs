@@ -31,6 +31,16 @@ namespace BelriRio
             }
         }
 
+        // ZNet is gone: the session's simulation has ended with it.
+        [HarmonyPatch(typeof(ZNet), "OnDestroy")]
+        internal static class NetDestroyed
+        {
+            private static void Postfix()
+            {
+                ServerAuthorityPatches.FollowSimulation("session end: Server-Side Simulation");
+            }
+        }
+
         // A world's scene wakes with its prefabs.
         [HarmonyPatch(typeof(ZNetScene), "Awake")]
         internal static class SceneAwake
