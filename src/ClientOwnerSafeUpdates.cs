@@ -39,7 +39,7 @@ namespace BelriRio
                 new ConfigDefinition(Section, Key),
                 true,
                 new ConfigDescription(
-                    "Restart to apply. On: keeps network-synced bodies' kinematic flag right with a sweep every 2 s, instead of a check on every sync tick (~5 ms/s less). A body another mod freezes may log Unity's kinematic-velocity warning for up to 2 s. Off: the per-tick check (each object every 8th frame)."));
+                    "On: keeps network-synced bodies' kinematic flag right with a sweep every 2 s, instead of a check on every sync tick (~5 ms/s less). A body another mod freezes may log Unity's kinematic-velocity warning for up to 2 s. Off: the per-tick check (each object every 8th frame)."));
         }
 
         internal static void Apply(Harmony harmony)

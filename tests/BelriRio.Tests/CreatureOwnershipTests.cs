@@ -147,8 +147,6 @@ namespace BelriRio.Tests
                 Assert.Single(LogLines("flagged as struggling"));
                 World.Run(1.5f);
                 server.Activate();
-                foreach (var p in ZNet.instance.GetPeers()) System.Console.Error.WriteLine("DBG " + p.m_uid + " matched " + ObberioVersionGate.IsMatched(p) + " char " + p.m_characterID + " " + ZDOMan.instance.GetZDO(p.m_characterID)?.GetPosition() + " beast " + beast.GetOwner());
-                lock (Log) foreach (var l in Log) if (l.Contains("Creature")) System.Console.Error.WriteLine("DBG " + l);
                 Assert.Equal(Uid(b), beast.GetOwner());
             }, Balance, (PeerStalls.ConfigEnabled, true));
         }

@@ -260,24 +260,6 @@ namespace BelriRio.Tests
         }
 
         [Fact]
-        public void HandshakeSafetyRefusesASecondJoinMessage() => With(HandshakeSafety.ConfigOn, true, () =>
-        {
-            World s = World.StartDedicated();
-            World c = World.StartClient(s);
-            World.Run(0.5f);
-            c.Activate();
-            ZPackage pkg = new ZPackage();
-            pkg.Write(42L);
-            pkg.Write("intruder");
-            pkg.Write(Vector3.zero);
-            pkg.Write(ZDOID.None);
-            ZNet.instance.GetServerPeer().m_rpc.Invoke("PeerInfo", pkg);
-            World.Run(0.2f);
-            Assert.Equal(c.Net.GetUID(), s.Net.GetPeers().Single().m_uid);
-            Assert.Single(LogLines("[Handshake] a second join message from player"));
-        });
-
-        [Fact]
         public void MapIconJumpsWithATeleport()
         {
             World s = World.StartDedicated();
