@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 
@@ -37,9 +38,12 @@ namespace Host
             reader.Start();
 
             float linger = -1f;
+            Stopwatch clock = Stopwatch.StartNew();
+            long frames = 0;
             while (true)
             {
                 World.Frame(FrameSeconds);
+                frames++;
                 while (lines.TryTake(out string line))
                 {
                     line = line.Trim();
@@ -60,7 +64,10 @@ namespace Host
                         return Stop();
                     continue;
                 }
-                Thread.Sleep((int)(FrameSeconds * 1000));
+                // Steady rate: each frame waits only for what is left of its share of real time.
+                int ahead = (int)(frames * FrameSeconds * 1000 - clock.ElapsedMilliseconds);
+                if (ahead > 0)
+                    Thread.Sleep(ahead);
             }
         }
 
