@@ -16,19 +16,6 @@ namespace BelriRio.Tests
     {
         private const string Mod = "test.othermod";
 
-        private static long Uid(World w)
-        {
-            w.Activate();
-            return ZDOMan.GetSessionID();
-        }
-
-        private static void Ping(World server, World client, int ms)
-        {
-            long uid = Uid(client);
-            server.Activate();
-            ((ZSteamSocket)ZNet.instance.GetPeer(uid).m_socket).m_ping = ms;
-        }
-
         private static void WithSim(Action body) => With(body, (BelriRio.ConfigEnableServerAuthority, true));
 
         [Fact]

@@ -28,19 +28,6 @@ namespace BelriRio.Tests
             return (server, a, b);
         }
 
-        private static long Uid(World w)
-        {
-            w.Activate();
-            return ZDOMan.GetSessionID();
-        }
-
-        private static void Ping(World server, World client, int ms)
-        {
-            long uid = Uid(client);
-            server.Activate();
-            ((ZSteamSocket)ZNet.instance.GetPeer(uid).m_socket).m_ping = ms;
-        }
-
         private static ZDO Spawn(World server, string prefab, float x, float z, long owner)
         {
             server.Activate();

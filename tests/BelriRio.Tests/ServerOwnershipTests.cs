@@ -31,12 +31,6 @@ namespace BelriRio.Tests
             return uid;
         }
 
-        private static long Uid(World w)
-        {
-            w.Activate();
-            return ZDOMan.GetSessionID();
-        }
-
         // A persistent object on the server with the given owner (the server's own when -1).
         private static ZDO Spawn(World server, string prefab, float x, float z, long owner = -1L)
         {

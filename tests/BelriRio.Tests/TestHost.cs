@@ -92,6 +92,21 @@ namespace BelriRio.Tests
             return worlds.ToArray();
         }
 
+        // The world's session id, which is its peer id on the other side.
+        protected static long Uid(World w)
+        {
+            w.Activate();
+            return ZDOMan.GetSessionID();
+        }
+
+        // The ping the server's socket to this client reports.
+        protected static void Ping(World server, World client, int ms)
+        {
+            long uid = Uid(client);
+            server.Activate();
+            ((ZSteamSocket)ZNet.instance.GetPeer(uid).m_socket).m_ping = ms;
+        }
+
         public void Dispose() => World.ShutdownAll();
     }
 }
