@@ -67,16 +67,32 @@ namespace BelriRio
                 return;
             }
             // The game's rule: an object in the peer's active area whose owner is gone becomes the
-            // peer's; one the peer owns outside that area is let go.
+            // peer's; one the peer owns outside that area is let go. A persistent, untamed character
+            // the server owns but does not simulate goes to the peer too, as the hand-back gives it.
             if (ZNetScene.InActiveArea(zdo.GetPosition(), zone))
             {
-                if (owner == 0L || !man.IsPeerConnected(owner))
+                if (owner == 0L || !man.IsPeerConnected(owner)
+                    || owner == serverUid && zdo.Persistent && IsCharacterPrefab(zdo.GetPrefab()) && !zdo.GetBool(ZDOVars.s_tamed))
                     zdo.SetOwner(uid);
             }
             else if (owner == uid)
             {
                 zdo.SetOwner(0L);
             }
+        }
+
+        // While Server Ownership is off the server keeps nothing: the keep mark (saved with the
+        // world) is cleared from the game's pass objects before the hand-back and probe read it.
+        [HarmonyPatch(typeof(ZDOMan), nameof(ZDOMan.ReleaseNearbyZDOS))]
+        [HarmonyPostfix]
+        [HarmonyPriority(Priority.High)]
+        private static void ReleaseNearbyZDOS_Postfix(ZDOMan __instance)
+        {
+            if (Active || ZNet.instance == null || !ZNet.instance.IsDedicated())
+                return;
+            foreach (ZDO zdo in __instance.m_tempNearObjects)
+                if (zdo.GetBool(s_keeps))
+                    zdo.Set(s_keeps, false);
         }
 
         // The pass covers the peer's active area and one zone beyond it, so objects the peer owns

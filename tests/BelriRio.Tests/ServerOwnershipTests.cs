@@ -89,12 +89,46 @@ namespace BelriRio.Tests
         {
             World[] w = Start(Vector3.zero);
             long peer = Uid(w[1]), server = Uid(w[0]);
-            ZDO lost = Spawn(w[0], "Beast", 10f, 10f), kept = Spawn(w[0], "Beast", 12f, 10f), far = Spawn(w[0], "Beast", 400f, 0f);
-            kept.Set("obberio_server_keeps", true);
+            ZDO lost = Spawn(w[0], "Beast", 10f, 10f), far = Spawn(w[0], "Beast", 400f, 0f);
             World.Run(2.5f);
             Assert.Equal(peer, lost.GetOwner());
-            Assert.Equal(server, kept.GetOwner());
             Assert.Equal(server, far.GetOwner());
+        }
+
+        [Fact]
+        public void ServerOwnershipHandsBackWhatTheServerDoesNotSimulate()
+        {
+            With(() =>
+            {
+                World[] w = Start(Vector3.zero);
+                // Without Server-Side Simulation the server builds nothing, so it keeps nothing.
+                ZDO beast = Spawn(w[0], "Beast", 10f, 10f), tamed = Spawn(w[0], "Beast", 12f, 10f);
+                tamed.Set(ZDOVars.s_tamed, true);
+                World.Run(2.5f);
+                Assert.Equal(Uid(w[1]), beast.GetOwner());
+                Assert.False(beast.GetBool("obberio_server_keeps"));
+                Assert.Equal(Uid(w[0]), tamed.GetOwner());
+            }, Owns);
+        }
+
+        [Fact]
+        public void KeepMarkIsClearedOnceServerOwnershipIsOff()
+        {
+            World[] w = Start(Vector3.zero);
+            ZDO beast = Spawn(w[0], "Beast", 10f, 10f);
+            With(() =>
+            {
+                World.Run(2.5f);
+                Assert.True(beast.GetBool("obberio_server_keeps"));
+                // The player walks away: the server drops the instance, the mark stays.
+                w[1].LocalPlayer.transform.position = new Vector3(640f, 0f, 0f);
+                World.Run(2.5f);
+                Assert.False(beast.Created);
+            }, Sim, Owns);
+            w[1].LocalPlayer.transform.position = Vector3.zero;
+            World.Run(2.5f);
+            Assert.False(beast.GetBool("obberio_server_keeps"));
+            Assert.Equal(Uid(w[1]), beast.GetOwner());
         }
 
         [Fact]
