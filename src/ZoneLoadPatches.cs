@@ -1,16 +1,49 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using BepInEx.Bootstrap;
+using HarmonyLib;
 using UnityEngine;
 
 namespace BelriRio
 {
     // The server create queue's create step: each create is timed, and an object is created only
-    // while its prefab's usual cost still fits the pass's budget.
+    // while its prefab's usual cost still fits the pass's budget. While the server simulates, it
+    // also keeps loaded the zones it simulates, so that their objects can be created.
+    [HarmonyPatch]
     internal static class ZoneLoadPatches
     {
         // Per prefab: the recent cost of one create, in Stopwatch ticks.
         private static readonly Dictionary<int, long> s_cost = new Dictionary<int, long>();
+        private static readonly Action<ZoneSystem, Vector3> s_createLocalZones =
+            AccessTools.MethodDelegate<Action<ZoneSystem, Vector3>>(AccessTools.Method(typeof(ZoneSystem), "CreateLocalZones"));
+
+        // The game's own zone loading, which covers its active area around a point, run with that
+        // area widened to the pass's radius around each peer, keep-alive point and test area.
+        // Zones no source keeps any more unload as the game unloads any zone.
+        [HarmonyPatch(typeof(ZoneSystem), nameof(ZoneSystem.Update))]
+        [HarmonyPostfix]
+        private static void LoadSimulatedZones(ZoneSystem __instance)
+        {
+            if (!ServerAuthorityPatches.SimulationActive)
+                return;
+            int area = __instance.m_activeArea;
+            __instance.m_activeArea = Mathf.Max(area, ServerAuthorityPatches.ExtendedZoneRadius());
+            try
+            {
+                foreach (ZNetPeer peer in ZNet.instance.GetConnectedPeers())
+                    if (peer.IsReady())
+                        s_createLocalZones(__instance, peer.GetRefPos());
+                foreach (Vector3 point in CompanionKeepAlive.Points)
+                    s_createLocalZones(__instance, point);
+                foreach (Vector3 point in SssTestAreas.Points)
+                    s_createLocalZones(__instance, point);
+            }
+            finally
+            {
+                __instance.m_activeArea = area;
+            }
+        }
 
         internal static bool ServerHelpersReady()
         {

@@ -72,6 +72,42 @@ namespace BelriRio.Tests
         }
 
         [Fact]
+        public void ServerLoadsAndRunsWhatItsCeilingLetsPlayersLoad()
+        {
+            Sim(() =>
+            {
+                World[] w = Start(Vector3.zero);
+                // Level 10 grants 6 zones; the server loads only 2 around a player of its own accord.
+                ZDO beast = Spawn(w[0], "Beast", 320f, 0f);
+                World.Run(2f);
+                Assert.True(Has(w[0], beast));
+                Assert.Equal(Uid(w[0]), beast.GetOwner());
+            }, (BelriRio.ConfigEnableServerOwnership, true), (ServerSimCeiling.ConfigLevel, 10));
+        }
+
+        [Fact]
+        public void KeepAliveAreasAndHomesteadsAreLoadedUntilRemoved()
+        {
+            Sim(() =>
+            {
+                World[] w = Start(Vector3.zero);
+                Vector3 pet = new Vector3(-640f, 0f, 0f), home = new Vector3(0f, 0f, 640f);
+                Assert.True(Api.ObberioApi.AddKeepAlive("test.pet", () => pet));
+                Assert.True(Api.ObberioApi.AddHomestead(home, 7L, 1, out string _));
+                World.Run(1f);
+                ZDO byPet = Spawn(w[0], "Beast", pet.x + 10f, 0f), atHome = Spawn(w[0], "Beast", 0f, home.z + 70f);
+                World.Run(2f);
+                Assert.True(Has(w[0], byPet) && Has(w[0], atHome));
+                Assert.Equal(Uid(w[0]), byPet.GetOwner());
+                Assert.Equal(Uid(w[0]), atHome.GetOwner());
+                Api.ObberioApi.RemoveKeepAlive("test.pet");
+                Api.ObberioApi.RemoveHomestead(home);
+                World.Run(1f);
+                Assert.False(Has(w[0], byPet) || Has(w[0], atHome));
+            }, (BelriRio.ConfigEnableServerOwnership, true));
+        }
+
+        [Fact]
         public void SlicedRemovalHonoursARegisteredKeep()
         {
             Sim(() =>
