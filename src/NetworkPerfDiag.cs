@@ -73,10 +73,13 @@ namespace BelriRio
             if (!On) { s_nextSplit = -1f; return; }
 
             // A zero start means the prefix ran while logging was off, so nothing is added.
-            if (s_netStart != 0) s_netMs += (Stopwatch.GetTimestamp() - s_netStart) * 1000.0 / Stopwatch.Frequency;
+            double netMs = s_netStart != 0 ? (Stopwatch.GetTimestamp() - s_netStart) * 1000.0 / Stopwatch.Frequency : 0;
+            s_netMs += netMs;
+            ZoneLoadFrames.AddNet(netMs);
             s_netStart = 0;
 
             float now = Time.realtimeSinceStartup;
+            WatchCrossing(now);
             // The first pass after enabling only sets the deadline and takes the compression
             // baselines; that partial window is discarded.
             if (s_nextSplit < 0f) { s_nextSplit = now + SplitSeconds; ResetSplit(); return; }
@@ -99,6 +102,43 @@ namespace BelriRio
                 + ", zdos " + (ZDOMan.instance != null ? ZDOMan.instance.m_objectsByID.Count : 0) + ")");
             ResetSplit();
             } // end OBBERIO PROFILER
+        }
+
+        private static Player s_player;
+        private static Vector2s s_zone;
+        private static float s_crossEnd = -1f;
+        private static float s_slowMs;
+        private static string s_slowest;
+
+        /// <summary>
+        /// After the local player enters a new zone, keeps the slowest frame (the first of equals)
+        /// of the next CrossingWindowSeconds and logs it when they end. AddNet has opened this
+        /// frame's record, so Previous is the last frame, whose length is this frame's
+        /// unscaledDeltaTime.
+        /// </summary>
+        private static void WatchCrossing(float now)
+        {
+            if (s_crossEnd >= 0f)
+            {
+                ZoneLoadFrames.Frame f = ZoneLoadFrames.Previous;
+                float ms = Time.unscaledDeltaTime * 1000f;
+                if (f != null && ms > s_slowMs) { s_slowMs = ms; s_slowest = ZoneLoadFrames.Describe(f, ms); }
+                if (now >= s_crossEnd)
+                {
+                    LoggerOptions.LogDebug("[ZoneLoad] entered zone " + s_zone.x + "," + s_zone.y + ": slowest frame of the next "
+                        + CrossingWindowSeconds.ToString("0") + " s took " + s_slowMs.ToString("0.0") + " ms, " + s_slowest);
+                    s_crossEnd = -1f;
+                }
+            }
+            Player p = Player.m_localPlayer;
+            if (p == null) return;
+            Vector2s zone = ZoneSystem.GetZone(p.transform.position);
+            // A new local player (a new world) only sets the zone it starts in.
+            if (p != s_player) { s_player = p; s_zone = zone; return; }
+            if (zone == s_zone) return;
+            s_zone = zone;
+            // A crossing while a window is open belongs to that window.
+            if (s_crossEnd < 0f) { s_crossEnd = now + CrossingWindowSeconds; s_slowMs = -1f; s_slowest = null; }
         }
 
         private static void ResetSplit()

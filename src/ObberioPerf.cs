@@ -75,6 +75,10 @@ namespace BelriRio
             }
             if (!any) sb.Append(" no timed hook ran.");
             LoggerOptions.LogDebug(sb.ToString());
+            // Other mods' routed-RPC filters since the last report, and the direct calls while they are on.
+            string filters = Api.ObberioApi.TakeFilterReport();
+            if (filters != null) LoggerOptions.LogDebug(filters);
+            if (RpcTypedInvoke.ConfigEnabled.Value) LoggerOptions.LogDebug("[RpcTypedInvoke] " + RpcTypedInvoke.Census());
             Clear();
         }
 

@@ -215,11 +215,33 @@ namespace BelriRio.Tests
         }
 
         [Fact]
-        public void PerfLineComesEveryMinute()
+        public void PerfLineComesEveryMinuteWithTheFilterReportAndTheDirectCallCensus()
         {
-            World.StartDedicated();
-            World.Run(61f, 0.5f);
+            Start(Vector3.zero);
+            Api.ObberioApi.RegisterRoutedRpcFilter("perf", (s, t, m, pkg) => false, 0);
+            try
+            {
+                With(RpcTypedInvoke.ConfigEnabled, true, () =>
+                {
+                    ZRoutedRpc.instance.InvokeRoutedRPC("Test_Perf");
+                    World.Run(61f, 0.5f);
+                });
+            }
+            finally { Api.ObberioApi.UnregisterRoutedRpcFilter("perf"); }
             Assert.NotEmpty(LogLines("[OBBERIO perf] last 60 s"));
+            Assert.Single(LogLines("[ObberioApi] routed-RPC filters: perf 1 calls"));
+            Assert.Contains(LogLines("[RpcTypedInvoke] RPC direct calls "), l => !l.Contains("direct calls 0,"));
+        }
+
+        [Fact]
+        public void EnteringANewZoneLogsItsSlowestFrameOnce()
+        {
+            World[] w = Start(Vector3.zero);
+            w[1].LocalPlayer.transform.position = new Vector3(70f, 0f, 0f);
+            World.Run(1.9f);
+            Assert.Empty(LogLines("[ZoneLoad]"));
+            World.Run(0.5f);
+            Assert.Single(LogLines("[ZoneLoad] entered zone 1,0: slowest frame of the next 2 s took 20.0 ms, frame "));
         }
 
         [Fact]
