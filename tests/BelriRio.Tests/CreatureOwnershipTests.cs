@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using BelriRio.Api;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
@@ -35,13 +36,6 @@ namespace BelriRio.Tests
             zdo.Persistent = true;
             zdo.SetOwner(owner);
             return zdo;
-        }
-
-        // The client's own character carries this player id.
-        private static void PlayerId(World client, long id)
-        {
-            client.Activate();
-            client.LocalPlayer.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_playerID, id);
         }
 
         [Fact]
@@ -141,19 +135,29 @@ namespace BelriRio.Tests
         [Fact]
         public void HelmFallbackHandsTheShipToTheRequesterAboard()
         {
-            World server = World.StartDedicated();
-            long owner = ServerOwnershipTests.BarePeer(server, 4343L);
-            World b = World.StartClient(server, "b");
-            World.Run(1f);
-            PlayerId(b, 701L);
-            ZDO boat = Spawn(server, "Boat", 5f, 5f, owner);
-            World.Run(1f);
-            b.Activate();
-            ZRoutedRpc.instance.InvokeRoutedRPC(owner, boat.m_uid, "RequestControl");
-            server.Activate();
-            boat.Set(ZDOVars.s_user, 701L);
-            World.Run(1f);
-            Assert.Equal(Uid(b), boat.GetOwner());
+            // The owner's hello never reaches the server, so to the server the owner runs no OBBERIO.
+            long owner = 0L;
+            int hello = "OBBERIO_VersionHello".GetStableHashCode();
+            ObberioApi.RegisterRoutedRpcFilter("no-obberio", (s, t, m, pkg) => s == owner && m == hello, 0);
+            try
+            {
+                World server = World.StartDedicated();
+                World a = World.StartClient(server, "a");
+                owner = Uid(a);
+                World b = World.StartClient(server, "b");
+                World.Run(1f);
+                ZDO boat = Spawn(server, "Boat", 5f, 5f, owner);
+                World.Run(1f);
+                b.Activate();
+                ZNetScene.instance.FindInstance(boat.m_uid).GetComponent<Ship>().RequestControl(b.LocalPlayer);
+                World.Run(1f);
+                server.Activate();
+                Assert.Equal(Uid(b), boat.GetOwner());
+            }
+            finally
+            {
+                ObberioApi.UnregisterRoutedRpcFilter("no-obberio");
+            }
         }
 
         [Fact]

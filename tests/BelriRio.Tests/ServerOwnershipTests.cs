@@ -72,9 +72,9 @@ namespace BelriRio.Tests
                 World[] w = Start(Vector3.zero, Vector3.zero);
                 long possessor = Uid(w[1]), server = Uid(w[0]);
                 w[1].Activate();
-                w[1].LocalPlayer.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_playerID, 501L);
+                long playerId = Game.instance.GetPlayerProfile().GetPlayerID();
                 ZDO beast = Spawn(w[0], "Beast", 10f, 10f);
-                beast.Set("valcast_possessed", 501L);
+                beast.Set("valcast_possessed", playerId);
                 World.Run(2.5f);
                 Assert.Equal(possessor, beast.GetOwner());
                 w[1].Shutdown();

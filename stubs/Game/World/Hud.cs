@@ -6,11 +6,16 @@ using UnityEngine;
 
 public class PlayerProfile
 {
+    private static readonly System.Random s_idRng = new System.Random(20240612);
+
     private readonly string m_playerName;
+    // The player's own id, apart from the peer id of the session it plays in.
+    private readonly long m_playerID = s_idRng.NextInt64(1L, long.MaxValue);
 
     public PlayerProfile(string name) => m_playerName = name;
 
     public string GetName() => m_playerName;
+    public long GetPlayerID() => m_playerID;
 }
 
 public class Game : MonoBehaviour

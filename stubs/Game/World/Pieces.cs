@@ -1,5 +1,5 @@
-// Stand-in for the game's placed objects (WearNTear, TeleportWorld, Feast, Vagon, Floating and the
-// marker components src only looks for): only what src/ calls.
+// Stand-in for the game's placed objects (WearNTear, TeleportWorld, Feast, Vagon, Floating, Ship's
+// helm and the marker components src only looks for): only what src/ calls.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -250,7 +250,33 @@ public class Floating : MonoBehaviour
     }
 }
 
-public class Ship : MonoBehaviour { }
+// A ship's helm: a player asks the ship's owner for it, and the owner gives it to that player when
+// nobody holds it, recording the player's id as the ship's user.
+public class Ship : MonoBehaviour
+{
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.IsValid())
+            m_nview.Register<long>("RequestControl", RPC_RequestControl);
+    }
+
+    // Asks the owner for the helm, naming the player by the id on its character object.
+    public void RequestControl(Player player)
+    {
+        m_nview.InvokeRPC("RequestControl", player.m_nview.GetZDO().GetLong(ZDOVars.s_playerID, 0L));
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void RPC_RequestControl(long sender, long playerID)
+    {
+        if (m_nview.IsOwner() && m_nview.GetZDO().GetLong(ZDOVars.s_user, 0L) == 0L)
+            m_nview.GetZDO().Set(ZDOVars.s_user, playerID);
+    }
+}
+
 public class Projectile : MonoBehaviour { }
 public class ZSyncAnimation : MonoBehaviour { }
 public class Container : MonoBehaviour { }

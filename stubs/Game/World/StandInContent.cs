@@ -34,7 +34,10 @@ public static class StandInContent
             return;
         float ground = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(Vector3.zero) : 0f;
         Player player = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), new Vector3(0f, ground, 0f), Quaternion.identity).GetComponent<Player>();
-        player.m_name = Game.instance.GetPlayerProfile().GetName();
+        PlayerProfile profile = Game.instance.GetPlayerProfile();
+        player.m_name = profile.GetName();
+        // The player's id goes on its character object, where the other peers read it.
+        player.m_nview.GetZDO().Set(ZDOVars.s_playerID, profile.GetPlayerID());
         Player.m_localPlayer = player;
     }
 
