@@ -148,6 +148,7 @@ namespace BelriRio
                 FollowSimulation("Server-Side Simulation");
             if (!SimulationActive || !ZoneLoadPatches.ServerHelpersReady())
                 return true;
+            ZoneLoadPatches.LoadSimulatedZones(ZoneSystem.instance);
             if (ServerStream.Enabled && ServerStream.Pass(__instance))
                 return false;
             FullPass(__instance);

@@ -10,7 +10,6 @@ namespace BelriRio
     // The server create queue's create step: each create is timed, and an object is created only
     // while its prefab's usual cost still fits the pass's budget. While the server simulates, it
     // also keeps loaded the zones it simulates, so that their objects can be created.
-    [HarmonyPatch]
     internal static class ZoneLoadPatches
     {
         // Per prefab: the recent cost of one create, in Stopwatch ticks.
@@ -20,28 +19,25 @@ namespace BelriRio
 
         // The game's own zone loading, which covers its active area around a point, run with that
         // area widened to the pass's radius around each peer, keep-alive point and test area.
-        // Zones no source keeps any more unload as the game unloads any zone.
-        [HarmonyPatch(typeof(ZoneSystem), nameof(ZoneSystem.Update))]
-        [HarmonyPostfix]
-        private static void LoadSimulatedZones(ZoneSystem __instance)
+        // Zones no source keeps any more unload as the game unloads any zone. Run by the server's
+        // create step, before it creates.
+        internal static void LoadSimulatedZones(ZoneSystem zones)
         {
-            if (!ServerAuthorityPatches.SimulationActive)
-                return;
-            int area = __instance.m_activeArea;
-            __instance.m_activeArea = Mathf.Max(area, ServerAuthorityPatches.ExtendedZoneRadius());
+            int area = zones.m_activeArea;
+            zones.m_activeArea = Mathf.Max(area, ServerAuthorityPatches.ExtendedZoneRadius());
             try
             {
                 foreach (ZNetPeer peer in ZNet.instance.GetConnectedPeers())
                     if (peer.IsReady())
-                        s_createLocalZones(__instance, peer.GetRefPos());
+                        s_createLocalZones(zones, peer.GetRefPos());
                 foreach (Vector3 point in CompanionKeepAlive.Points)
-                    s_createLocalZones(__instance, point);
+                    s_createLocalZones(zones, point);
                 foreach (Vector3 point in SssTestAreas.Points)
-                    s_createLocalZones(__instance, point);
+                    s_createLocalZones(zones, point);
             }
             finally
             {
-                __instance.m_activeArea = area;
+                zones.m_activeArea = area;
             }
         }
 
