@@ -167,6 +167,62 @@ internal static class ZoneLoadFrames
         s_zone = 0;
     }
 
+    private static long s_create;
+    private static long s_remove;
+    private static int s_createDepth;
+    private static int s_removeDepth;
+
+    [HarmonyPatch(typeof(ZNetScene), "CreateObjects")]
+    [HarmonyPrefix]
+    [HarmonyPriority(Priority.First)]
+    private static void CreatePre() => Begin(ref s_createDepth, ref s_create);
+
+    [HarmonyPatch(typeof(ZNetScene), "CreateObjects")]
+    [HarmonyPostfix]
+    [HarmonyPriority(Priority.Last)]
+    private static void CreatePost() => AddCreate(End(ref s_createDepth, ref s_create));
+
+    [HarmonyPatch(typeof(ZNetScene), nameof(ZNetScene.RemoveObjects))]
+    [HarmonyPrefix]
+    [HarmonyPriority(Priority.First)]
+    private static void RemovePre() => Begin(ref s_removeDepth, ref s_remove);
+
+    [HarmonyPatch(typeof(ZNetScene), nameof(ZNetScene.RemoveObjects))]
+    [HarmonyPostfix]
+    [HarmonyPriority(Priority.Last)]
+    private static void RemovePost() => AddRemove(End(ref s_removeDepth, ref s_remove));
+
+    /// <summary>
+    /// The prefix and postfix halves of an outermost-call timer, as in ZonePre and ZonePost.
+    /// End returns the elapsed ms, or 0 when this call is not timed.
+    /// </summary>
+    private static void Begin(ref int depth, ref long start)
+    {
+        if (On && depth++ == 0)
+        {
+            start = System.Diagnostics.Stopwatch.GetTimestamp();
+        }
+    }
+
+    private static double End(ref int depth, ref long start)
+    {
+        if (!On)
+        {
+            depth = 0;
+            return 0;
+        }
+        if (--depth > 0)
+        {
+            return 0;
+        }
+        depth = 0;
+        double ms = start != 0
+            ? (System.Diagnostics.Stopwatch.GetTimestamp() - start) * 1000.0 / System.Diagnostics.Stopwatch.Frequency
+            : 0;
+        start = 0;
+        return ms;
+    }
+
     internal static void AddCreate(double ms)
     {
         if (On)

@@ -237,8 +237,20 @@ namespace BelriRio.Tests
         public void EnteringANewZoneLogsItsSlowestFrameOnce()
         {
             World[] w = Start(Vector3.zero);
+            // Three zones out, past the near area until the player steps into zone 1.
+            w[0].Activate();
+            ZDOMan.instance.CreateNewZDO(new Vector3(192f, 0f, 0f), "Beast".GetStableHashCode()).Persistent = true;
+            World.Run(1f);
             w[1].LocalPlayer.transform.position = new Vector3(70f, 0f, 0f);
-            World.Run(1.9f);
+            // The record of the frame that builds the Beast, read as that frame ends.
+            double createMs = 0, prefabMs = -1;
+            for (int i = 0; i < 95; i++)
+            {
+                World.Frame();
+                ZoneLoadFrames.Frame f = ZoneLoadFrames.Current;
+                if (f.Created > 0) { createMs = f.CreateMs; prefabMs = f.PrefabMs.Values.Sum(); }
+            }
+            Assert.True(createMs > 0 && createMs >= prefabMs, createMs + " ms, prefabs " + prefabMs + " ms");
             Assert.Empty(LogLines("[ZoneLoad]"));
             World.Run(0.5f);
             Assert.Single(LogLines("[ZoneLoad] entered zone 1,0: slowest frame of the next 2 s took 20.0 ms, frame "));
