@@ -136,35 +136,18 @@ internal static class ZoneLoadFrames
     [HarmonyPatch(typeof(ZoneSystem), nameof(ZoneSystem.Update))]
     [HarmonyPrefix]
     [HarmonyPriority(Priority.First)]
-    private static void ZonePre()
-    {
-        if (On && s_zoneDepth++ == 0)
-        {
-            s_zone = System.Diagnostics.Stopwatch.GetTimestamp();
-        }
-    }
+    private static void ZonePre() => Begin(ref s_zoneDepth, ref s_zone);
 
     [HarmonyPatch(typeof(ZoneSystem), nameof(ZoneSystem.Update))]
     [HarmonyPostfix]
     [HarmonyPriority(Priority.Last)]
     private static void ZonePost()
     {
-        if (!On)
+        double ms = End(ref s_zoneDepth, ref s_zone);
+        if (ms > 0)
         {
-            s_zoneDepth = 0;
-            return;
+            Current.ZoneMs += ms;
         }
-        if (--s_zoneDepth > 0)
-        {
-            return;
-        }
-        s_zoneDepth = 0;
-        if (s_zone != 0)
-        {
-            Current.ZoneMs += (System.Diagnostics.Stopwatch.GetTimestamp() - s_zone) * 1000.0 /
-                System.Diagnostics.Stopwatch.Frequency;
-        }
-        s_zone = 0;
     }
 
     private static long s_create;
@@ -193,7 +176,8 @@ internal static class ZoneLoadFrames
     private static void RemovePost() => AddRemove(End(ref s_removeDepth, ref s_remove));
 
     /// <summary>
-    /// The prefix and postfix halves of an outermost-call timer, as in ZonePre and ZonePost.
+    /// The prefix and postfix halves of an outermost-call timer for ZoneSystem.Update,
+    /// CreateObjects and RemoveObjects.
     /// End returns the elapsed ms, or 0 when this call is not timed.
     /// </summary>
     private static void Begin(ref int depth, ref long start)
