@@ -33,13 +33,7 @@ namespace BelriRio.Tests
             return ZDOMan.instance.GetZDO(id);
         }
 
-        protected static void With<T>(ConfigEntry<T> entry, T value, Action body)
-        {
-            T was = entry.Value;
-            entry.Value = value;
-            try { body(); }
-            finally { entry.Value = was; }
-        }
+        protected static void With<T>(ConfigEntry<T> entry, T value, Action body) => With(body, (entry, value));
 
         protected static object Private(Type t, string field, object on = null) => AccessTools.Field(t, field).GetValue(on);
 
@@ -170,21 +164,13 @@ namespace BelriRio.Tests
         [Fact]
         public void PatchTimerTimesTheOtherPatchesOfAMethod()
         {
-            string methods = PatchTimer.ConfigMethods.Value;
-            try
+            With(() =>
             {
-                PatchTimer.ConfigMethods.Value = "ZNet.Update";
-                PatchTimer.ConfigEnabled.Value = true;
                 World.StartHost();
                 World.Run(21f, 0.1f);
                 Assert.Single(LogLines("[PatchTimer] timing 1 method(s): ZNet.Update"));
                 Assert.Contains(LogLines("[PatchTimer] ZNet.Update"), l => l.Contains("NetUpdate.Postfix"));
-            }
-            finally
-            {
-                PatchTimer.ConfigEnabled.Value = false;
-                PatchTimer.ConfigMethods.Value = methods;
-            }
+            }, (PatchTimer.ConfigMethods, "ZNet.Update"), (PatchTimer.ConfigEnabled, true));
         }
 
         [Fact]
