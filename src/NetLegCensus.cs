@@ -157,7 +157,7 @@ namespace BelriRio
 			private static readonly List<Player> s_gone = new List<Player>();
 			private static double s_errSum, s_shakeSum;
 			private static float s_errMax, s_shakeMax;
-			private static int s_n, s_players;
+			private static int s_n, s_shakeN, s_players;
 			private static float s_nextReport;
 
 			[HarmonyPatch(typeof(GameCamera), nameof(GameCamera.LateUpdate))]
@@ -191,7 +191,7 @@ namespace BelriRio
 							// positions 0 and 0.01 m, now 0.03 m gives |0.03 − 0.02 + 0| = 0.01 m,
 							// so 1 cm.
 							float shake = (pos - 2f * t.P1 + t.P2).magnitude * 100f;
-							s_shakeSum += shake; if (shake > s_shakeMax) s_shakeMax = shake;
+							s_shakeSum += shake; s_shakeN++; if (shake > s_shakeMax) s_shakeMax = shake;
 						}
 						t.P2 = t.P1; t.P1 = pos;
 						if (t.Have < 2) t.Have++;
@@ -205,9 +205,9 @@ namespace BelriRio
 					if (now < s_nextReport) return;
 					if (s_nextReport > 0f && s_n > 0)
 					{
-						LoggerOptions.LogDebug($"[RemoteMotion] last 10 s: {s_players} remote player(s), {s_n} samples; position error avg {s_errSum / s_n:0.0} cm max {s_errMax:0.0} cm; shake avg {s_shakeSum / s_n:0.00} cm max {s_shakeMax:0.00} cm; Remote Motion {(RemoteMotion.ConfigEnabled != null && RemoteMotion.ConfigEnabled.Value ? "on" : "off")}");
+						LoggerOptions.LogDebug($"[RemoteMotion] last 10 s: {s_players} remote player(s), {s_n} samples; position error avg {s_errSum / s_n:0.0} cm max {s_errMax:0.0} cm; shake avg {s_shakeSum / Mathf.Max(1, s_shakeN):0.00} cm max {s_shakeMax:0.00} cm; Remote Motion {(RemoteMotion.ConfigEnabled != null && RemoteMotion.ConfigEnabled.Value ? "on" : "off")}");
 					}
-					s_errSum = s_shakeSum = 0; s_errMax = s_shakeMax = 0; s_n = 0; s_players = 0;
+					s_errSum = s_shakeSum = 0; s_errMax = s_shakeMax = 0; s_n = s_shakeN = 0; s_players = 0;
 					s_gone.Clear();
 					// Destroyed players compare equal to null under Unity's rules. They are
 					// collected first because removing keys while enumerating the dictionary would

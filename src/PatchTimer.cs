@@ -393,8 +393,8 @@ internal static class PatchTimer
         if (o == null || !s_targets.TryGetValue(o, out var t) || t.PreTicks == null) return;
         long now = Stopwatch.GetTimestamp();
         // Pre0 opens a call: Start is kept for the whole time, and Last chains the intervals
-        // between markers.
-        if (k == 0) { t.Depth = 1; t.Start = now; t.Last = now; t.LastPre = 0; return; }
+        // between markers. A re-entrant call only deepens, so the outer call keeps its Start.
+        if (k == 0) { if (++t.Depth == 1) { t.Start = now; t.Last = now; t.LastPre = 0; } return; }
         // A marker seen without an opened call is ignored, so a call already running when the
         // markers went in is not half counted.
         if (t.Depth != 1 || k >= t.PreTicks.Length) return;

@@ -160,7 +160,8 @@ namespace BelriRio
             float now = Time.realtimeSinceStartup;
             // s_segment is the oldest unfinished pass, so its age decides whether the whole queue
             // is due. For example, a pass queued at 10.0 s with a 0.5 s max delay makes the queue
-            // due at 10.5 s.
+            // due at 10.5 s. Finished passes before it are stepped over first.
+            while (s_head < s_items.Count && s_head >= s_segments[s_segment].End) s_segment++;
             if (s_head < s_items.Count && now - s_segments[s_segment].QueuedAt >= MaxDelay())
             {
                 // the queue is already due: finish it before the new pass joins

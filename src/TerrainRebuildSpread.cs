@@ -320,8 +320,13 @@ internal static class TerrainRebuildSpread
         {
             if (s_queue[i].Map == map)
             {
-                s_queuedZones.Remove(s_queue[i].Zone);
+                Vector2s zone = s_queue[i].Zone;
                 s_queue.RemoveAt(i);
+                // The zone stays held while another of its tiles is still queued.
+                if (!s_queue.Exists(p => p.Zone == zone))
+                {
+                    s_queuedZones.Remove(zone);
+                }
             }
         }
     }
