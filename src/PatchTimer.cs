@@ -524,8 +524,10 @@ internal static class PatchTimer
         {
             if (t.PreTicks != null) Array.Clear(t.PreTicks, 0, t.PreTicks.Length);
             if (t.PostTicks != null) Array.Clear(t.PostTicks, 0, t.PostTicks.Length);
-            // Only the counters are cleared. Labels and array sizes stay as installed.
-            t.BodyTicks = t.WholeTicks = 0; t.Calls = 0;
+            // Only the counters and the depth are cleared, so a call that threw before its last
+            // post marker holds its depth for one window at most. Labels and array sizes stay as
+            // installed.
+            t.BodyTicks = t.WholeTicks = 0; t.Calls = 0; t.Depth = 0;
         }
     }
 
