@@ -48,7 +48,7 @@ namespace BelriRio
             FeastRedraw.InitConfig(Config);
             FightHandoff.InitConfig(Config);
             FightNet.InitConfig(Config);
-            GhostOwner169.InitConfig(Config);
+            GhostOwner.InitConfig(Config);
             HandshakeSafety.InitConfig(Config);
             IdleCreatureDeadband.InitConfig(Config);
             LagFairParry.InitConfig(Config);

@@ -8,7 +8,7 @@ namespace BelriRio
     // a second, each creature a player's game runs may move to a better player among those whose
     // active area covers it. A stalling owner (PeerStalls) loses it at once; after a move it stays
     // put for the hold (30 s, doubled by OwnershipSteady for repeat moves); then the player touching
-    // it (GhostOwner169.Toucher) takes it, or a player whose ping is lower by the margin, on the
+    // it (GhostOwner.Toucher) takes it, or a player whose ping is lower by the margin, on the
     // second pass in a row or as OwnershipSteady's hysteresis and idle gate allow. Stalling players
     // are never given creatures. A move sets the owner on the server and lands when data from the
     // new owner arrives; hand-offs asked for through the API are reported when they land or fail.
@@ -215,7 +215,7 @@ namespace BelriRio
                     return;
                 }
             }
-            ZNetPeer toucher = GhostOwner169.Toucher(zdo, ownerPeer, s_cands);
+            ZNetPeer toucher = GhostOwner.Toucher(zdo, ownerPeer, s_cands);
             if (toucher != null)
             {
                 Move(zdo, toucher, "it touches it", true, false, now);
@@ -316,7 +316,7 @@ namespace BelriRio
                 if (!ServerOwnershipPatches.Active || !ServerAuthorityPatches.SimulationActive || ZNetScene.instance == null)
                     return false;
                 foreach (GameObject prefab in ZNetScene.instance.m_prefabs)
-                    if (prefab != null && prefab.GetComponent<Ship>() != null && ServerOwnershipPatchesV3.IsSimulatedPrefab(prefab.name.GetStableHashCode()))
+                    if (prefab != null && prefab.GetComponent<Ship>() != null && ServerSimulatedPrefabs.IsSimulatedPrefab(prefab.name.GetStableHashCode()))
                         return true;
                 return false;
             }

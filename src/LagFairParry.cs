@@ -74,7 +74,7 @@ namespace BelriRio
             __state = default(Shift);
             // The casts to object compare references, skipping Unity's overloaded == for destroyed
             // objects.
-            if (!LagFairDodge.ParryOn || __instance == null || (object)__instance != Player.m_localPlayer)
+            if (!LagFairParryInputs.ParryOn || __instance == null || (object)__instance != Player.m_localPlayer)
             {
                 return;
             }
@@ -110,7 +110,7 @@ namespace BelriRio
             }
 
             // 2 × ping, capped.
-            float shift = Mathf.Min(2f * LagFairDodge.PingSeconds, MaxShiftSeconds);
+            float shift = Mathf.Min(2f * LagFairParryInputs.PingSeconds, MaxShiftSeconds);
             // Written as !(shift > 0) so that a NaN ping is rejected along with zero or negative
             // values.
             if (!(shift > 0f))
@@ -216,7 +216,7 @@ namespace BelriRio
             LoggerOptions.LogDebug($"[LagFairParry] last 30 s: {c_seen} block(s) against an attacker, "
                 + $"{c_localAttacker} from one this game runs (no change), {c_notBlocking} not blocking, "
                 + $"{c_vanillaPerfect} perfect by the game's own timing, {c_granted} perfect only through "
-                + $"the path delay (ping {LagFairDodge.PingSeconds * 1000f:F0} ms)"
+                + $"the path delay (ping {LagFairParryInputs.PingSeconds * 1000f:F0} ms)"
                 + (ConfigVerify != null && ConfigVerify.Value ? $", verify failures {c_verifyBad}" : ""));
 
             // Each report covers only the counts gathered since the previous one.

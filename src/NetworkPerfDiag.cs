@@ -478,7 +478,7 @@ namespace BelriRio
 
         internal static bool Enabled
         {
-            get { return BelriRio.ConfigServerPiecesOnlyWhereSimulated != null && BelriRio.ConfigServerPiecesOnlyWhereSimulated.Value && ServerOwnershipPatchesV3.IsBuilt; }
+            get { return BelriRio.ConfigServerPiecesOnlyWhereSimulated != null && BelriRio.ConfigServerPiecesOnlyWhereSimulated.Value && ServerSimulatedPrefabs.IsBuilt; }
         }
 
         internal static long CellOf(Vector3 p)
@@ -540,7 +540,7 @@ namespace BelriRio
             for (int i = 0; i < near.Count; i++)
             {
                 ZDO zdo = near[i];
-                if (zdo == null || !ServerOwnershipPatchesV3.IsSimulatedPrefab(zdo.m_prefab)) continue;
+                if (zdo == null || !ServerSimulatedPrefabs.IsSimulatedPrefab(zdo.m_prefab)) continue;
                 simulated++;
                 AddSimulated(zdo.GetPosition());
             }
@@ -596,7 +596,7 @@ namespace BelriRio
             if (s_isStatic.TryGetValue(prefabHash, out isStatic)) return isStatic;
             isStatic = false;
             GameObject prefab = scene != null ? scene.GetPrefab(prefabHash) : null;
-            if (prefab != null && prefab.GetComponent<WearNTear>() != null && !ServerOwnershipPatchesV3.IsSimulatedPrefab(prefabHash)
+            if (prefab != null && prefab.GetComponent<WearNTear>() != null && !ServerSimulatedPrefabs.IsSimulatedPrefab(prefabHash)
                 && prefab.GetComponent<Ship>() == null && prefab.GetComponent<Vagon>() == null && prefab.GetComponent<Character>() == null)
                 isStatic = true;
             // A miss (no scene or unknown prefab) is cached as false too, and stays false for that

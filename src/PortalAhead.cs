@@ -232,7 +232,7 @@ namespace BelriRio
                 s_refused++;
                 return;
             }
-            Vector3 pos = SyncListRefPosPatches.LiveRefPos(peer);
+            Vector3 pos = PeerRefPos.LiveRefPos(peer);
             // This leaves 5 m of slack over the client's 30 m trigger, so a player who moved a
             // little since asking is not refused.
             float near = 35f;
@@ -307,7 +307,7 @@ namespace BelriRio
                 return;
             }
             Vector2s zone = ZoneSystem.GetZone(ahead.Target);
-            Vector2s mine = ZoneSystem.GetZone(SyncListRefPosPatches.LiveRefPos(peer.m_peer));
+            Vector2s mine = ZoneSystem.GetZone(PeerRefPos.LiveRefPos(peer.m_peer));
             // The far end falling within two zones on both axes of the player's live position is
             // taken as arrival, the same test Accept uses to refuse.
             if (Mathf.Abs(zone.x - mine.x) <= 2 && Mathf.Abs(zone.y - mine.y) <= 2)

@@ -93,7 +93,7 @@ namespace BelriRio
                 if (zdo == null || !zdo.IsValid() || !zdo.Persistent) continue;
                 if (!IsResource(zdo.GetPrefab())) { s_skippedNotResource++; continue; }
                 // A resource in use stays with its current owner.
-                if (GhostOwner169.InUse(zdo)) continue;
+                if (GhostOwner.InUse(zdo)) continue;
                 long owner = zdo.GetOwner();
                 if (owner == p.Hitter || owner == 0L) continue; // already there, or nobody holds it
                 if (owner == mySession) { s_skippedOwnerServer++; continue; } // held by the server itself

@@ -122,7 +122,7 @@ namespace BelriRio
             // 6400.
             float minDistSqr = Mathf.Max(40f, ConfigMinDistance.Value);
             minDistSqr *= minDistSqr;
-            var refPos = SyncListRefPosPatches.LiveRefPos(peer.m_peer);
+            var refPos = PeerRefPos.LiveRefPos(peer.m_peer);
             long uid = peer.m_peer.m_uid;
 
             Dictionary<ZDOID, Hold> map;

@@ -146,9 +146,9 @@ namespace BelriRio
             // Only a dedicated server simulates, so only its pass tells the gate of a change.
             if (ZNet.instance != null && ZNet.instance.IsDedicated())
                 FollowSimulation("Server-Side Simulation");
-            if (!SimulationActive || !ZoneLoadPatches.ServerHelpersReady())
+            if (!SimulationActive || !ServerCreateStep.ServerHelpersReady())
                 return true;
-            ZoneLoadPatches.LoadSimulatedZones(ZoneSystem.instance);
+            ServerCreateStep.LoadSimulatedZones(ZoneSystem.instance);
             if (ServerStream.Enabled && ServerStream.Pass(__instance))
                 return false;
             FullPass(__instance);

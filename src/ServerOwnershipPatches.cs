@@ -43,7 +43,7 @@ namespace BelriRio
         // pass builds it); with Selective Ownership only those it has built.
         internal static bool ServerSimulates(ZDO zdo)
         {
-            if (zdo == null || !ServerOwnershipPatchesV3.IsSimulatedPrefab(zdo.GetPrefab()))
+            if (zdo == null || !ServerSimulatedPrefabs.IsSimulatedPrefab(zdo.GetPrefab()))
                 return false;
             if (ServerAuthorityPatches.SimulationActive && !Selective)
                 return true;

@@ -148,7 +148,7 @@ namespace BelriRio
         internal static bool Pass(ZNetScene scene)
         {
             // False here means this pass did not run, and s_active is left as it was.
-            if (!ZoneLoadPatches.ServerHelpersReady())
+            if (!ServerCreateStep.ServerHelpersReady())
             {
                 return false;
             }
@@ -786,7 +786,7 @@ namespace BelriRio
             // s_waitLoad or s_waitSim, and neither the sweep nor a sector event can add it a
             // second time.
             s_queued[zdo.m_uid] = zdo;
-            if (ServerOwnershipPatchesV3.IsSimulatedPrefab(zdo.m_prefab))
+            if (ServerSimulatedPrefabs.IsSimulatedPrefab(zdo.m_prefab))
             {
                 Vector3 pos = zdo.GetPosition();
                 s_simQueued[zdo.m_uid] = pos;
@@ -950,7 +950,7 @@ namespace BelriRio
                 foreach (KeyValuePair<ZDO, ZNetView> kv in scene.m_instances)
                 {
                     ZDO zdo = kv.Key;
-                    if (zdo != null && ServerOwnershipPatchesV3.IsSimulatedPrefab(zdo.m_prefab))
+                    if (zdo != null && ServerSimulatedPrefabs.IsSimulatedPrefab(zdo.m_prefab))
                     {
                         ServerStaticPieces.AddSimulated(zdo.GetPosition());
                         areas++;
@@ -1103,7 +1103,7 @@ namespace BelriRio
                     continue;
                 }
                 // an object that would breach the remaining budget waits for the next pass
-                if (!ZoneLoadPatches.ServerFits(zdo, created, sw.ElapsedTicks, budgetTicks))
+                if (!ServerCreateStep.ServerFits(zdo, created, sw.ElapsedTicks, budgetTicks))
                 {
                     // Put back at the end, so the next drain pops it before anything else in this
                     // ring.
@@ -1111,7 +1111,7 @@ namespace BelriRio
                     return true;
                 }
                 Dequeue(zdo);
-                ZoneLoadPatches.ServerTimedCreate(scene, zdo, sw);
+                ServerCreateStep.ServerTimedCreate(scene, zdo, sw);
                 // A failed create is still dequeued; because NearFilter accepts only objects not
                 // yet created, the sweep or a later sector event can queue it again.
                 if (zdo.Created)
@@ -1146,14 +1146,14 @@ namespace BelriRio
                 }
 
                 // an object that would breach the remaining budget waits for the next pass
-                if (!ZoneLoadPatches.ServerFits(zdo, created, sw.ElapsedTicks, budgetTicks))
+                if (!ServerCreateStep.ServerFits(zdo, created, sw.ElapsedTicks, budgetTicks))
                 {
                     // Back on the end, so the next pass pops it first.
                     s_distant.Add(zdo);
                     return;
                 }
                 Dequeue(zdo);
-                ZoneLoadPatches.ServerTimedCreate(scene, zdo, sw);
+                ServerCreateStep.ServerTimedCreate(scene, zdo, sw);
                 if (zdo.Created)
                 {
                     created++;

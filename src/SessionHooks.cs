@@ -26,7 +26,7 @@ namespace BelriRio
                 PortalAhead.OnShutdown();
                 CreatureOwnership.OnShutdown();
                 OwnershipSteady.OnShutdown();
-                GhostOwner169.OnShutdown();
+                GhostOwner.OnShutdown();
                 ResourceOwnership.OnShutdown();
             }
         }
@@ -47,7 +47,7 @@ namespace BelriRio
         {
             private static void Postfix(ZNetScene __instance)
             {
-                ServerOwnershipPatchesV3.Build(__instance);
+                ServerSimulatedPrefabs.Build(__instance);
             }
         }
 
@@ -98,7 +98,7 @@ namespace BelriRio
                 {
                     CreatureOwnership.Tick();
                     OwnershipSteady.Tick();
-                    GhostOwner169.HelmFallbackTick();
+                    GhostOwner.HelmFallbackTick();
                     ResourceOwnership.Tick(ZDOMan.instance);
                 }
             }
@@ -145,7 +145,7 @@ namespace BelriRio
                     return false;
                 if (ZNet.instance.IsServer())
                 {
-                    GhostOwner169.ObserveRoutedRpc(data);
+                    GhostOwner.ObserveRoutedRpc(data);
                     ResourceOwnership.Observe(data);
                 }
                 return true;

@@ -440,7 +440,7 @@ namespace BelriRio.Api
             {
                 // Names are trimmed, and count only includes names for which Exclude returned
                 // true. The log lists the names as passed.
-                if (!string.IsNullOrEmpty(name) && ServerOwnershipPatchesV3.Exclude(name.Trim()))
+                if (!string.IsNullOrEmpty(name) && ServerSimulatedPrefabs.Exclude(name.Trim()))
                     count++;
             }
             LoggerOptions.LogDebug(string.Format("[ObberioApi] {0} left {1} prefab(s) out of server simulation: {2}",
@@ -451,7 +451,7 @@ namespace BelriRio.Api
         {
             // Lookup is by the stable hash of the trimmed name, matching how Exclude is given
             // trimmed names.
-            return !string.IsNullOrEmpty(prefabName) && ServerOwnershipPatchesV3.IsExcluded(prefabName.Trim().GetStableHashCode());
+            return !string.IsNullOrEmpty(prefabName) && ServerSimulatedPrefabs.IsExcluded(prefabName.Trim().GetStableHashCode());
         }
 
         // ---- keep-alive and homesteads ----------------------------------------

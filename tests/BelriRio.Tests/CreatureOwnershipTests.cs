@@ -105,7 +105,7 @@ namespace BelriRio.Tests
                 ZDO beast = Spawn(server, "Beast", 31f, 0f, owner);
                 World.Run(1.5f);
                 Assert.Equal(Uid(b), beast.GetOwner());
-            }, Balance, (GhostOwner169.ConfigTouchOwner, true));
+            }, Balance, (GhostOwner.ConfigTouchOwner, true));
         }
 
         [Fact]

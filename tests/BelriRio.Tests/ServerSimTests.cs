@@ -150,7 +150,7 @@ namespace BelriRio.Tests
                 ZDO cart = Spawn(w[0], "Cart", 40f, 40f), byCart = Spawn(w[0], "wood_floor", 44f, 40f);
                 World.Run(1f);
                 Assert.True(Has(w[0], byCart));
-                Assert.True(ServerOwnershipPatchesV3.Exclude("Cart"));
+                Assert.True(ServerSimulatedPrefabs.Exclude("Cart"));
                 World.Run(1f);
                 // The cart is still created; the piece beside it no longer has a simulated area.
                 Assert.True(Has(w[0], cart));

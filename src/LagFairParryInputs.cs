@@ -1,7 +1,7 @@
 namespace BelriRio
 {
     // What the lag-fair parry reads: whether it is on, and the local player's ping.
-    internal static class LagFairDodge
+    internal static class LagFairParryInputs
     {
         // "Lag-Fair Parry"; the prefix applies it to the local player's blocks only.
         internal static bool ParryOn => LagFairParry.ConfigEnabled != null && LagFairParry.ConfigEnabled.Value;

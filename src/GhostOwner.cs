@@ -12,7 +12,7 @@ namespace BelriRio
     // sent it once that player holds the helm and is aboard.
     //
     // This class also picks a nearby player for an idle creature (Toucher).
-    public static class GhostOwner169
+    public static class GhostOwner
     {
         public static ConfigEntry<bool> ConfigHelmFallback;
         public static ConfigEntry<bool> ConfigTouchOwner;

@@ -10,7 +10,7 @@ namespace BelriRio
     // The server create queue's create step: each create is timed, and an object is created only
     // while its prefab's usual cost still fits the pass's budget. While the server simulates, it
     // also keeps loaded the zones it simulates, so that their objects can be created.
-    internal static class ZoneLoadPatches
+    internal static class ServerCreateStep
     {
         // Per prefab: the recent cost of one create, in Stopwatch ticks.
         private static readonly Dictionary<int, long> s_cost = new Dictionary<int, long>();
@@ -69,8 +69,7 @@ namespace BelriRio
 
     // Another mod that schedules object creation itself, known by its plugin GUID in the
     // chainloader's table: while it is loaded the server create queue stands down. Nothing in this
-    // program names that GUID, so PluginGuid is a neutral placeholder for it. (ServerStream named
-    // this class after the game; it carries a neutral name here.)
+    // program names that GUID, so PluginGuid is a neutral placeholder for it.
     internal static class CommunityPatchCompat
     {
         internal const string PluginGuid = "placeholder.object-creation-scheduler";

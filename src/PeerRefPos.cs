@@ -4,7 +4,7 @@ namespace BelriRio
 {
     // A peer's live reference position: where its character is when the character's object is
     // known here, else the reference position the peer last sent.
-    internal static class SyncListRefPosPatches
+    internal static class PeerRefPos
     {
         internal static Vector3 LiveRefPos(ZNetPeer peer)
         {

@@ -5,7 +5,7 @@ namespace BelriRio
 {
     // The prefabs the server simulates (characters, ships and carts; players run on their own
     // machines), read once from the loaded prefabs, less those other mods leave out.
-    internal static class ServerOwnershipPatchesV3
+    internal static class ServerSimulatedPrefabs
     {
         private static readonly HashSet<int> s_simulated = new HashSet<int>();
         private static readonly HashSet<int> s_excluded = new HashSet<int>();
