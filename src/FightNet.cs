@@ -671,7 +671,7 @@ namespace BelriRio
                     "own character put first " + s_ownFirst + "; lists left in the game's order for bulk's turn " + s_vanillaTurns + "; " +
                     "fight objects over the cap of " + MaxFightPerList + " a list " + s_capped + "; fight table full " + s_marksFull + ". " +
                     "Steam hits and staggers sent " + LaneFight + ", " + LaneQueued + " had to wait, " + LaneJumped + " went ahead of " + LaneJumpedOver + " " +
-                    "world-update packet(s) (" + LaneJumpedBytes + " bytes), " + LaneCapped + " kept their place (byte cap " + 4096 + " a frame); " +
+                    "world-update packet(s) (" + LaneJumpedBytes + " bytes), " + LaneCapped + " kept their place (byte cap " + FightLane.MaxJumpBytesPerFrame + " a frame); " +
                     "objects marked in a fight by relayed hits " + LaneMarked + ".");
         }
 

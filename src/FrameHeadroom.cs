@@ -134,7 +134,7 @@ namespace BelriRio
             Roll();
             if (!s_poolOn()) return keyMs;
             float left = Mathf.Max(0f, s_poolLeft);
-            if (!essential) left *= CapShare; // deferrable work may never take the whole pool.
+            if (!essential) left *= DeferrableShare; // deferrable work may never take the whole pool.
             float t = Mathf.Min(keyMs, left);
             if (t < keyMs) StatOf(worker).Cuts++;
             return t;

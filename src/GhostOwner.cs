@@ -190,13 +190,13 @@ namespace BelriRio
             if (InUse(creature)) return null;
             Vector3 cpos = creature.GetPosition();
             ZDO ownerChar = ZDOMan.instance.GetZDO(ownerPeer.m_characterID);
-            // 25 is 5 m squared on the flat. An owner whose character object is missing does not
-            // block the hand-off.
-            if (ownerChar != null && FlatSqr(ownerChar.GetPosition(), cpos) <= 25f) return null; // 5 m
+            // Measured on the flat. An owner whose character object is missing does not block the
+            // hand-off.
+            if (ownerChar != null && FlatSqr(ownerChar.GetPosition(), cpos) <= OwnerAwayMetres * OwnerAwayMetres) return null;
             ZNetPeer best = null;
-            // 4 is 2 m squared. With <=, a candidate at exactly 2 m qualifies, and of equally near
-            // candidates the later one wins.
-            float bestSqr = 4f;
+            // With <=, a candidate at exactly 2 m qualifies, and of equally near candidates the
+            // later one wins.
+            float bestSqr = TouchMetres * TouchMetres;
             for (int i = 0; i < candidates.Count; i++)
             {
                 ZNetPeer c = candidates[i];

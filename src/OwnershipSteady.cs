@@ -302,7 +302,7 @@ namespace BelriRio
         // Context tracking: which server call an owner change happens inside.
 
         [HarmonyPatch(typeof(ZDOMan), "ReleaseNearbyZDOS")]
-        [HarmonyPrefix, HarmonyPriority(800)]
+        [HarmonyPrefix, HarmonyPriority(Priority.First)]
         static void ReleaseBegin() { using (ObberioPm.Auto(ref s_pm_OsReleaseBegin, ref s_pm_OsReleaseBegin_ok, "OBBERIO OwnershipSteady.ReleaseBegin")) { if (s_live) s_inRelease++; } }
 
         /// <summary>
@@ -314,7 +314,7 @@ namespace BelriRio
         static void ReleaseEnd() { using (ObberioPm.Auto(ref s_pm_OsReleaseEnd, ref s_pm_OsReleaseEnd_ok, "OBBERIO OwnershipSteady.ReleaseEnd")) { if (s_inRelease > 0) s_inRelease--; } }
 
         [HarmonyPatch(typeof(ZDOMan), "RPC_ZDOData")]
-        [HarmonyPrefix, HarmonyPriority(800)]
+        [HarmonyPrefix, HarmonyPriority(Priority.First)]
         static void ZdoDataBegin() { if (s_live) s_inZdoData++; }
 
         [HarmonyPatch(typeof(ZDOMan), "RPC_ZDOData")]

@@ -36,7 +36,7 @@ namespace BelriRio
         /// Scratch buffer for Median, sized to Recent and shared by all peers. Median copies into
         /// it on each call.
         /// </summary>
-        private static readonly float[] s_sort = new float[8];
+        private static readonly float[] s_sort = new float[Recent];
         private static readonly List<long> s_gone = new List<long>();
         private static float s_nextPrune;
         private static int s_stalls;

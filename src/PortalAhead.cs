@@ -235,7 +235,7 @@ namespace BelriRio
             Vector3 pos = PeerRefPos.LiveRefPos(peer);
             // This leaves 5 m of slack over the client's 30 m trigger, so a player who moved a
             // little since asking is not refused.
-            float near = 35f;
+            float near = NearMetres + NearSlackMetres;
             Vector3 d = pos - me.GetPosition();
             if (d.sqrMagnitude > near * near)
             {

@@ -34,7 +34,7 @@ namespace BelriRio
                 + "has the new value. Off until measured. Read at start."));
             ConfigMaxDelayMs = config.Bind("04 - Networking", "Send Later Max Delay Ms", 400, Cfg.Adv(
                 "Longest a far object's change waits before it is sent to a player.",
-                new AcceptableValueRange<int>(100, 1000)));
+                new AcceptableValueRange<int>(MinDelayMs, MaxDelayMs)));
             ConfigMinDistance = config.Bind("04 - Networking", "Send Later Min Distance", 80f, Cfg.Adv(
                 "Only objects at least this many metres from the player are held.",
                 new AcceptableValueRange<float>(40f, 300f)));
@@ -77,12 +77,12 @@ namespace BelriRio
 
         /// <summary>
         /// Runs after the game has built a peer's sync list and removes held objects from it.
-        /// Priority 600 is above Harmony's default of 400, so this postfix runs before
+        /// Priority.High (600) is above Harmony's default of 400, so this postfix runs before
         /// default-priority postfixes.
         /// </summary>
         [HarmonyPatch(typeof(ZDOMan), nameof(ZDOMan.CreateSyncList))]
         [HarmonyPostfix]
-        [HarmonyPriority(600)]
+        [HarmonyPriority(Priority.High)]
         private static void AfterSyncList(ZDOMan __instance, ZDOMan.ZDOPeer peer, List<ZDO> toSync)
         {
             if (!On) return;

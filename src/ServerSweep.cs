@@ -287,7 +287,7 @@ namespace BelriRio
 
         [HarmonyPatch(typeof(ZDOMan), nameof(ZDOMan.Update))]
         [HarmonyPostfix]
-        [HarmonyPriority(200)]
+        [HarmonyPriority(Priority.Low)]
         private static void ZDOMan_Update_Postfix(ZDOMan __instance)
         {
             using (ObberioPm.Auto(ref s_pm_SweepZdoUpdate, ref s_pm_SweepZdoUpdate_ok, "OBBERIO ServerSweep.ZDOMan_Update_Postfix"))
@@ -358,7 +358,7 @@ namespace BelriRio
 
         [HarmonyPatch(typeof(ZoneSystem), nameof(ZoneSystem.SpawnZone))]
         [HarmonyPrefix]
-        [HarmonyPriority(200)]
+        [HarmonyPriority(Priority.Low)]
         private static bool SpawnZone_Prefix(Vector2s zoneID, ZoneSystem.SpawnMode mode, ref GameObject root, ref bool __result)
         {
             using (ObberioPm.Auto(ref s_pm_SpawnZonePre, ref s_pm_SpawnZonePre_ok, "OBBERIO ServerSweep.SpawnZone_Prefix"))
