@@ -98,9 +98,9 @@ public static class FightHandoff
             // Anything moving the model between the smoothing's writes means another writer is in there.
             if (e.Moved && e.Visual != null)
             {
-                var prev = e.Visual.localPosition;
+                var current = e.Visual.localPosition;
                 // The model sits more than 1 mm from our last write.
-                if ((prev - e.LastSet).sqrMagnitude > ForeignMoveMeters * ForeignMoveMeters) s_vForeign++;
+                if ((current - e.LastSet).sqrMagnitude > ForeignMoveMeters * ForeignMoveMeters) s_vForeign++;
             }
             s_dirty = true;
         }
@@ -144,7 +144,7 @@ public static class FightHandoff
 
         // Counters, reset every 10 s when debugging.
         private static int s_fwdDamage, s_fwdStagger, s_fwdHeal, s_fwdLoopSkipped;
-        private static int s_dedupedAtOwner, s_held_n, s_heldFull, s_heldApplied, s_heldExpired;
+        private static int s_dedupedAtOwner, s_heldTotal, s_heldFull, s_heldApplied, s_heldExpired;
         private static int s_heldWrongSender;
         private static int s_stateSent, s_stateSkippedIdle, s_stateRateCapped;
         private static int s_stateAppliedEarly, s_stateAppliedLate, s_stateParked;
@@ -474,7 +474,7 @@ public static class FightHandoff
                 if (s_heldCount >= MaxHeld || forThis >= MaxHeldPerObject) { s_heldFull++; s_dirty = true; return false; }
                 s_held[s_heldCount++] = new Held { Id = id, Kind = kind, Sender = sender, At = now,
                         Hit = hit, Dir = dir, Hp = hp, ShowText = showText };
-                s_held_n++; s_dirty = true;
+                s_heldTotal++; s_dirty = true;
                 return true;
         }
 
@@ -1099,7 +1099,7 @@ public static class FightHandoff
                         sb.Append(" Hits: forwarded damage ").Append(s_fwdDamage).Append(", stagger ").Append(s_fwdStagger)
                           .Append(", heal ").Append(s_fwdHeal).Append("; not forwarded twice ").Append(s_fwdLoopSkipped)
                           .Append("; deduped at owner ").Append(s_dedupedAtOwner).Append("; held before the change arrived ")
-                          .Append(s_held_n).Append(" (applied ").Append(s_heldApplied).Append(", expired ").Append(s_heldExpired)
+                          .Append(s_heldTotal).Append(" (applied ").Append(s_heldApplied).Append(", expired ").Append(s_heldExpired)
                           .Append(", wrong sender ").Append(s_heldWrongSender).Append(", table full ").Append(s_heldFull).Append(").");
                 if (CarryOn())
                         sb.Append(" State: sent ").Append(s_stateSent).Append(" (idle, not sent ").Append(s_stateSkippedIdle)
@@ -1126,7 +1126,7 @@ public static class FightHandoff
         private static void ResetCounters()
         {
                 s_fwdDamage = s_fwdStagger = s_fwdHeal = s_fwdLoopSkipped = 0;
-                s_dedupedAtOwner = s_held_n = s_heldFull = s_heldApplied = s_heldExpired = 0;
+                s_dedupedAtOwner = s_heldTotal = s_heldFull = s_heldApplied = s_heldExpired = 0;
                 s_heldWrongSender = 0;
                 s_stateSent = s_stateSkippedIdle = s_stateRateCapped = 0;
                 s_stateAppliedEarly = s_stateAppliedLate = s_stateParked = 0;

@@ -131,10 +131,10 @@ namespace BelriRio
             if (user == 0) return null;
             // The helm's user is matched against the player ID on the requester's character
             // object, so only the requester at the helm receives the ship.
-            ZDO mine = ZDOMan.instance.GetZDO(r.m_characterID);
-            if (mine == null || mine.GetLong(ZDOVars.s_playerID, 0L) != user) return "someone else has the helm";
+            ZDO requesterChar = ZDOMan.instance.GetZDO(r.m_characterID);
+            if (requesterChar == null || requesterChar.GetLong(ZDOVars.s_playerID, 0L) != user) return "someone else has the helm";
             // Hand over only once the helmsman is actually close to the ship.
-            if ((mine.GetPosition() - zdo.GetPosition()).sqrMagnitude > AboardMetres * AboardMetres)
+            if ((requesterChar.GetPosition() - zdo.GetPosition()).sqrMagnitude > AboardMetres * AboardMetres)
             { s_notAboard++; return "helmsman not aboard"; }
             // Push our copy first, then move the ownership.
             ZDOMan.instance.ForceSendZDO(id);

@@ -41,8 +41,8 @@ namespace BelriRio
 
         static ProfilerMarker s_pm_ZldNetPre;
         static bool s_pm_ZldNetPre_ok;
-        static ProfilerMarker s_pm_NetPost;
-        static bool s_pm_NetPost_ok;
+        static ProfilerMarker s_pm_ZldNetPost;
+        static bool s_pm_ZldNetPost_ok;
         static ProfilerMarker s_pm_ZldZdoManPre;
         static bool s_pm_ZldZdoManPre_ok;
         static ProfilerMarker s_pm_ZldZdoManPost;
@@ -68,7 +68,7 @@ namespace BelriRio
         [HarmonyPatch(typeof(ZNet), "Update"), HarmonyPostfix, HarmonyPriority(Priority.Last)]
         private static void NetPost()
         {
-            using (ObberioPm.Auto(ref s_pm_NetPost, ref s_pm_NetPost_ok, "OBBERIO ZoneLoadDiag.NetPost")) {
+            using (ObberioPm.Auto(ref s_pm_ZldNetPost, ref s_pm_ZldNetPost_ok, "OBBERIO ZoneLoadDiag.NetPost")) {
             // Setting -1 when off makes the next enable start a fresh window with fresh baselines.
             if (!On) { s_nextSplit = -1f; return; }
 

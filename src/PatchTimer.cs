@@ -93,15 +93,15 @@ internal static class PatchTimer
             if (!On) { if (s_installed) Remove(); return; }
             // Scanning waits until there is a local player or this is the server.
             if (!Player.m_localPlayer && !(ZNet.instance && ZNet.instance.IsServer())) return;
-            float now0 = Time.realtimeSinceStartup;
+            float now = Time.realtimeSinceStartup;
             // Rescanning picks up patches that other mods add or remove later.
-            if (now0 >= s_nextScan) { s_nextScan = now0 + RescanSeconds; Scan(); }
-            if (s_installed && now0 >= s_nextReport)
+            if (now >= s_nextScan) { s_nextScan = now + RescanSeconds; Scan(); }
+            if (s_installed && now >= s_nextReport)
             {
                 // Right after an install s_nextReport is -1, so the first, partial window is
                 // discarded and only starts the counting.
-                if (s_nextReport > 0f) Report(now0);
-                s_nextReport = now0 + ReportSeconds;
+                if (s_nextReport > 0f) Report(now);
+                s_nextReport = now + ReportSeconds;
                 ResetCounts();
             }
         }
@@ -536,7 +536,7 @@ internal static class PatchTimer
         // The window includes the frame's overshoot. For example, a report due at 110.0 and a tick
         // at 110.3 give 10.3 s.
         double seconds = ReportSeconds + (now - s_nextReport);
-        double perTick = Stopwatch.Frequency;
+        double ticksPerSecond = Stopwatch.Frequency;
         var sb = new StringBuilder(1024);
         foreach (var t in s_targets.Values)
         {
@@ -550,10 +550,10 @@ internal static class PatchTimer
             // The largest cost is listed first.
             lines.Sort((a, b) => b.Value.CompareTo(a.Value));
             sb.Clear().Append("[PatchTimer] ").Append(t.Name).Append(' ').Append(seconds.ToString("0")).Append(" s: ")
-              .Append(t.Calls).Append(" calls, whole ").Append((t.WholeTicks * 1000 / perTick / seconds).ToString("0.00"))
-              .Append(" ms/s (").Append((t.WholeTicks * 1e6 / perTick / t.Calls).ToString("0.0")).Append(" µs/call)");
-            foreach (var line in lines) sb.Append(" | ").Append(line.Key).Append(' ').Append((line.Value * 1e6 / perTick / t.Calls).ToString("0.0"))
-                .Append(" µs/call ").Append((line.Value * 1000 / perTick / seconds).ToString("0.00")).Append(" ms/s");
+              .Append(t.Calls).Append(" calls, whole ").Append((t.WholeTicks * 1000 / ticksPerSecond / seconds).ToString("0.00"))
+              .Append(" ms/s (").Append((t.WholeTicks * 1e6 / ticksPerSecond / t.Calls).ToString("0.0")).Append(" µs/call)");
+            foreach (var line in lines) sb.Append(" | ").Append(line.Key).Append(' ').Append((line.Value * 1e6 / ticksPerSecond / t.Calls).ToString("0.0"))
+                .Append(" µs/call ").Append((line.Value * 1000 / ticksPerSecond / seconds).ToString("0.00")).Append(" ms/s");
             LoggerOptions.LogDebug(sb.ToString());
         }
     }

@@ -224,10 +224,10 @@ namespace BelriRio
                 return;
             }
             ScanPortalPrefabs();
-            ZDO me = ZDOMan.instance.GetZDO(portalId);
+            ZDO portal = ZDOMan.instance.GetZDO(portalId);
             // Only ZDOs whose prefab hash belongs to a portal prefab are served, so an arbitrary
             // ZDOID from a client is refused here.
-            if (me == null || !s_portalPrefabs.Contains(me.GetPrefab()))
+            if (portal == null || !s_portalPrefabs.Contains(portal.GetPrefab()))
             {
                 s_refused++;
                 return;
@@ -236,7 +236,7 @@ namespace BelriRio
             // This leaves 5 m of slack over the client's 30 m trigger, so a player who moved a
             // little since asking is not refused.
             float near = NearMetres + NearSlackMetres;
-            Vector3 d = pos - me.GetPosition();
+            Vector3 d = pos - portal.GetPosition();
             if (d.sqrMagnitude > near * near)
             {
                 s_refused++; // the asked portal must be the one by the player's feet now
@@ -244,7 +244,7 @@ namespace BelriRio
             }
             // A portal with no connection yields a None id, which finds no ZDO and is refused
             // below.
-            ZDO far = ZDOMan.instance.GetZDO(me.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal));
+            ZDO far = ZDOMan.instance.GetZDO(portal.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal));
             if (far == null)
             {
                 s_refused++; // not connected

@@ -146,9 +146,9 @@ namespace BelriRio
 
         private static bool IsResource(int hash)
         {
-            bool hit;
-            if (s_isResource.TryGetValue(hash, out hit)) return hit;
-            hit = false;
+            bool isResource;
+            if (s_isResource.TryGetValue(hash, out isResource)) return isResource;
+            isResource = false;
             // A missing scene or prefab gives false without caching, so the hash is looked up
             // again later.
             GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(hash) : null;
@@ -159,12 +159,12 @@ namespace BelriRio
                 bool other = prefab.GetComponent<WearNTear>() != null || prefab.GetComponent<Character>() != null
                              || prefab.GetComponent<Ship>() != null || prefab.GetComponent<Vagon>() != null
                              || prefab.GetComponent<Container>() != null || prefab.GetComponent<Piece>() != null;
-                hit = (prefab.GetComponent<TreeBase>() != null || prefab.GetComponent<TreeLog>() != null
+                isResource = (prefab.GetComponent<TreeBase>() != null || prefab.GetComponent<TreeLog>() != null
                        || prefab.GetComponent<MineRock>() != null || prefab.GetComponent<MineRock5>() != null
                        || prefab.GetComponent<Destructible>() != null) && !other;
-                s_isResource[hash] = hit;
+                s_isResource[hash] = isResource;
             }
-            return hit;
+            return isResource;
         }
 
         private static string PrefabName(ZDO zdo)

@@ -108,7 +108,7 @@ namespace BelriRio
                 Label done = il.DefineLabel();
 
                 // A value-type first argument is boxed for Run.
-                CodeInstruction first = list[i];
+                CodeInstruction oldCall = list[i];
                 // The three operands of Invoke are moved into locals so they can be loaded twice:
                 // once for Run and once more for vanilla's call.
                 List<CodeInstruction> repl = new List<CodeInstruction>
@@ -137,8 +137,8 @@ namespace BelriRio
                 // Labels and exception blocks move to the first new instruction, so jumps that
                 // targeted the old callvirt land where the stack still holds the same three
                 // operands.
-                repl[0].labels.AddRange(first.labels);
-                repl[0].blocks.AddRange(first.blocks);
+                repl[0].labels.AddRange(oldCall.labels);
+                repl[0].blocks.AddRange(oldCall.blocks);
 
                 list.RemoveAt(i);
                 list.InsertRange(i, repl);

@@ -157,27 +157,27 @@ namespace BelriRio
                 var refZone = ZoneSystem.GetZone(refPosition);
                 // This reads the list the original call just left in m_tempNearObjects. It is not
                 // re-queried.
-                foreach (var zDO in __instance.m_tempNearObjects) {
-                    if (zDO == null || !zDO.Persistent || zDO.GetOwner() != session) {
+                foreach (var zdo in __instance.m_tempNearObjects) {
+                    if (zdo == null || !zdo.Persistent || zdo.GetOwner() != session) {
                         continue;
                     }
-                    if (!ServerOwnershipPatches.IsCharacterPrefab(zDO.GetPrefab())) {
+                    if (!ServerOwnershipPatches.IsCharacterPrefab(zdo.GetPrefab())) {
                         continue;
                     }
-                    if (zDO.GetBool(ZDOVars.s_tamed, false)) {
+                    if (zdo.GetBool(ZDOVars.s_tamed, false)) {
                         continue;
                     }
-                    if (zDO.GetBool("obberio_server_keeps", false)) {
+                    if (zdo.GetBool("obberio_server_keeps", false)) {
                         continue;
                     }
-                    if (ServerOwnershipPatches.ServerSimulates(zDO)) {
+                    if (ServerOwnershipPatches.ServerSimulates(zdo)) {
                         continue;
                     }
                     // Only ZDOs inside the player's active area are handed back.
-                    if (!ZNetScene.InActiveArea(zDO.GetPosition(), refZone)) {
+                    if (!ZNetScene.InActiveArea(zdo.GetPosition(), refZone)) {
                         continue;
                     }
-                    zDO.SetOwner(uid);
+                    zdo.SetOwner(uid);
                     // The count builds up across every pass until the next 10 s log window resets
                     // it.
                     s_handedBack++;
@@ -257,34 +257,34 @@ namespace BelriRio
                     var peerZone = ZoneSystem.GetZone(peer.m_refPos);
                     s_scan.Clear();
                     ZDOMan.instance.FindSectorObjects(peerZone, new SimulationDistance(2, 0, false), s_scan, null);
-                    foreach (var zDO in s_scan) {
-                        if (zDO == null || !zDO.Persistent || zDO.GetOwner() != session) {
+                    foreach (var zdo in s_scan) {
+                        if (zdo == null || !zdo.Persistent || zdo.GetOwner() != session) {
                             continue;
                         }
-                        if (!ServerOwnershipPatches.IsCharacterPrefab(zDO.GetPrefab())) {
+                        if (!ServerOwnershipPatches.IsCharacterPrefab(zdo.GetPrefab())) {
                             continue;
                         }
-                        if (zDO.GetBool("obberio_server_keeps", false)) {
+                        if (zdo.GetBool("obberio_server_keeps", false)) {
                             continue;
                         }
-                        if (!ZNetScene.InActiveArea(zDO.GetPosition(), peerZone)) {
+                        if (!ZNetScene.InActiveArea(zdo.GetPosition(), peerZone)) {
                             continue;
                         }
-                        if (ServerOwnershipPatches.ServerSimulates(zDO)) {
+                        if (ServerOwnershipPatches.ServerSimulates(zdo)) {
                             continue;
                         }
                         // HashSet.Add doubles as "is new?": a ZDO found by two
                         // overlapping peer scans is counted once.
-                        if (!s_seen.Add(zDO.m_uid)) {
+                        if (!s_seen.Add(zdo.m_uid)) {
                             continue;
                         }
                         // A first sighting is only recorded. It is counted only if the next scan
                         // finds it again.
-                        if (!s_prev.Contains(zDO.m_uid)) {
+                        if (!s_prev.Contains(zdo.m_uid)) {
                             continue;
                         }
                         frozen++;
-                        example = zDO;
+                        example = zdo;
                     }
                 }
                 // Swapping the sets reuses both without allocating. The old set is cleared at the

@@ -1034,7 +1034,7 @@ namespace BelriRio
             // The uid must map to this very ZDO instance. Parked lists and buckets can hold
             // references that a reseed or a dequeue has since dropped; those are skipped and
             // counted as stale.
-            if (zdo == null || !s_queued.TryGetValue(zdo.m_uid, out ZDO now) || !ReferenceEquals(now, zdo))
+            if (zdo == null || !s_queued.TryGetValue(zdo.m_uid, out ZDO queued) || !ReferenceEquals(queued, zdo))
             {
                 p_stale++;
                 return false;

@@ -18,24 +18,24 @@ namespace BelriRio
 		{
 			// GetType with throwOnError false yields null for a missing type, so an older game
 			// build gives false here instead of an exception.
-			bool SockOk = typeof(ZNet).Assembly.GetType("ZSteamSocket", false) != null;
-			bool SteamOk = FindLoaded("Steamworks.SteamAPI");
-			Present = SockOk && SteamOk;
+			bool sockOk = typeof(ZNet).Assembly.GetType("ZSteamSocket", false) != null;
+			bool steamOk = FindLoaded("Steamworks.SteamAPI");
+			Present = sockOk && steamOk;
 			// When both checks fail, Why names only the missing socket type.
-			Why = !SockOk ? "no ZSteamSocket on this game build" : !SteamOk ? "no Steamworks assembly loaded" : "";
+			Why = !sockOk ? "no ZSteamSocket on this game build" : !steamOk ? "no Steamworks assembly loaded" : "";
 		}
 
-		static bool FindLoaded(string FullName)
+		static bool FindLoaded(string fullName)
 		{
 			// Only assemblies already loaded when the static constructor runs are scanned; it runs
 			// once, so an assembly loaded later is never seen.
-			foreach (Assembly A in AppDomain.CurrentDomain.GetAssemblies())
+			foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())
 			{
 				try
 				{
 					// An assembly that throws during the lookup is skipped so the scan goes on to
 					// the rest.
-					if (A.GetType(FullName, false) != null)
+					if (a.GetType(fullName, false) != null)
 					{
 						return true;
 					}
@@ -79,22 +79,22 @@ namespace BelriRio
 		[HarmonyPrefix]
 		static bool RequestOwn_Prefix(ItemDrop __instance)
 		{
-			Player Picker = s_picking;
+			Player picker = s_picking;
 			// s_picking is set only between the AutoPickup prefix and finalizer, so RequestOwn
 			// calls from anywhere else keep vanilla behaviour.
-			if (Picker == null || ConfigEnabled == null || !ConfigEnabled.Value || __instance == null)
+			if (picker == null || ConfigEnabled == null || !ConfigEnabled.Value || __instance == null)
 			{
 				return true; // vanilla
 			}
-			ItemDrop.ItemData It = __instance.m_itemData;
-			Inventory Inv = ((Humanoid)Picker).GetInventory();
-			if (It == null || Inv == null)
+			ItemDrop.ItemData item = __instance.m_itemData;
+			Inventory inv = picker.GetInventory();
+			if (item == null || inv == null)
 			{
 				return true;
 			}
 			// Both room and weight must hold. With 298 carried, a 3-weight item and a max of 300,
 			// the total is 301, so the claim is skipped.
-			if (Inv.CanAddItem(It) && It.GetWeight() + Inv.GetTotalWeight() <= Picker.GetMaxCarryWeight())
+			if (inv.CanAddItem(item) && item.GetWeight() + inv.GetTotalWeight() <= picker.GetMaxCarryWeight())
 			{
 				return true; // it fits one way or another: merge or empty slot
 			}

@@ -44,7 +44,7 @@ internal static class TameCheck
             return;
         }
         System.Collections.Generic.HashSet<ZDOID> found = new();
-        System.Collections.Generic.List<string> bad = new();
+        System.Collections.Generic.List<string> described = new();
         int under = 0;
         foreach (Character c in Character.GetAllCharacters())
         {
@@ -66,9 +66,9 @@ internal static class TameCheck
                 under++;
             }
             found.Add(c.GetZDOID());
-            bad.Add($"{c.name.Replace("(Clone)", "")} y {p.y:F1} ground {(hasGround ? g.ToString("F1") : "?")}{(hidden ? " UNDER" : "")}");
+            described.Add($"{c.name.Replace("(Clone)", "")} y {p.y:F1} ground {(hasGround ? g.ToString("F1") : "?")}{(hidden ? " UNDER" : "")}");
         }
-        string detail = string.Join("; ", bad);
+        string detail = string.Join("; ", described);
         if (start)
         {
             // Start replaces the saved list rather than adding to it.

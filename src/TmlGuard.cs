@@ -60,7 +60,7 @@ namespace BelriRio
 			// Warned is set before any work, so a repeat call returns at once even if this one
 			// fails partway.
 			Warned = true;
-			List<string> Changed = new List<string>();
+			List<string> changed = new List<string>();
 			void Note(string name, ConfigEntry<bool> ours, ConfigEntry<bool> live)
 			{
 				// This is a reference comparison, not a value comparison. A replaced entry is
@@ -68,7 +68,7 @@ namespace BelriRio
 				// listed.
 				if (ours != null && ours != live)
 				{
-					Changed.Add(string.Format("{0} (your setting {1}, active {2})", name, ours.Value, live != null ? live.Value.ToString() : "?"));
+					changed.Add(string.Format("{0} (your setting {1}, active {2})", name, ours.Value, live != null ? live.Value.ToString() : "?"));
 				}
 			}
 			Note("Server-Side Simulation", s_auth, BelriRio.ConfigEnableServerAuthority);
@@ -80,8 +80,8 @@ namespace BelriRio
 			BelriRio.Log?.LogWarning(
 				"TooManyLags OBBERIO Addon (" + TmlGuid + ") is installed. It is NOT endorsed or tested by the OBBERIO team; " +
 				"we don't know whether it works. It overrides OBBERIO settings and patches OBBERIO's own code at runtime. " +
-				(Changed.Count > 0
-					? "Overridden now: " + string.Join("; ", Changed) + ". "
+				(changed.Count > 0
+					? "Overridden now: " + string.Join("; ", changed) + ". "
 					: "") +
 				"If something breaks, test with OBBERIO alone before reporting it to us.");
 		}
@@ -106,46 +106,46 @@ namespace BelriRio
 		const int PingBadMs = 300;
 		const int PingWarnMs = 150;
 
-		static void Add(List<string[]> List, string Label, string Value, string State = "normal", string Tip = null)
+		static void Add(List<string[]> rows, string label, string value, string state = "normal", string tip = null)
 		{
 			// Row layout is label, value, state, tooltip. The tooltip may be null.
-			List.Add(new string[] { Label, Value, State, Tip });
+			rows.Add(new string[] { label, value, state, tip });
 		}
 
 		internal static List<string[]> Rows()
 		{
-			List<string[]> Rows = new List<string[]>(12);
+			List<string[]> rows = new List<string[]>(12);
 
-			string Role = global::BelriRio.Api.ObberioApi.GetRole();
-			Add(Rows, "Role", Role, Role == "offline" ? "muted" : "normal");
-			Add(Rows, "Peers", global::BelriRio.Api.ObberioApi.GetPeerCount().ToString());
+			string role = global::BelriRio.Api.ObberioApi.GetRole();
+			Add(rows, "Role", role, role == "offline" ? "muted" : "normal");
+			Add(rows, "Peers", global::BelriRio.Api.ObberioApi.GetPeerCount().ToString());
 
-			float Up, Down;
-			int Queue, Ping;
-			if (global::BelriRio.Api.ObberioApi.GetTraffic(out Up, out Down, out Queue, out Ping))
+			float up, down;
+			int queue, ping;
+			if (global::BelriRio.Api.ObberioApi.GetTraffic(out up, out down, out queue, out ping))
 			{
-				Add(Rows, "Upload", string.Format("{0:F1} KB/s", Up));
-				Add(Rows, "Download", string.Format("{0:F1} KB/s", Down));
-				Add(Rows, "Send queue",
-					Queue >= 1024 ? string.Format("{0:F0} KB", Queue / 1024f) : string.Format("{0} B", Queue),
-					Queue > QueueBadBytes ? "bad" : Queue > QueueWarnBytes ? "warn" : "normal",
+				Add(rows, "Upload", string.Format("{0:F1} KB/s", up));
+				Add(rows, "Download", string.Format("{0:F1} KB/s", down));
+				Add(rows, "Send queue",
+					queue >= 1024 ? string.Format("{0:F0} KB", queue / 1024f) : string.Format("{0} B", queue),
+					queue > QueueBadBytes ? "bad" : queue > QueueWarnBytes ? "warn" : "normal",
 					"Bytes waiting in the send queues of all peers. Growing = the link can't keep up.");
 				// Unlike the queue row, a low ping is marked "good" rather than "normal".
-				Add(Rows, "Worst ping", string.Format("{0} ms", Ping), Ping > PingBadMs ? "bad" : Ping > PingWarnMs ? "warn" : "good");
+				Add(rows, "Worst ping", string.Format("{0} ms", ping), ping > PingBadMs ? "bad" : ping > PingWarnMs ? "warn" : "good");
 			}
 			else
 			{
-				Add(Rows, "Traffic", "no peers", "muted");
+				Add(rows, "Traffic", "no peers", "muted");
 			}
 
-			bool Sim = global::BelriRio.Api.ObberioApi.IsSimulationActive();
-			Add(Rows, "Server-side simulation", Sim ? "running" : "off", Sim ? "good" : "muted");
-			Add(Rows, "Server owns ships", global::BelriRio.Api.ObberioApi.GetSetting("ships.serverOwns") ? "yes" : "no");
-			Add(Rows, "Server owns creatures", global::BelriRio.Api.ObberioApi.GetSetting("creatures.serverOwns") ? "yes" : "no");
-			Add(Rows, "Sync hooks", "OwnerSync " + (ZSyncHookGate.OwnerSyncAttached ? "on" : "off") + ", handoff " + (ZSyncHookGate.HandoffAttached ? "on" : "off"),
+			bool sim = global::BelriRio.Api.ObberioApi.IsSimulationActive();
+			Add(rows, "Server-side simulation", sim ? "running" : "off", sim ? "good" : "muted");
+			Add(rows, "Server owns ships", global::BelriRio.Api.ObberioApi.GetSetting("ships.serverOwns") ? "yes" : "no");
+			Add(rows, "Server owns creatures", global::BelriRio.Api.ObberioApi.GetSetting("creatures.serverOwns") ? "yes" : "no");
+			Add(rows, "Sync hooks", "OwnerSync " + (ZSyncHookGate.OwnerSyncAttached ? "on" : "off") + ", handoff " + (ZSyncHookGate.HandoffAttached ? "on" : "off"),
 				"normal", "OBBERIO's per-object ZSyncTransform hooks; off when nothing needs them (saves Harmony dispatch cost).");
 
-			return Rows;
+			return rows;
 		}
 	}
 

@@ -107,13 +107,13 @@ namespace BelriRio
                 bool stamps = RemoteMotion.ConfigSendStamps != null && RemoteMotion.ConfigSendStamps.Value;
                 bool rescue = ServerAuthorityPatches.SimulationActive;
                 bool deadband = IdleCreatureDeadband.On;
-                bool float_ = TransformWriteRate.FloatOn;
+                bool floating = TransformWriteRate.FloatOn;
                 // Any one role is enough to keep the prefix attached. It is removed only when all
                 // five are off.
-                bool want = limiter || stamps || rescue || deadband || float_;
+                bool want = limiter || stamps || rescue || deadband || floating;
                 string roles = "write limit " + (limiter ? "on" : "off") + ", motion stamps " + (stamps ? "on" : "off")
                     + ", SSS rescue " + (rescue ? "on" : "off") + ", idle deadband " + (deadband ? "on" : "off")
-                    + ", floating item deadband " + (float_ ? "on" : "off");
+                    + ", floating item deadband " + (floating ? "on" : "off");
                 if (want == s_attached)
                 {
                     BelriRio.Log?.LogDebug("[ZSyncHooks] OwnerSync stays " + (want ? "attached" : "detached") + " (" + why + "; " + roles + ")");

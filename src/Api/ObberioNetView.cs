@@ -168,10 +168,10 @@ namespace BelriRio.Api
             var dedi = ZNet.instance.IsDedicated();
             // "server" is emitted only on a dedicated server. A listen host's own session id
             // appears as a number.
-            var owner2 = authority == 0 ? "null" : (dedi && authority == server ? "\"server\"" : authority.ToString());
+            var simulatedBy = authority == 0 ? "null" : (dedi && authority == server ? "\"server\"" : authority.ToString());
             var sb = new StringBuilder();
             sb.Append("{\"x\":").Append(x).Append(",\"z\":").Append(z)
-              .Append(",\"simulatedBy\":").Append(owner2)
+              .Append(",\"simulatedBy\":").Append(simulatedBy)
               .Append(",\"ownerName\":\"").Append(Esc(NameOf(authority, server, dedi))).Append("\",\"zdoCountByPeer\":{");
             bool first = true;
             foreach (var kv in s_counts)
@@ -243,10 +243,10 @@ namespace BelriRio.Api
             // Anchored to vanilla: the reported owner of the player's own zone must equal
             // the owner of that zone's _ZoneCtrl, read from the same store vanilla uses.
             var one = ZoneOwners(oz.x, oz.y, 0);
-            long ctrlOwner = 0; var list = ZDOMan.instance?.m_objectsBySector;
+            long ctrlOwner = 0; var sectors = ZDOMan.instance?.m_objectsBySector;
             var sidx = ZoneSystem.SectorToIndex(oz.x, oz.y).Sector;
-            var lst = list != null && sidx < list.Length ? list[sidx] : null;
-            if (lst != null) foreach (var o in lst) if (o != null && o.GetPrefab() == s_zoneCtrlHash) { ctrlOwner = o.GetOwner(); break; }
+            var objects = sectors != null && sidx < sectors.Length ? sectors[sidx] : null;
+            if (objects != null) foreach (var o in objects) if (o != null && o.GetPrefab() == s_zoneCtrlHash) { ctrlOwner = o.GetOwner(); break; }
             // The expected text must match BuildZone's formatting exactly, including the "server"
             // case.
             var expect = ctrlOwner == 0 ? "\"simulatedBy\":null"
@@ -312,8 +312,8 @@ namespace BelriRio.Api
                 }
             }
             {
-                ObberioApi.GetHomesteadCounts(out int hs, out int own, out int slot, out int seen);
-                ObberioApi.GetKeepAliveCounts(out int ka, out int live, out int emp, out string zs);
+                ObberioApi.GetHomesteadCounts(out int hs, out _, out _, out _);
+                ObberioApi.GetKeepAliveCounts(out int ka, out _, out _, out _);
                 return sb.Append("],\"homesteads\":").Append(hs).Append(",\"keepAlive\":").Append(ka).Append('}').ToString();
             }
         }
