@@ -31,7 +31,7 @@ namespace BelriRio
         /// <summary>
         /// Every spawned object goes into made, so the cleanup at the end removes it.
         /// </summary>
-        private static GameObject Place(string prefab, Vector3 at, Quaternion rot, ref List<GameObject> made, ref ZNetScene scene)
+        private static GameObject Place(string prefab, Vector3 at, Quaternion rot, List<GameObject> made, ZNetScene scene)
         {
             GameObject go = Object.Instantiate(scene.GetPrefab(prefab), at, rot);
             made.Add(go);
@@ -64,23 +64,23 @@ namespace BelriRio
             // behind), so carts do not touch each other.
             Vector3 p0 = player.transform.position + fwd * 8f;
             Vector3 p0g = p0 - right * 8f; p0g.y = Ground(p0g) + 2f;    // floor slab up in the air
-            Place("wood_floor", p0g, Quaternion.identity, ref made, ref scene);
-            cases.Add(new Case { Name = "on a wood floor 2 m up", Cart = Place("Cart", p0g + Vector3.up * 0.6f, Quaternion.LookRotation(fwd), ref made, ref scene), ShouldMove = false });
+            Place("wood_floor", p0g, Quaternion.identity, made, scene);
+            cases.Add(new Case { Name = "on a wood floor 2 m up", Cart = Place("Cart", p0g + Vector3.up * 0.6f, Quaternion.LookRotation(fwd), made, scene), ShouldMove = false });
             Vector3 p1 = p0 - right * 3f; p1.y = Ground(p1) + 1.2f;     // two walls, cart rotated so its frame hangs between them
-            Place("wood_wall", p1 + right * 0.9f + Vector3.up * 0.3f, Quaternion.LookRotation(right), ref made, ref scene);
-            Place("wood_wall", p1 - right * 0.9f + Vector3.up * 0.3f, Quaternion.LookRotation(right), ref made, ref scene);
-            cases.Add(new Case { Name = "rotated 90 deg, wedged between two walls", Cart = Place("Cart", p1, Quaternion.LookRotation(fwd) * Quaternion.Euler(0f, 0f, 90f), ref made, ref scene), ShouldMove = false });
+            Place("wood_wall", p1 + right * 0.9f + Vector3.up * 0.3f, Quaternion.LookRotation(right), made, scene);
+            Place("wood_wall", p1 - right * 0.9f + Vector3.up * 0.3f, Quaternion.LookRotation(right), made, scene);
+            cases.Add(new Case { Name = "rotated 90 deg, wedged between two walls", Cart = Place("Cart", p1, Quaternion.LookRotation(fwd) * Quaternion.Euler(0f, 0f, 90f), made, scene), ShouldMove = false });
             Vector3 p2 = p0 + right * 2f; p2.y = Ground(p2) + 0.1f;     // on a ramp
-            Place("wood_stair", p2, Quaternion.LookRotation(fwd), ref made, ref scene);
-            cases.Add(new Case { Name = "on a ramp", Cart = Place("Cart", p2 + Vector3.up * 1.4f, Quaternion.LookRotation(fwd), ref made, ref scene), ShouldMove = false });
+            Place("wood_stair", p2, Quaternion.LookRotation(fwd), made, scene);
+            cases.Add(new Case { Name = "on a ramp", Cart = Place("Cart", p2 + Vector3.up * 1.4f, Quaternion.LookRotation(fwd), made, scene), ShouldMove = false });
             Vector3 p3 = p0 + right * 7f; p3.y = Ground(p3) - 2f;       // below ground, aligned against a wall
-            Place("wood_wall", p3 + fwd * 1.2f, Quaternion.LookRotation(fwd), ref made, ref scene);
-            cases.Add(new Case { Name = "below ground, wedged against a wall", Cart = Place("Cart", p3, Quaternion.LookRotation(fwd), ref made, ref scene), ShouldMove = false });
+            Place("wood_wall", p3 + fwd * 1.2f, Quaternion.LookRotation(fwd), made, scene);
+            cases.Add(new Case { Name = "below ground, wedged against a wall", Cart = Place("Cart", p3, Quaternion.LookRotation(fwd), made, scene), ShouldMove = false });
             // Placed 0.5 m up; Sink sets the real depth after the settling wait.
             Vector3 p4 = p0 + right * 12f + fwd * 6f; p4.y = Ground(p4) + 0.5f;  // a wheel 0.3 m into bare terrain: must not be pushed
-            Case c4 = new Case { Name = "a wheel 0.3 m into bare terrain", Cart = Place("Cart", p4, Quaternion.LookRotation(fwd), ref made, ref scene), ShouldMove = false };
+            Case c4 = new Case { Name = "a wheel 0.3 m into bare terrain", Cart = Place("Cart", p4, Quaternion.LookRotation(fwd), made, scene), ShouldMove = false };
             Vector3 p5 = p0 + right * 12f - fwd * 6f; p5.y = Ground(p5) + 0.5f;  // a wheel 0.7 m into bare terrain: must be pushed up
-            Case c5 = new Case { Name = "a wheel 0.7 m into bare terrain", Cart = Place("Cart", p5, Quaternion.LookRotation(fwd), ref made, ref scene), ShouldMove = true };
+            Case c5 = new Case { Name = "a wheel 0.7 m into bare terrain", Cart = Place("Cart", p5, Quaternion.LookRotation(fwd), made, scene), ShouldMove = true };
             cases.Add(c4); cases.Add(c5);
             // Kinematic, so physics cannot move the carts before the check and skew the measured
             // rise.

@@ -522,7 +522,7 @@ namespace BelriRio
             LoggerOptions.LogDebug($"[OwnerSafe] {s_expired} server write(s) the owner never carried within {ExpireSeconds:F0} s dropped so far: the owner's value stands from here on, a later edit of theirs is not reverted");
         }
 
-        private static readonly System.Collections.Generic.List<(int, int)> s_expiredKeys = new System.Collections.Generic.List<(int, int)>();
+        private static readonly List<(int, int)> s_expiredKeys = new List<(int, int)>();
 
         private static void PruneExpired()
         {
@@ -557,7 +557,7 @@ namespace BelriRio
                 return;
 
             // a key is acked when the incoming value equals the held one
-            foreach (var key in System.Linq.Enumerable.ToList(p.Values.Keys))
+            foreach (var key in p.Values.Keys.ToList())
             {
                 object incoming;
                 if (s_received.TryGetValue(key, out incoming) && Same(incoming, p.Values[key]))
@@ -620,6 +620,6 @@ namespace BelriRio
         private static readonly Dictionary<ZDOID, Pending> s_pending = new Dictionary<ZDOID, Pending>();
         private static readonly Dictionary<(int, int), object> s_received = new Dictionary<(int, int), object>();
         private static ZDOID s_receivingId = ZDOID.None;
-        private static readonly System.Collections.Generic.List<ZDOID> s_emptied = new System.Collections.Generic.List<ZDOID>();
+        private static readonly List<ZDOID> s_emptied = new List<ZDOID>();
     }
 }

@@ -230,7 +230,7 @@ namespace BelriRio
             // pending entry only if point, direction and attacker arrive with exactly the values
             // the attacker hashed. Two hits with equal fields on the same target share one key,
             // and the later one replaces the earlier.
-            return ((((((unchecked(17 * 31) + hit.m_point.x.GetHashCode()) * 31 + hit.m_point.y.GetHashCode()) * 31 + hit.m_point.z.GetHashCode()) * 31 + hit.m_dir.x.GetHashCode()) * 31 + hit.m_dir.y.GetHashCode()) * 31 + hit.m_dir.z.GetHashCode()) * 31 + hit.m_attacker.GetHashCode();
+            return ((((((17 * 31 + hit.m_point.x.GetHashCode()) * 31 + hit.m_point.y.GetHashCode()) * 31 + hit.m_point.z.GetHashCode()) * 31 + hit.m_dir.x.GetHashCode()) * 31 + hit.m_dir.y.GetHashCode()) * 31 + hit.m_dir.z.GetHashCode()) * 31 + hit.m_attacker.GetHashCode();
         }
 
         internal static void MarkFight(ZDOID id, bool byRelay)

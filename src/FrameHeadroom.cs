@@ -190,7 +190,7 @@ namespace BelriRio
             s_target = TargetMs();
 
             // other = the whole frame, minus the suite's own tracked work.
-            float m = UnityEngine.Time.unscaledDeltaTime * 1000f;
+            float m = Time.unscaledDeltaTime * 1000f;
             float subtracted = (float)(s_ownTicks * 1000.0 / Stopwatch.Frequency);
             s_ownTicks = 0;
             // BusyWindow measure: the main thread's busy span of the last frame instead of
@@ -233,7 +233,7 @@ namespace BelriRio
             if (s_headroom < r_headroomMin) r_headroomMin = s_headroom;
             if (s_poolOn()) r_pool += s_pool;
             if (s_tight) r_tight++;
-            float now = UnityEngine.Time.realtimeSinceStartup;
+            float now = Time.realtimeSinceStartup;
             if (r_next == 0f) { r_next = now + ReportSeconds; return; }
             if (now >= r_next) Report(now);
         }

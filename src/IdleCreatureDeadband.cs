@@ -19,11 +19,11 @@ namespace BelriRio
         sealed class Entry { public bool Checked, Eligible, Has; public Vector3 Pos; public Quaternion Rot; }
         static readonly Dictionary<ZSyncTransform, Entry> s_entries = new Dictionary<ZSyncTransform, Entry>();
         static readonly List<ZSyncTransform> s_gone = new List<ZSyncTransform>();
-        const float MoveSqr = 0.0004f, TurnDeg = 1f, StillSpeedSqr = 0.010000001f, StillSpinSqr = 0.0025000002f;
+        const float MoveSqr = 0.0004f, TurnDeg = 1f, StillSpeedSqr = 0.1f * 0.1f, StillSpinSqr = 0.05f * 0.05f;
         const int MaxTracked = 8192;
         static int s_skipped, s_allowed; static float s_nextLog;
 
-        internal static void InitConfig(BepInEx.Configuration.ConfigFile config)
+        internal static void InitConfig(ConfigFile config)
         {
             ConfigOn = config.Bind("04 - Networking", "Idle Creature Deadband", false,
                 Cfg.Adv("A creature standing still stops sending tiny position jitters (under 2 cm / 1 degree) to other players; any real movement is sent at once. Players, ships, carts and items are not affected. Less traffic near pens and herds."));

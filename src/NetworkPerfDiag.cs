@@ -333,7 +333,7 @@ namespace BelriRio
             s_next = now + CensusSeconds;
 
             StringBuilder line = new StringBuilder();
-            foreach (Row r in s_rows.Values.OrderByDescending(delegate (Row r) { return r.Ms; }).Take(TopN))
+            foreach (Row r in s_rows.Values.OrderByDescending(row => row.Ms).Take(TopN))
                 line.Append(' ').Append(r.Name).Append(" x").Append(r.Count)
                     .Append(' ').Append(r.Ms.ToString("0.0")).Append(" ms (from ").Append(r.Senders.Count).Append(" peer(s));");
             LoggerOptions.LogDebug("[RpcCensus] last " + CensusSeconds.ToString("0") + " s: " + s_total + " routed RPC(s), "

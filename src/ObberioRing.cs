@@ -92,7 +92,7 @@ namespace BelriRio
 
         // Gravity direction.
         private static bool s_upLooked;
-        private static ObberioRing.TryUp s_tryUp;
+        private static TryUp s_tryUp;
         /// <summary>
         /// Looked up apart from Look, so only HaloTryGetUp is needed. The first assembly that has
         /// it wins.
@@ -109,7 +109,7 @@ namespace BelriRio
                         var t = a.GetType("VerdantsAscent.FatApi", false);
                         var m = t?.GetMethod("HaloTryGetUp", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static, null, new[] { typeof(Vector3), typeof(Vector3).MakeByRefType() }, null);
                         if (m == null) continue;
-                        s_tryUp = (ObberioRing.TryUp)System.Delegate.CreateDelegate(typeof(ObberioRing.TryUp), m);
+                        s_tryUp = (TryUp)System.Delegate.CreateDelegate(typeof(TryUp), m);
                         break;
                     }
                 }

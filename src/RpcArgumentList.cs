@@ -4,8 +4,6 @@ using System.Reflection;
 using BepInEx.Configuration;
 using HarmonyLib;
 
-#pragma warning disable 626
-
 namespace BelriRio
 {
     // List<object> for the RPC arguments this machine reads from a package, on the two

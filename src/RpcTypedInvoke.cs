@@ -5,8 +5,6 @@ using System.Reflection.Emit;
 using BepInEx.Configuration;
 using HarmonyLib;
 
-#pragma warning disable 626
-
 namespace BelriRio
 {
     // The three handler call sites call the handler's delegate directly instead of the

@@ -4,8 +4,6 @@ using System.Reflection.Emit;
 using BepInEx.Configuration;
 using HarmonyLib;
 
-#pragma warning disable 626
-
 namespace BelriRio
 {
     // Reusing the two packages ZDOMan.SendZDOs builds for a connection skips the garbage

@@ -219,9 +219,9 @@ namespace BelriRio
         /// </summary>
         private static float s_lastScanDone = -100f;
         private static float s_nextScan;
-        private static readonly System.Collections.Generic.List<ZDO> s_scan = new System.Collections.Generic.List<ZDO>();
-        private static System.Collections.Generic.HashSet<ZDOID> s_seen = new System.Collections.Generic.HashSet<ZDOID>();
-        private static System.Collections.Generic.HashSet<ZDOID> s_prev = new System.Collections.Generic.HashSet<ZDOID>();
+        private static readonly List<ZDO> s_scan = new List<ZDO>();
+        private static HashSet<ZDOID> s_seen = new HashSet<ZDOID>();
+        private static HashSet<ZDOID> s_prev = new HashSet<ZDOID>();
 
         [HarmonyPatch(typeof(ZDOMan), nameof(ZDOMan.ReleaseNearbyZDOS))]
         [HarmonyPostfix]

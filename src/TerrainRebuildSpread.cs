@@ -366,11 +366,11 @@ internal static class TerrainRebuildSpread
             ? Player.m_localPlayer.transform.position : UnityEngine.Vector3.zero;
         // Destroyed maps are removed first because the sort reads their transforms.
         s_queue.RemoveAll(p => p.Map == null);
-        s_queue.Sort((Pending a, Pending b) =>
+        s_queue.Sort((a, b) =>
         {
             UnityEngine.Vector3 da = a.Map.transform.position - me;
             UnityEngine.Vector3 db = b.Map.transform.position - me;
-            return (da.sqrMagnitude).CompareTo(db.sqrMagnitude);
+            return da.sqrMagnitude.CompareTo(db.sqrMagnitude);
         });
         int built = 0;
         int frame = UnityEngine.Time.frameCount;

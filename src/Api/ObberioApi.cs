@@ -212,7 +212,7 @@ namespace BelriRio.Api
             return false;
         }
 
-        // ---- A: ship handing -------------------------------------------------
+        // ---- hand-offs ----------------------------------------------------------
         private static readonly Dictionary<ZDOID, long> s_apiPending = new Dictionary<ZDOID, long>();
 
         public static event Action<ZDOID, long, bool, string> OnHandOffResult;
